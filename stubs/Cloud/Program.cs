@@ -1,0 +1,26 @@
+// Stand-in for the BelvoVio cloud: one small ASP.NET Core app on 127.0.0.1 over HTTPS, with its own
+// CA, serving the cloud routes the server calls from its own state (no canned replies).
+//   serve [--state DIR] [--urls https://127.0.0.1:8443]   run the cloud
+//   ca [--state DIR]                                       create the CA once and print its PEM path
+using BelvoVio.Cloud;
+
+var command = args.FirstOrDefault() ?? "serve";
+string Option(string name, string fallback)
+{
+    var at = Array.IndexOf(args, name);
+    return at >= 0 && at + 1 < args.Length ? args[at + 1] : fallback;
+}
+var state = Option("--state", CloudApp.DefaultStateDirectory);
+switch (command)
+{
+    case "ca":
+        Console.WriteLine(CloudCa.Open(state).CertificatePath);
+        return 0;
+    case "serve":
+        var app = CloudApp.Build(state, Option("--urls", CloudApp.DefaultUrl));
+        await app.RunAsync();
+        return 0;
+    default:
+        Console.Error.WriteLine("usage: serve|ca [--state DIR] [--urls URL]");
+        return 2;
+}
