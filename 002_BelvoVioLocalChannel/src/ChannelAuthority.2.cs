@@ -46,10 +46,10 @@ public sealed class ChannelSession : IDisposable
     }
 
     /// <summary>Records the validated context apply only while this live session is the
-    /// venue controller executing its setContext turn; otherwise it is refused.</summary>
+    /// Control-pipe Admin executing its setContext turn; otherwise it is refused.</summary>
     public void CommitContextReadback(Guid revision)
     {
-        if (!executingContext || !Live || Kind != PipeKind.Venue || Peer != PeerKind.Controller)
+        if (!executingContext || !Live || Kind != PipeKind.Control || Peer != PeerKind.Admin)
         {
             throw new ChannelRefusedException("refused");
         }

@@ -7,7 +7,7 @@ namespace BelvoVio.LocalChannel;
 /// one-shot approval consumption and the single mutating operation. Exactly one session may hold
 /// the approval and at most one mutating operation may run. Removing the approved session or
 /// changing the context clears the approval.</summary>
-public sealed class ChannelAuthority
+public sealed partial class ChannelAuthority
 {
     internal readonly object Gate = new();
     private readonly Dictionary<string, ChannelSession> waiting = new(StringComparer.Ordinal);
@@ -68,7 +68,7 @@ public sealed class ChannelAuthority
         lock (Gate)
         {
             why = "authorize:session";
-            if (!control.Live || control.Kind != ChannelSessionKind.Control || control.Peer != PeerKind.App)
+            if (!control.Live || control.Kind != PipeKind.Control || control.Peer != PeerKind.Admin)
                 return false;
             why = "authorize:op";
             if (!ChannelPolicy.BoundOperation(operation) || !ChannelPolicy.RoleOperation(control.Role, operation))

@@ -1,0 +1,10 @@
+namespace BelvoVio.LocalChannel;
+
+public sealed partial class ChannelAuthority
+{
+    public ChannelAuthority(Guid installationId, TimeProvider clock)
+    {
+        InstallationId = installationId;
+        Clock = clock;
+    }
+}
