@@ -145,7 +145,7 @@ public sealed class AuthorityFeedReader
                 sessions = sessions.RemoveRange(sessions.Where(p => p.Value * 1000L < now.EarliestUnixMilliseconds).Select(p => p.Key));
                 return new AuthorityChangesResult.Complete(retained with
                 {
-                    Mode = ServingSyncMode.Normal, MemberEpochDefault = 0, MemberEpochs = members, SaleEpochs = page.SaleEpochs,
+                    Mode = ServingSyncMode.Operational, MemberEpochDefault = 0, MemberEpochs = members, SaleEpochs = page.SaleEpochs,
                     SaleEpochFloors = previousSales, RevokedSessions = sessions.Keys.ToImmutableHashSet(),
                     SessionRetainUntil = sessions, CompromisedKids = kids,
                     AuthorityGeneration = binding.Generation, AuthorityHighWatermark = binding.HighWatermark,

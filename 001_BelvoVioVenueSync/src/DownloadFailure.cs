@@ -14,6 +14,8 @@ public enum DownloadFailure
     AuthorizationWindow, AuthorizeStatus, AuthorizeTimeout, AuthorizeThrottled,
     AuthorizeBatchRejected, AuthorizeUnavailable, AuthorizeDenied,
     Length, Hash, Signature, AuthorizationMismatch, AuthorizationMalformed,
+    Transport, TimeoutConnect, AuthorizeTransport, FeedSnapshotRequired, UpgradeRequired,
+    None = Other,
 }
 
 /// <summary>The two retryable 429/5xx holds (§16.5) differ only by decision

@@ -33,7 +33,7 @@ public interface IA5BatchDownloads : IA5Downloads
     /// </summary>
     ValueTask<ImmutableArray<ReadOnlyMemory<byte>?>> AuthorizeBatchAsync(
         SyncScope scope,
-        IReadOnlyList<(Guid representationId, string version)> items,
+        IReadOnlyList<(Guid Representation, string Version)> items,
         CancellationToken cancellation);
 }
 public interface IStagingWrite : IAsyncDisposable

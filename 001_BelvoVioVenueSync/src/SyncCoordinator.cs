@@ -859,7 +859,7 @@ public sealed class SyncCoordinator
             UpgradeRequired = false
          };
          if (await state!.CommitAsync(session, current.Revision, next,
-            new(true), ct))
+            new(true, ImmutableArray<Guid>.Empty), ct))
          {
             Current(session, scope);
             Volatile.Write(ref reset.Required, false);
@@ -899,7 +899,7 @@ public sealed class SyncCoordinator
          await PersistReset(session, session.Scope, current, cancellation,
             response is SyncFeedUpgradeRequired);
          throw Refused(response is SyncFeedUpgradeRequired
-            ? SyncFailure.UpgradeRequired : SyncFailure.Reset);
+            ? SyncFailure.UpgradeRequired : SyncFailure.SnapshotRequired);
       }
       cancellation.ThrowIfCancellationRequested();
       throw Unavailable(response);
@@ -1446,7 +1446,7 @@ public sealed class SyncCoordinator
    }
    private bool Admits(SyncState state, ManifestEntry entry) =>
       !StillMediaPolicy.IsStill(entry) ||
-      stillAdmission.AllowsProjectedCount(state.Entries.Count);
+      stillAdmission.AllowsProjectedCount(StillAdmissionPolicy.StillCount(state.Entries));
    /// <summary>Plans a concurrent run in selection order: entries of the same
    /// size class as the first admitted one, within the run's byte budget
    /// (16 MiB for small objects) and count limit (at most 64 small objects),

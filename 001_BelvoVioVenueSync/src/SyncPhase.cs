@@ -3,7 +3,7 @@ namespace BelvoVio.Venue.Sync;
 /// <summary>Closed protocol family (Codex round 71): spelled states
 /// compare against this, not text; the wire values stay the serving contract's
 /// lower-case spellings.</summary>
-public enum SyncPhase { Snapshot, Ready, Changes, SnapshotRequired }
+public enum SyncPhase { Snapshot, Ready, Changes, SnapshotRequired, Current = Ready, Active = Ready, Retired = SnapshotRequired, Suspended = Changes }
 
 /// <summary>Bounded refusal families, in the serving contract's translated
 /// vocabulary: one non-2xx shape with the status kept in the value, not
@@ -16,4 +16,5 @@ public enum SyncFailure
     /// </summary>
     Other, Binding, AwaitingRebind, SnapshotRequired, UpgradeRequired,
     SnapshotRefused, ChangesRefused, HttpStatus, Timeout, Network, Store,
+    SnapshotUnavailable, ChangesUnavailable,
 }
