@@ -1,0 +1,39 @@
+using BelvoVio.Cloud;
+using BelvoVio.Server.Installation;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace BelvoVio.Tests;
+
+/// <summary>
+/// The cloud stand-in, started once for the tests that talk to the cloud, at the origin the server
+/// was built pointed at, with the CA this machine trusts and a fresh state of its own.
+/// </summary>
+public sealed class CloudFixture : IAsyncLifetime
+{
+    private WebApplication? app;
+
+    public string StateDirectory { get; } = Path.Combine(Path.GetTempPath(), "belvovio-cloud-" + Guid.NewGuid().ToString("N"));
+
+    internal CloudState State => app!.Services.GetRequiredService<CloudState>();
+
+    public async Task InitializeAsync()
+    {
+        var origin = ChannelIdentity.Compiled.ApiOrigin;
+        if (!origin.StartsWith("https://127.0.0.1:", StringComparison.Ordinal))
+            throw new InvalidOperationException("Build the tests pointed at the cloud stand-in: -p:ApiOrigin=https://127.0.0.1:8443");
+        Directory.CreateDirectory(StateDirectory);
+        File.Copy(Path.Combine(CloudApp.DefaultStateDirectory, "ca.pfx"), Path.Combine(StateDirectory, "ca.pfx"));
+        app = CloudApp.Build(StateDirectory, origin);
+        await app.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (app is not null) await app.DisposeAsync();
+        Directory.Delete(StateDirectory, recursive: true);
+    }
+}
+
+[CollectionDefinition("cloud")]
+public sealed class CloudCollection : ICollectionFixture<CloudFixture>;
