@@ -3,10 +3,11 @@
 // purpose bytes as associated data, so a value sealed for one purpose never opens under another.
 using System.Security.Cryptography;
 using BelvoVio.Server.Core.Security;
+using BelvoVio.Venue.Pairing;
 
 namespace BelvoVio.Server.Stubs;
 
-public sealed class KeyFileProtector : IMachineSecretProtector
+public sealed class KeyFileProtector : IMachineSecretProtector, IEnrollmentProtector
 {
     private const int NonceSize = 12;
     private const int TagSize = 16;

@@ -308,7 +308,7 @@ internal class DurableEnrollmentStore : IEnrollmentStore, IDisposable,
             // is terminal rather than retryable.
             if (length is < 1 or > 16384)
             {
-                throw new PairingRefusal(terminal: true);
+                throw new PairingRefusal(integrity: true);
             }
             // The marker stays after commit and supplies the pairing id the record must match. A
             // missing or damaged marker refuses the read.
@@ -332,7 +332,7 @@ internal class DurableEnrollmentStore : IEnrollmentStore, IDisposable,
                     // Authentication succeeded but the record is malformed,
                     // forged or rolled back: terminal, distinct from a
                     // transient I/O or decrypt error.
-                    throw new PairingRefusal(terminal: true);
+                    throw new PairingRefusal(integrity: true);
                 }
             }
             finally

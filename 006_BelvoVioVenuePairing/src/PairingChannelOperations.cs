@@ -24,7 +24,7 @@ public sealed class PairingChannelOperations : IChannelOperations
         ChannelSession session, CancellationToken cancellation)
     {
         // Server-service-channel only; never a client or user pipe.
-        if (session.Role != ChannelRole.Server || session.InstallationId != options.InstallationId
+        if (session.Role != ChannelRole.Venue || session.InstallationId != options.InstallationId
             || session.Live != true)
         {
             // Only the operation name and a fixed reason are traced, never the payload.
@@ -53,8 +53,8 @@ public sealed class PairingChannelOperations : IChannelOperations
         }
         // The session must be bound to this exact operation and come from the desktop partner
         // pipe. A bound "pair" session cannot run "confirmPair".
-        if (session.ExecutingBound != operation || session.Kind != PipeKind.Partner
-            || session.Peer != PeerKind.Desktop)
+        if (session.ExecutingBound != operation || session.Kind != PipeKind.App
+            || session.Peer != PeerKind.App)
         {
             Note(operation, "notBound");
             return Refused();
@@ -158,15 +158,15 @@ public sealed class PairingChannelOperations : IChannelOperations
         /// </summary>
         public PairingPeer? ReadCurrent()
         {
-            if (channel.ExecutingBound != operation || channel.Kind != PipeKind.Partner
-                || channel.Peer != PeerKind.Desktop || channel.Role != ChannelRole.Server
+            if (channel.ExecutingBound != operation || channel.Kind != PipeKind.App
+                || channel.Peer != PeerKind.App || channel.Role != ChannelRole.Venue
                 || channel.InstallationId != options.InstallationId)
             {
                 return null;
             }
             return new PairingPeer(options.InstallationId, options.DesktopInstallationId,
-                PairingOptions.ServiceName, options.ServiceSid, trustedServer: true,
-                trustedPresentation: true, partnerDevice: true);
+                PairingOptions.ServiceName, options.ServiceSid, MutuallyAuthenticated: true,
+                CurrentLocalAdministrator: true, InstalledServiceProcessVerified: true);
         }
     }
 }

@@ -10,9 +10,9 @@ internal sealed record PairingCheckRequest(string Code, Guid InstallationId, str
 }
 
 internal sealed record PairingChecked(Guid PairingId, string Issuer, Guid VenueId, string VenueName,
-  string CompanyName, string ServerName, DateTime InvitationExpiresUtc, DateTime ReservationExpiresUtc);
+  string CompanyName, string? ServerName, DateTime InvitationExpiresUtc, DateTime ReservationExpiresUtc);
 
-internal sealed record PairingConfirmRequest(Guid PairingId, string Code, string ReservationKey, string ServerName)
+internal sealed record PairingConfirmRequest(Guid PairingId, string Code, string ReservationKey, string? ServerName)
 {
    /// <summary>
    /// Same redaction as the check request; the code and reservation key must not appear in printed
@@ -22,4 +22,4 @@ internal sealed record PairingConfirmRequest(Guid PairingId, string Code, string
 }
 
 public sealed record PairingConfirmation(Guid PairingId, Guid VenueId, string VenueName, string CompanyName,
-  string ServerName, DateTime ReservationExpiresUtc);
+  string? ServerName, DateTime ReservationExpiresUtc);

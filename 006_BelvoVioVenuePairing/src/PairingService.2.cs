@@ -736,7 +736,7 @@ public sealed class PairingService : IDisposable
 
     private LocalEnrollmentStatus RetryAfter(DateTime at) => new("awaitingInvitation",
         new PairingResult(PairingOutcome.NotAttempted, null, committedVenue(), null, null, null),
-        RetryAt: at);
+        RetryAfterUtc: at);
 
     private static LocalEnrollmentStatus From(PairingResult result) => new(
         result.Outcome == PairingOutcome.Unconfirmed ? "unconfirmed"
@@ -766,7 +766,7 @@ public sealed class PairingService : IDisposable
         return (this.held is { } reserved)
             ? new LocalEnrollmentStatus("awaitingInvitation",
                 new PairingResult(PairingOutcome.NotAttempted, null, venue, null, null, null),
-                RetryAt: reserved.RetryAfterUtc)
+                RetryAfterUtc: reserved.RetryAfterUtc)
             : new LocalEnrollmentStatus("awaitingInvitation",
                 new PairingResult(PairingOutcome.NotAttempted, null, venue, null, null, null));
     }
