@@ -249,7 +249,7 @@ public sealed class DurableVenueState : Synchronization, IAuthorityChangesCommit
 	{
 		cancellation.ThrowIfCancellationRequested();
 		var sale = Volatile.Read(ref state).Sales.GetValueOrDefault(scope.SaleId);
-		if (sale is not null && !SyncBindings.SameSale(sale.Binding, scope)) throw new SyncRefusedException { SyncFailure = SyncFailure.IdentityMismatch };
+		if (sale is not null && !SyncBindings.SameSale(sale.Binding, scope)) throw new SyncRefusedException { SyncFailure = SyncFailure.Binding };
 		return ValueTask.FromResult(sale);
 	}
 	public ValueTask<bool> CommitAsync(ISyncSession session, long expectedRevision, SyncState next, RemovalFence fence, CancellationToken cancellation)

@@ -50,7 +50,7 @@ internal sealed class SaleDiff
     /// with the previous one.
     /// </summary>
     internal static SaleDiff Compute(
-        int sale, SyncState? before, SyncState? after, IReadOnlyCollection<Guid>? heldAdded)
+        int sale, SyncState? before, SyncState? after, IReadOnlyCollection<Guid>? heldAdded = null)
     {
         var d = new SaleDiff(sale, before, after);
         // A removed sale needs no classification; Write emits a single removal record for it.

@@ -200,7 +200,7 @@ internal sealed partial class VenueStateStore(string directory, StoreFiles disk)
             // instead of a zero-filled array.
             model.ImportHash = bound.AsSpan().ContainsAnyExcept((byte)0) ? bound : null;
             using (var input = new BinaryReader(body, System.Text.Encoding.UTF8, leaveOpen: true))
-                StateCodec.Apply(input, model, snapshot: true);
+                StateCodec.Apply(input, model, untilEnd: true);
             // The codec must consume the body exactly; stopping early means bytes it did not
             // understand, which is corruption.
             if (body.Position != size - HashBytes) throw Corrupt("base-trailing-bytes");
