@@ -1,6 +1,10 @@
+using BelvoVio.LocalChannel;
 using BelvoVio.Server.Core.Logging;
 using BelvoVio.Server.Installation;
+using BelvoVio.Server.Stubs;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using Serilog;
 
 namespace BelvoVio.Server.Core.Hosting;
@@ -34,11 +38,33 @@ public static class ServerProgram
         var builder = ServiceHost.CreateBuilder(serviceName);
         ServiceHost.UseLogger(builder, logger, setGlobalLogger: true);
 
+        // The role's local channel: its operations and its installation id, served on the App and
+        // Control pipes; refusals go to the channel's closed-token trace under <data-dir>/logs.
+        var channelRole = Enum.Parse<ChannelRole>(run.Role.ToString());
+        var installationId = LocalInstallation.Id(run.DataDir);
+        var channelTrace = new DeferredClosedTrace(new ClosedTokenLog(
+            day => Path.Combine(run.DataDir, "logs", $"channel-{day:yyyyMMdd}.log"), maxLines: 10_000), maxHeld: 256);
+        var roleOperations = new RoleChannelOperations(channelRole, run.DataDir, new KeyFileProtector(run.DataDir));
+        builder.Services.AddHostedService(services => LocalChannel(services, run.DataDir, channelRole, installationId,
+            roleOperations, roleOperations.ContextRevision, channelTrace));
+
         var host = builder.Build();
         logger.Information("{Service} starting: role {Role}, data dir {DataDir}", serviceName,
             run.Role.ToString().ToLowerInvariant(), run.DataDir);
         await host.RunAsync();
         return 0;
+    }
+
+    // The channel's OS side: the Windows facilities on Windows, their stand-ins elsewhere.
+    private static LocalChannelService LocalChannel(IServiceProvider services, string dataDir, ChannelRole role, Guid installationId,
+        IChannelOperations operations, Guid committedContext, DeferredClosedTrace trace)
+    {
+        var logger = services.GetRequiredService<ILogger<LocalChannelService>>();
+        return OperatingSystem.IsWindows()
+            ? new LocalChannelService(role, installationId, committedContext, operations, new WindowsChannelHost.PeerIdentity(),
+                new InstalledImageTrust(), new WindowsChannelHost.ParametersPublisher(role), trace, logger)
+            : new LocalChannelService(role, installationId, committedContext, operations, new PeerCredentials(),
+                new InstalledImageTrust(), new PublishedChannelFile(dataDir), trace, logger);
     }
 
     public static string ServiceName(ServerRole role) => RoleInstallPolicy.Service(role switch

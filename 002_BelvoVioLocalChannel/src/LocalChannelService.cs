@@ -1,0 +1,176 @@
+using System.IO.Pipes;
+using System.Text.Json;
+using BelvoVio.Server.Installation;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace BelvoVio.LocalChannel;
+
+/// <summary>Serves the role's App and Control pipes. Each connection is counted by the authority,
+/// its peer is classified from the OS facts of the client process, and its session is run frame by
+/// frame until it closes. Refusals go to the closed-token trace.</summary>
+public sealed class LocalChannelService : BackgroundService
+{
+    private readonly ChannelRole role;
+    private readonly ChannelAuthority authority;
+    private readonly Guid committedContext;
+    private readonly IChannelOperations operations;
+    private readonly IPeerIdentity peers;
+    private readonly IInstalledImageTrust trust;
+    private readonly IChannelPublisher publisher;
+    private readonly DeferredClosedTrace trace;
+    private readonly ILogger logger;
+
+    public LocalChannelService(ChannelRole role, Guid installationId, Guid committedContext, IChannelOperations operations,
+        IPeerIdentity peers, IInstalledImageTrust trust, IChannelPublisher publisher, DeferredClosedTrace trace, ILogger<LocalChannelService> logger)
+    {
+        this.role = role;
+        authority = new ChannelAuthority(installationId, TimeProvider.System);
+        this.committedContext = committedContext;
+        this.operations = operations;
+        this.peers = peers;
+        this.trust = trust;
+        this.publisher = publisher;
+        this.trace = trace;
+        this.logger = logger;
+    }
+
+    private IReadOnlyDictionary<PipeKind, PublishedChannel> channels = new Dictionary<PipeKind, PublishedChannel>();
+    private IReadOnlyDictionary<PipeKind, NamedPipeServerStream> first = new Dictionary<PipeKind, NamedPipeServerStream>();
+
+    // The pipes are created and published before the service counts as started.
+    public override Task StartAsync(CancellationToken cancellationToken)
+    {
+        trace.Open();
+        // The context kept from an earlier run is committed again, so approvals bind to it.
+        if (committedContext != Guid.Empty)
+            authority.ChangeContext(committedContext);
+        channels = new[] { PipeKind.App, PipeKind.Control }.ToDictionary(kind => kind, kind => new PublishedChannel(
+            RoleInstallPolicy.Channel.LocalNamePrefix + role + "." + kind + "." + Guid.NewGuid().ToString("N"), authority.InstallationId));
+        first = channels.ToDictionary(channel => channel.Key, channel => Create(channel.Value.Name, channel.Key));
+        publisher.Publish(channels);
+        logger.LogInformation("Local channel serving App pipe {App} and Control pipe {Control}",
+            channels[PipeKind.App].Name, channels[PipeKind.Control].Name);
+        return base.StartAsync(cancellationToken);
+    }
+
+    protected override Task ExecuteAsync(CancellationToken stoppingToken) =>
+        Task.WhenAll(first.Select(pipe => Listen(pipe.Key, channels[pipe.Key].Name, pipe.Value, stoppingToken)));
+
+    public override async Task StopAsync(CancellationToken cancellationToken)
+    {
+        await base.StopAsync(cancellationToken);
+        trace.Flush();
+    }
+
+    // One pipe instance always waits, so the name stays served while connections are handled.
+    private async Task Listen(PipeKind kind, string name, NamedPipeServerStream pipe, CancellationToken stop)
+    {
+        var served = new List<Task>();
+        try
+        {
+            while (true)
+            {
+                try { await pipe.WaitForConnectionAsync(stop); }
+                catch { await pipe.DisposeAsync(); throw; }
+                var (connected, connectedAt, acceptedAt) = (pipe, DateTime.UtcNow.ToFileTimeUtc(), TimeProvider.System.GetTimestamp());
+                pipe = Create(name, kind);
+                served.RemoveAll(task => task.IsCompleted);
+                served.Add(Serve(connected, kind, connectedAt, acceptedAt, stop));
+            }
+        }
+        catch (OperationCanceledException) when (stop.IsCancellationRequested) { }
+        finally { await Task.WhenAll(served); }
+    }
+
+    // The pipe's access: on Windows its ChannelPolicy ACL; elsewhere the socket's file mode, the App
+    // pipe open to every local user and the Control pipe to the service's own user.
+    private NamedPipeServerStream Create(string name, PipeKind kind)
+    {
+        if (OperatingSystem.IsWindows())
+            return WindowsChannelHost.CreatePipe(name, ChannelPolicy.PipeSddl(role, kind));
+        var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+            PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        File.SetUnixFileMode(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + name), kind == PipeKind.App
+            ? UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.GroupWrite | UnixFileMode.OtherRead | UnixFileMode.OtherWrite
+            : UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        return pipe;
+    }
+
+    private async Task Serve(NamedPipeServerStream pipe, PipeKind kind, long connectedAt, long acceptedAt, CancellationToken stop)
+    {
+        await using var _ = pipe;
+        if (!authority.EnterConnection())
+        {
+            Note(kind, "connections:full");
+            return;
+        }
+        ChannelSession? session = null;
+        try
+        {
+            if (Admit(pipe, kind, connectedAt) is not (ProcessFacts facts, PeerKind peer))
+            {
+                Note(kind, "peer:refused");
+                return;
+            }
+            session = new ChannelSession(authority, kind, peer, role, facts.Id, () => pipe.IsConnected && Same(facts), acceptedAt: acceptedAt);
+            using var budget = CancellationTokenSource.CreateLinkedTokenSource(stop);
+            budget.CancelAfter(ChannelSession.Budget);
+            var handshake = (HandshakeReply)session.Handshake(await ChannelWire.ReadAsync(pipe, budget.Token));
+            await ChannelWire.WriteAsync(pipe, JsonSerializer.SerializeToUtf8Bytes(handshake, ChannelJson.Default.HandshakeReply), budget.Token);
+            while (true)
+            {
+                var reply = (EnvelopeReply)await session.Operate(await ChannelWire.ReadAsync(pipe, budget.Token), operations, budget.Token);
+                if (reply.Outcome != "ok")
+                    Note(kind, session.LastOperation + ":" + reply.Outcome + (session.LastRefusal is { } why ? ":" + why : ""));
+                await ChannelWire.WriteAsync(pipe, JsonSerializer.SerializeToUtf8Bytes(reply, ChannelJson.Default.EnvelopeReply), budget.Token);
+            }
+        }
+        catch (ChannelRefusedException refused)
+        {
+            Note(kind, (session?.LastOperation is { } operation ? operation + ":" : "") + refused.Reason);
+        }
+        catch (OperationCanceledException) when (!stop.IsCancellationRequested) { Note(kind, "timeout"); }
+        // The client closed its end, or the service is stopping.
+        catch (Exception failure) when (failure is IOException or OperationCanceledException) { }
+        catch (Exception failure) when (failure is not OutOfMemoryException) { Note(kind, ClosedToken.Of(failure)); }
+        finally
+        {
+            session?.Dispose();
+            authority.LeaveConnection();
+        }
+    }
+
+    // The App pipe admits an App; the Control pipe the updater or an elevated administrator. Every
+    // peer's process must have been created before it connected; unreadable facts admit no one.
+    private (ProcessFacts, PeerKind)? Admit(NamedPipeServerStream pipe, PipeKind kind, long connectedAt)
+    {
+        try
+        {
+            var facts = peers.Client(pipe);
+            PeerKind? peer = kind switch
+            {
+                _ when !PeerPolicy.PredatesConnection(facts, connectedAt) => null,
+                PipeKind.App when PeerPolicy.App(facts, trust) => PeerKind.App,
+                PipeKind.Control when facts.Token.Updater && trust.Verify(facts, PeerKind.Updater) => PeerKind.Updater,
+                PipeKind.Control when facts.Token.ElevatedAdmin => PeerKind.Admin,
+                _ => null
+            };
+            return peer is { } admitted ? (facts, admitted) : null;
+        }
+        catch (Exception failure) when (failure is not OutOfMemoryException) { return null; }
+    }
+
+    // The client is still the live process the session was admitted for.
+    private bool Same(ProcessFacts admitted)
+    {
+        try
+        {
+            var now = peers.Process(admitted.Id);
+            return now.Alive && now.CreationTime == admitted.CreationTime && now.Image == admitted.Image;
+        }
+        catch (Exception failure) when (failure is not OutOfMemoryException) { return false; }
+    }
+
+    private void Note(PipeKind kind, string token) => trace.Record(kind.ToString().ToLowerInvariant() + ":" + token);
+}
