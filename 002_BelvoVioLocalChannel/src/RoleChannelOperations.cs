@@ -30,6 +30,9 @@ public sealed class RoleChannelOperations : IChannelOperations
     /// channel commits it again on start.</summary>
     public Guid ContextRevision => state.ContextRevision;
 
+    /// <summary>The venue of the committed context (venue role), null before the first setContext.</summary>
+    public Guid? VenueId => state.VenueId;
+
     public Task<OperationResult> ExecuteAsync(string operation, JsonElement payload, ChannelSession session, CancellationToken cancellation)
     {
         switch (operation)

@@ -44,9 +44,13 @@ public static class ServerProgram
         var installationId = LocalInstallation.Id(run.DataDir);
         var channelTrace = new DeferredClosedTrace(new ClosedTokenLog(
             day => Path.Combine(run.DataDir, "logs", $"channel-{day:yyyyMMdd}.log"), maxLines: 10_000), maxHeld: 256);
-        var roleOperations = new RoleChannelOperations(channelRole, run.DataDir, new KeyFileProtector(run.DataDir));
+        var protector = new KeyFileProtector(run.DataDir);
+        var roleOperations = new RoleChannelOperations(channelRole, run.DataDir, protector);
+        // The venue role pairs on its App pipe, in front of its own operations; the host disposes the pairing on stop.
+        if (channelRole == ChannelRole.Venue)
+            builder.Services.AddSingleton(_ => new VenuePairing(run.DataDir, installationId, roleOperations, protector, channelTrace, redactor));
         builder.Services.AddHostedService(services => LocalChannel(services, run.DataDir, channelRole, installationId,
-            roleOperations, roleOperations.ContextRevision, channelTrace));
+            services.GetService<VenuePairing>()?.Operations ?? roleOperations, roleOperations.ContextRevision, channelTrace));
 
         var host = builder.Build();
         logger.Information("{Service} starting: role {Role}, data dir {DataDir}", serviceName,

@@ -1,5 +1,3 @@
-using System.IO.Pipes;
-using System.Security.Cryptography;
 using System.Text.Json;
 using BelvoVio.LocalChannel;
 using BelvoVio.Server.Core.Security;
@@ -97,54 +95,9 @@ public sealed class LocalChannelServiceTests : IDisposable
     }
 
     // Connects to the published pipe as the given uid and shakes hands.
-    private async Task<Client> Connect(PipeKind kind, uint uid)
+    private Task<ChannelClient> Connect(PipeKind kind, uint uid)
     {
         peers.Uid = uid;
-        using var published = JsonDocument.Parse(File.ReadAllText(Path.Combine(dataDir, "channel.json")));
-        var pipe = new NamedPipeClientStream(".", published.RootElement.GetProperty(kind.ToString()).GetProperty("name").GetString()!,
-            PipeDirection.InOut, PipeOptions.Asynchronous);
-        await pipe.ConnectAsync(5000);
-        var client = new Client(pipe);
-        try { await client.Handshake(installation); }
-        catch { await client.DisposeAsync(); throw; }
-        return client;
-    }
-
-    private sealed class Client(NamedPipeClientStream pipe) : IAsyncDisposable
-    {
-        private readonly string clientNonce = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
-        private JsonElement handshake;
-
-        public async Task Handshake(Guid installation) =>
-            handshake = await Exchange(new { schemaVersion = 2, installationId = installation, attemptId = Guid.NewGuid(), role = "gateway", clientNonce });
-
-        public Task<JsonElement> Send(string operation, object payload) => Exchange(new
-        {
-            schemaVersion = 2, sessionId = handshake.GetProperty("sessionId").GetGuid(), clientNonce,
-            serverNonce = handshake.GetProperty("serverNonce").GetString(), requestId = Guid.NewGuid(), operation, payload
-        });
-
-        private async Task<JsonElement> Exchange(object message)
-        {
-            await ChannelWire.WriteAsync(pipe, JsonSerializer.SerializeToUtf8Bytes(message), default);
-            return JsonDocument.Parse(await ChannelWire.ReadAsync(pipe, default)).RootElement.Clone();
-        }
-
-        public ValueTask DisposeAsync() => pipe.DisposeAsync();
-    }
-
-    private sealed class AsUser : IPeerIdentity
-    {
-        private readonly PeerCredentials os = new();
-        public uint Uid;
-        public ProcessFacts Client(NamedPipeServerStream pipe) => As(os.Client(pipe));
-        public ProcessFacts Process(uint processId) => As(os.Process(processId));
-        private ProcessFacts As(ProcessFacts facts) => facts with { Token = PeerCredentials.Token(Uid, facts.Token.SessionId) };
-    }
-
-    // The test host's own image stands for the installed App.
-    private sealed class Trust : IInstalledImageTrust
-    {
-        public bool Verify(ProcessFacts process, PeerKind kind) => process.Image == Environment.ProcessPath;
+        return ChannelClient.Connect(dataDir, kind, installation, "gateway");
     }
 }
