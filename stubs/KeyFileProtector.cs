@@ -4,10 +4,11 @@
 using System.Security.Cryptography;
 using BelvoVio.Server.Core.Security;
 using BelvoVio.Venue.Pairing;
+using BelvoVio.Venue.Runtime;
 
 namespace BelvoVio.Server.Stubs;
 
-public sealed class KeyFileProtector : IMachineSecretProtector, IEnrollmentProtector
+public sealed class KeyFileProtector : IMachineSecretProtector, IEnrollmentProtector, IVenueSecretProtector
 {
     private const int NonceSize = 12;
     private const int TagSize = 16;

@@ -19,8 +19,8 @@ namespace BelvoVio.Venue.Runtime;
 internal abstract class VenueTlsKey : IDisposable
 {
   const string SecurityDescriptorProperty = "Security Descr";
-  const CngPropertyOptions OwnerAndDacl = CngPropertyOptions.OwnerSecurityInformation | CngPropertyOptions.DaclSecurityInformation;
-  const CngPropertyOptions DaclOnly = CngPropertyOptions.DaclSecurityInformation;
+  const CngPropertyOptions OwnerAndDacl = (CngPropertyOptions)0x1 | (CngPropertyOptions)0x4;
+  const CngPropertyOptions DaclOnly = (CngPropertyOptions)0x4;
 
   internal const string LocalSystem = "S-1-5-18";
   internal const string Administrators = "S-1-5-32-544";

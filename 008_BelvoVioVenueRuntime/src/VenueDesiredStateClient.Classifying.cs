@@ -11,6 +11,7 @@ internal interface IVenueDesiredStateSource
 internal enum VenueDesiredPhase
 {
 	Unknown,
+	Waiting,
 	Current,
 	Stale,
 	CredentialRejected,

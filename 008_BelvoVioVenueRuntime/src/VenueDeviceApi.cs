@@ -398,7 +398,7 @@ internal static class VenueWire
             foreach (var child in element.EnumerateArray()) NoDuplicates(child, refusal);
     }
 
-    internal static void Fields(JsonElement value, Func<Exception>? refusal, params string[] names)
+    internal static void Fields(JsonElement value, Func<Exception>? refusal = null, params string[] names)
     {
         // The object must contain exactly the listed names, no more and no fewer, in any order.
         if (value.ValueKind != JsonValueKind.Object || value.EnumerateObject().Count() != names.Length ||

@@ -147,7 +147,8 @@ internal sealed class VenueLotTelemetrySender(VenueDeviceApi api, VenueHeartbeat
         }
         try
         {
-            var reply = await api.ExchangeAsync(HttpMethod.Post, "/api/venue-telemetry/lots", body, Ok, cancellation);
+            var reply = await api.ExchangeAsync(HttpMethod.Post, VenueLotTelemetry.Path, body, Ok, cancellation,
+                maximumPayload: VenueLotTelemetry.MaximumBodyBytes);
             using var document = JsonDocument.Parse(reply.Body, new() { MaxDepth = 4 });
             // A reply with duplicate keys, or not one row per report, is refused.
             var results = document.RootElement;
