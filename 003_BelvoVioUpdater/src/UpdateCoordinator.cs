@@ -1,13 +1,5 @@
 namespace BelvoVio.Updater;
 
-public sealed record AuthorityReceipt(
-    BelvoVio.Server.Core.Security.VerifiedDeviceCommand Command,
-    uint RoleReceiptAgeMilliseconds,
-    ulong ReceivedAtBootMilliseconds,
-    Guid BootId);
-
-public sealed record PendingUpdateStatus(DateTimeOffset? HeldUntil, bool SecurityFix);
-
 public sealed class UpdateCoordinator
 {
     private readonly IUpdateTransaction gate;
@@ -77,7 +69,7 @@ public sealed class UpdateCoordinator
         CloudTimeSample? sample = null;
         foreach (AuthorityReceipt receipt in authorityReceipts)
         {
-            Server.Core.Security.DeviceCommand c = receipt.Command.Value!;
+            DeviceCommand c = receipt.Command.Value!;
             if (c.InstallationId != installationId) { dropped.Add(Drop(receipt, "trustRefused")); continue; }
             newest = Math.Max(newest, c.CommandSequence);
             // Cloud time is read at most once per pull, and only when some command survives the
@@ -215,7 +207,7 @@ public sealed class UpdateCoordinator
         if (!gate.AppPresent) throw new UpdateRefused("appRemoved");
         if (gate.MigrationOpen) throw new UpdateRefused("migrationOpen");
         if (gate.ForkSuspected) throw new UpdateRefused("forkSuspected");
-        Server.Core.Security.DeviceCommand command = authority.Command.Value!;
+        DeviceCommand command = authority.Command.Value!;
         if (command.Operation is not ("updateAuthority" or "updateNow")) throw new UpdateRefused("trustRefused");
         if (command.Version != plan.Inventory.Version) throw new UpdateRefused("trustRefused");
         PullResult? pulled = lastPull;

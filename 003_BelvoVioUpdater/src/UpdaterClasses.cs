@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using BelvoVio.Server.Core.Security;
-using BelvoVio.Server.Core.Services;
 
 namespace BelvoVio.Updater;
 

@@ -3,7 +3,7 @@ namespace BelvoVio.Updater;
 /// <summary>Updater fork-seam request.</summary>
 public sealed record ForkRequest(
     Guid Epoch, long Sequence,
-    string ChainToken, string BodySha256, byte[] Body);
+    string? ChainToken, string BodySha256, byte[] Body);
 
 /// <summary>
 /// NextChainToken chains the following ForkRequest after this sequence is acknowledged.

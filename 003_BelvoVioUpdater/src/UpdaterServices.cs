@@ -6,7 +6,6 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using BelvoVio.Server.Core.Security;
-using BelvoVio.Server.Core.Services;
 
 namespace BelvoVio.Updater;
 
