@@ -8,21 +8,21 @@ namespace BelvoVio.Tests.Storage;
 
 public sealed class StorageTests : IDisposable
 {
-    sealed class Unlimited : IStoreBudget, IStoreReservation
+    internal sealed class Unlimited : IStoreBudget, IStoreReservation
     {
         public ValueTask<IStoreReservation?> ReserveAsync(SaleGeneration sale, long bytes, CancellationToken cancellation) => ValueTask.FromResult<IStoreReservation?>(this);
         public ValueTask CompleteAsync(long retainedBytes) => ValueTask.CompletedTask;
     }
 
-    sealed record Session(SyncScope Scope) : ISyncSession { public bool IsCurrent => true; }
+    internal sealed record Session(SyncScope Scope) : ISyncSession { public bool IsCurrent => true; }
 
-    static readonly ServingServerBinding Server = new(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid().ToString("D"));
+    static readonly ServingServerBinding Server = Serving.SignedServingAuthorityTests.Server;
     static readonly ServingAuthoritySnapshot Initial = new(Server, ServingSyncMode.Operational, 0, 0, ImmutableDictionary<int, long>.Empty,
         ImmutableDictionary<int, long>.Empty, [], [], ImmutableDictionary<string, ServingPublicKey>.Empty, ImmutableDictionary<ServingIdentity, ServingManifestEntry>.Empty);
     static readonly SyncScope Scope = new(Server.VenueId, Server.ServerId, 5, Guid.NewGuid(), Guid.NewGuid());
-    static readonly Session Current = new(Scope);
-    static readonly Binding Bound = new(1, Scope.VenueId, Scope.VenueServerId, 5, Scope.CredentialRevision, Scope.AssignmentRevision, Guid.NewGuid(), "0", "2");
-    static readonly RemovalFence Keep = new(false, []);
+    internal static readonly Session Current = new(Scope);
+    internal static readonly Binding Bound = new(1, Scope.VenueId, Scope.VenueServerId, 5, Scope.CredentialRevision, Scope.AssignmentRevision, Guid.NewGuid(), "0", "2");
+    internal static readonly RemovalFence Keep = new(false, []);
 
     readonly string root = Directory.CreateTempSubdirectory("belvovio-storage-").FullName;
     readonly SaleKeyHierarchy keys;
@@ -44,14 +44,14 @@ public sealed class StorageTests : IDisposable
 
     DurableVenueState Open(string name = "state") => new(Path.Combine(root, name), staging, Initial);
 
-    static ManifestEntry Entry(byte[] content)
+    internal static ManifestEntry Entry(byte[] content)
     {
         var sha = Convert.ToHexStringLower(SHA256.HashData(content));
         return new(new Representation(Guid.NewGuid(), sha, content.Length, "video/mp4", $"\"sha256-{sha}\"", "\"c1\""),
             new Resource("venue-scoped", 5, 1, "repository", "scope-video", "original"), 1, "1", new Audience("member-acl", [3, 7], ["vet"]));
     }
 
-    static SyncState Sale(long revision, ManifestEntry entry) => new(revision, Bound, SyncPhase.Ready, 0, null, null!,
+    internal static SyncState Sale(long revision, ManifestEntry entry) => new(revision, Bound, SyncPhase.Ready, 0, null, null!,
         ImmutableDictionary<Guid, ManifestEntry>.Empty.Add(entry.Representation.RepresentationId, entry), [], [], [],
         ImmutableDictionary<Guid, long>.Empty, ImmutableDictionary<Guid, ManifestEntry>.Empty, null!);
 
