@@ -35,6 +35,7 @@ internal static class CloudApp
             await next();
         });
         PairingRoutes.Map(app, state);
+        TelemetryRoutes.Map(app, state, stateDirectory);
         return app;
     }
 }
