@@ -35,6 +35,7 @@ internal static class CloudApp
             await next();
         });
         PairingRoutes.Map(app, state);
+        VenueAuthorityRoutes.Map(app, state, ca, stateDirectory);
         return app;
     }
 }
