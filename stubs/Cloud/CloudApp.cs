@@ -36,6 +36,7 @@ internal static class CloudApp
         });
         PairingRoutes.Map(app, state);
         TelemetryRoutes.Map(app, state, stateDirectory);
+        VenueAuthorityRoutes.Map(app, state, ca, stateDirectory);
         return app;
     }
 }
