@@ -14,7 +14,7 @@ internal static class CloudApp
             ? configured
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".belvovio-cloud");
 
-    internal static WebApplication Build(string stateDirectory, string url)
+    internal static WebApplication Build(string stateDirectory, string url, string? salesDirectory = null)
     {
         var ca = CloudCa.Open(stateDirectory);
         var state = CloudState.Open(stateDirectory);
@@ -26,6 +26,10 @@ internal static class CloudApp
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(address, uri.Port,
             listen => listen.UseHttps(new HttpsConnectionAdapterOptions { ServerCertificate = ca.IssueServer() })));
+        // The storage origin: the desired state's download origins name no port.
+        if (uri.Port != SyncRoutes.StoragePort)
+            builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(address, SyncRoutes.StoragePort,
+                listen => listen.UseHttps(new HttpsConnectionAdapterOptions { ServerCertificate = ca.IssueServer() })));
         builder.Services.AddSingleton(ca);
         builder.Services.AddSingleton(state);
         var app = builder.Build();
@@ -35,6 +39,7 @@ internal static class CloudApp
             await next();
         });
         PairingRoutes.Map(app, state);
+        SyncRoutes.Map(app, state, stateDirectory, salesDirectory ?? Path.Combine(stateDirectory, "sales"));
         return app;
     }
 }

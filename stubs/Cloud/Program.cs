@@ -1,6 +1,6 @@
 // Stand-in for the BelvoVio cloud: one small ASP.NET Core app on 127.0.0.1 over HTTPS, with its own
 // CA, serving the cloud routes the server calls from its own state (no canned replies).
-//   serve [--state DIR] [--urls https://127.0.0.1:8443]   run the cloud
+//   serve [--state DIR] [--urls https://127.0.0.1:8443] [--sales DIR]   run the cloud (sales: one folder per sale)
 //   ca [--state DIR]                                       create the CA once and print its PEM path
 using BelvoVio.Cloud;
 
@@ -17,10 +17,10 @@ switch (command)
         Console.WriteLine(CloudCa.Open(state).CertificatePath);
         return 0;
     case "serve":
-        var app = CloudApp.Build(state, Option("--urls", CloudApp.DefaultUrl));
+        var app = CloudApp.Build(state, Option("--urls", CloudApp.DefaultUrl), Option("--sales", Path.Combine(state, "sales")));
         await app.RunAsync();
         return 0;
     default:
-        Console.Error.WriteLine("usage: serve|ca [--state DIR] [--urls URL]");
+        Console.Error.WriteLine("usage: serve|ca [--state DIR] [--urls URL] [--sales DIR]");
         return 2;
 }
