@@ -1,3 +1,5 @@
+using System.Security.Cryptography.X509Certificates;
+
 namespace BelvoVio.Venue.Runtime;
 
 internal sealed partial class VenueCertificateLifecycle
@@ -67,4 +69,11 @@ internal sealed partial class VenueCertificateLifecycle
         catch { foreach (var item in chain) item.Dispose(); throw; }
         foreach (var item in chain) item.Dispose();
     }
+
+    /// <summary>
+    /// The chain checked against the machine's trust store without a revocation lookup, for a CA whose
+    /// leaves name no CRL or OCSP responder (the default's online lookup cannot succeed for them).
+    /// </summary>
+    internal static readonly ChainCheck TrustStoreWithoutRevocation = (name, key, chain, _) =>
+        VenueCertificateMaterial.Validate(name, key, chain, revocation: X509RevocationMode.NoCheck);
 }
