@@ -2,6 +2,7 @@ using BelvoVio.LocalChannel;
 using BelvoVio.Server.Core.Logging;
 using BelvoVio.Server.Installation;
 using BelvoVio.Server.Stubs;
+using BelvoVio.Venue.Runtime;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -47,8 +48,13 @@ public static class ServerProgram
         var protector = new KeyFileProtector(run.DataDir);
         var roleOperations = new RoleChannelOperations(channelRole, run.DataDir, protector);
         // The venue role pairs on its App pipe, in front of its own operations; the host disposes the pairing on stop.
+        // Once enrolled, its runtime syncs the venue's sales into the encrypted store.
         if (channelRole == ChannelRole.Venue)
+        {
             builder.Services.AddSingleton(_ => new VenuePairing(run.DataDir, installationId, roleOperations, protector, channelTrace, redactor));
+            builder.Services.AddHostedService(services => new VenueRuntime(services.GetRequiredService<VenuePairing>(), run.DataDir,
+                protector, services.GetRequiredService<ILogger<VenueRuntime>>()));
+        }
         builder.Services.AddHostedService(services => LocalChannel(services, run.DataDir, channelRole, installationId,
             services.GetService<VenuePairing>()?.Operations ?? roleOperations, roleOperations.ContextRevision, channelTrace));
 
