@@ -80,7 +80,7 @@ public sealed class VenuePairingTests(CloudFixture cloud) : IDisposable
         Assert.Contains("confirmPair:refused:venueMismatch", trace);
     }
 
-    private static async Task<string> Invite(Guid venueId)
+    internal static async Task<string> Invite(Guid venueId)
     {
         using var http = new HttpClient();
         var reply = await http.PostAsJsonAsync(ChannelIdentity.Compiled.ApiOrigin + "/operator/invitations",
@@ -94,7 +94,7 @@ public sealed class VenuePairingTests(CloudFixture cloud) : IDisposable
     private static Guid Id(JsonElement status, string name) => status.GetProperty(name).GetGuid();
 
     // The venue role as ServerProgram composes it, with the Linux peer facts of the uid the test plays.
-    private sealed class Venue
+    internal sealed class Venue
     {
         private readonly AsUser peers = new();
         private readonly string dataDir;
