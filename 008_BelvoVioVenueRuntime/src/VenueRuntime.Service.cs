@@ -34,13 +34,15 @@ internal sealed class VenueRuntime(VenuePairing pairing, string dataDirectory, I
     private readonly VenueCloudClock clock = new();
     private readonly SemaphoreSlim maintenance = new(1, 1);
     private readonly Dictionary<SyncScope, Task> sales = [];
+    private Enrollment enrolled = null!;
     private SyncFailureLog syncLog = null!;
     private DownloadFailureLog downloadLog = null!;
     private DownloadPacer pacer = null!;
     private VenueSyncCredential credential = null!;
-    private VenueDeviceApi? api;
+    private VenueDeviceApi api = null!;
     private VenueDesiredStatePoller poller = null!;
     private VenueSalePlan? plan;
+    private VenueSealedSecrets secrets = null!;
     private SaleKeyHierarchy? keys;
     private VenueStoreBudget? budget;
     private SyncStagingStore staging = null!;
@@ -49,6 +51,9 @@ internal sealed class VenueRuntime(VenuePairing pairing, string dataDirectory, I
     private HttpSyncTransport? transport;
     private SyncCoordinator? coordinator;
     private CancellationTokenSource? syncing;
+
+    // The venue's own files: sealed secrets, and the key, object and state roots of the store.
+    private string VenueDirectory => Path.Combine(dataDirectory, "venue");
 
     /// <summary>The venue's durable state, once the runtime has opened the store.</summary>
     internal DurableVenueState? State { get; private set; }
@@ -59,23 +64,20 @@ internal sealed class VenueRuntime(VenuePairing pairing, string dataDirectory, I
     protected override async Task ExecuteAsync(CancellationToken stop)
     {
         await pairing.Enrolled.WaitAsync(stop);
-        Guid venueId, serverId, revision;
-        string issuer, device;
         using (var record = pairing.Read() ?? throw new VenueRuntimeRefusal())
-            (venueId, serverId, revision, issuer, device) = (record.VenueId, record.ServerId, record.Revision, record.Issuer,
-                Encoding.ASCII.GetString(record.Credential));
-        if (!VenueDeviceApi.ValidCredential(device, serverId)) throw new VenueRuntimeRefusal();
+            enrolled = new(record.VenueId, record.ServerId, record.Revision, record.Issuer, Encoding.ASCII.GetString(record.Credential));
+        if (!VenueDeviceApi.ValidCredential(enrolled.Credential, enrolled.ServerId)) throw new VenueRuntimeRefusal();
         Action<string> note = line => logger.LogWarning("{Note}", line);
         (syncLog, downloadLog) = (new(TimeProvider.System, note), new(TimeProvider.System, note));
         pacer = new DownloadPacer(TimeProvider.System, report: hold => note(hold.Token));
-        credential = new VenueSyncCredential(device, serverId, revision);
-        api = new VenueDeviceApi(() => device, clock);
-        poller = new VenueDesiredStatePoller(new VenueDesiredStateClient(api), venueId, serverId, revision, issuer,
-            () => clock.ReadCurrent() is { } now ? DateTimeOffset.FromUnixTimeMilliseconds(now.LatestUnixMilliseconds) : null, note);
+        credential = new VenueSyncCredential(enrolled.Credential, enrolled.ServerId, enrolled.Revision);
+        api = new VenueDeviceApi(() => enrolled.Credential, clock);
+        poller = new VenueDesiredStatePoller(new VenueDesiredStateClient(api), enrolled.VenueId, enrolled.ServerId, enrolled.Revision,
+            enrolled.Issuer, () => clock.ReadCurrent() is { } now ? DateTimeOffset.FromUnixTimeMilliseconds(now.LatestUnixMilliseconds) : null, note);
         try
         {
-            await OpenStoreAsync(venueId, serverId, revision, issuer, stop);
-            logger.LogInformation("Venue runtime started: venue {VenueId}, server {ServerId}", venueId, serverId);
+            await OpenStoreAsync(stop);
+            logger.LogInformation("Venue runtime started: venue {VenueId}, server {ServerId}", enrolled.VenueId, enrolled.ServerId);
             await Task.WhenAll(Loop("desired-state", DesiredStateStepAsync, stop));
         }
         finally
@@ -84,20 +86,20 @@ internal sealed class VenueRuntime(VenuePairing pairing, string dataDirectory, I
             State?.Dispose();
             keys?.Dispose();
             budget?.Dispose();
-            api?.Dispose();
+            api.Dispose();
         }
     }
 
     // The store, composed before anything opens it: the sealed store master (created once), the
     // layout of the key, object and state roots, the key hierarchy, the budget, the encrypted object
     // store, its staging sink and the durable state, then one sweep of orphans.
-    private async Task OpenStoreAsync(Guid venueId, Guid serverId, Guid revision, string issuer, CancellationToken stop)
+    private async Task OpenStoreAsync(CancellationToken stop)
     {
-        var venue = Path.Combine(dataDirectory, "venue");
-        var (keyRoot, objectRoot, stateRoot) = (Path.Combine(venue, "keys"), Path.Combine(venue, "objects"), Path.Combine(venue, "state"));
-        files.CreateDirectory(venue);
-        var secrets = new VenueSealedSecrets(venue, new VenueSecretBinding(PairingOptions.ServiceName, pairing.Options.ServiceSid,
-            pairing.Options.InstallationId, issuer, venueId, serverId), protector, files.Check, files);
+        var (keyRoot, objectRoot, stateRoot) = (Path.Combine(VenueDirectory, "keys"), Path.Combine(VenueDirectory, "objects"),
+            Path.Combine(VenueDirectory, "state"));
+        files.CreateDirectory(VenueDirectory);
+        secrets = new VenueSealedSecrets(VenueDirectory, new VenueSecretBinding(PairingOptions.ServiceName, pairing.Options.ServiceSid,
+            pairing.Options.InstallationId, enrolled.Issuer, enrolled.VenueId, enrolled.ServerId), protector, files.Check, files);
         if (secrets.Inspect(StoreMaster) != VenueSecretState.Current)
         {
             // Nothing sealed under an earlier master opens under a new one: the store starts empty.
@@ -114,11 +116,11 @@ internal sealed class VenueRuntime(VenuePairing pairing, string dataDirectory, I
         Bytes = new EncryptedSaleStore(objectRoot, keys, budget, files);
         staging = new SyncStagingStore(Bytes);
         State = new DurableVenueState(stateRoot, staging, new ServingAuthoritySnapshot(
-            new ServingServerBinding(venueId, serverId, revision.ToString("D")), ServingSyncMode.Operational, 0, 0,
+            new ServingServerBinding(enrolled.VenueId, enrolled.ServerId, enrolled.Revision.ToString("D")), ServingSyncMode.Operational, 0, 0,
             ImmutableDictionary<int, long>.Empty, ImmutableDictionary<int, long>.Empty, [], [],
             ImmutableDictionary<string, ServingPublicKey>.Empty, ImmutableDictionary<ServingIdentity, ServingManifestEntry>.Empty), files);
-        foreach (var (code, detail) in State.StartupEvents) logger.LogWarning("Venue store {Code}: {Detail}", code, detail);
-        State.StoreEvent = (code, detail) => logger.LogWarning("Venue store {Code}: {Detail}", code, detail);
+        foreach (var (code, detail) in State.StartupEvents) logger.LogInformation("Venue store {Code}: {Detail}", code, detail);
+        State.StoreEvent = (code, detail) => logger.LogInformation("Venue store {Code}: {Detail}", code, detail);
         await State.SweepOrphansAsync(stop);
     }
 
@@ -254,5 +256,11 @@ internal sealed class VenueRuntime(VenuePairing pairing, string dataDirectory, I
         catch (OperationCanceledException) when (stop.IsCancellationRequested) { }
         catch (Exception failure) { logger.LogWarning("Venue store maintenance failed: {Reason}", failure.Message); }
         finally { maintenance.Release(); }
+    }
+
+    // What the runtime starts from: the enrollment's venue, server, credential revision, issuer and credential.
+    private sealed record Enrollment(Guid VenueId, Guid ServerId, Guid Revision, string Issuer, string Credential)
+    {
+        public override string ToString() => "[enrollment redacted]";
     }
 }
