@@ -17,7 +17,7 @@ namespace BelvoVio.Venue.Runtime;
 /// plan syncs, its sync passes and downloads; sales the plan no longer keeps are retired, their keys
 /// shredded and their files reclaimed.
 /// </summary>
-internal sealed class VenueRuntime(VenuePairing pairing, string dataDirectory, IVenueSecretProtector protector,
+internal sealed partial class VenueRuntime(VenuePairing pairing, string dataDirectory, IVenueSecretProtector protector,
     ILogger<VenueRuntime> logger) : BackgroundService
 {
     private const string StoreMaster = "store-master";
@@ -78,7 +78,8 @@ internal sealed class VenueRuntime(VenuePairing pairing, string dataDirectory, I
         {
             await OpenStoreAsync(stop);
             logger.LogInformation("Venue runtime started: venue {VenueId}, server {ServerId}", enrolled.VenueId, enrolled.ServerId);
-            await Task.WhenAll(Loop("desired-state", DesiredStateStepAsync, stop));
+            await Task.WhenAll(Loop("desired-state", DesiredStateStepAsync, stop), Loop("heartbeat", HeartbeatStepAsync, stop),
+                Loop("lot telemetry", LotTelemetryStepAsync, stop));
         }
         finally
         {
@@ -177,7 +178,7 @@ internal sealed class VenueRuntime(VenuePairing pairing, string dataDirectory, I
         foreach (var ended in sales.Where(sale => sale.Value.IsCompleted).Select(sale => sale.Key).ToArray()) sales.Remove(ended);
         foreach (var scope in next.Sync.Where(scope => !sales.ContainsKey(scope)))
         {
-            var session = new VenueSyncSession(scope, () => Volatile.Read(ref plan));
+            var session = sessions[scope] = new VenueSyncSession(scope, () => Volatile.Read(ref plan));
             var (engine, token) = (coordinator, syncing!.Token);
             sales[scope] = Task.Run(() => SaleLoop(session, engine, token));
         }

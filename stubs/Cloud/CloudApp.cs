@@ -39,9 +39,9 @@ internal static class CloudApp
             await next();
         });
         PairingRoutes.Map(app, state);
-        TelemetryRoutes.Map(app, state, stateDirectory);
         VenueAuthorityRoutes.Map(app, state, ca, stateDirectory);
-        SyncRoutes.Map(app, state, stateDirectory, salesDirectory ?? Path.Combine(stateDirectory, "sales"));
+        var catalog = SyncRoutes.Map(app, state, stateDirectory, salesDirectory ?? Path.Combine(stateDirectory, "sales"));
+        TelemetryRoutes.Map(app, state, stateDirectory, catalog.Lots);
         return app;
     }
 }

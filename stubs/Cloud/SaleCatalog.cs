@@ -38,6 +38,11 @@ internal sealed partial class SaleCatalog
         return new SaleCatalog(path, Path.GetFullPath(root), sales);
     }
 
+    /// <summary>The lots of a sale while it is assigned to the device's venue under that revision, else null.</summary>
+    internal IReadOnlySet<int>? Lots(Device device, int saleId, Guid revision) => Use(sales =>
+        sales.FirstOrDefault(s => s.SaleId == saleId && s.VenueId == device.VenueId && s.AssignmentRevision == revision) is { } sale
+            ? sale.Items.Where(i => !i.Removed && i.LotId is not null).Select(i => i.LotId!.Value).ToHashSet() : null);
+
     /// <summary>Scans the folders, then runs <paramref name="use"/> under the catalog's lock; saves what changed.</summary>
     internal T Use<T>(Func<List<Sale>, T> use, bool change = false)
     {

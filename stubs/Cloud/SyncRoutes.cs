@@ -21,7 +21,7 @@ internal static class SyncRoutes
     private static readonly string[] States = ["active", "waiting", "paused", "finished", "suspended"];
     private static readonly byte[] UrlKey = RandomNumberGenerator.GetBytes(32);
 
-    internal static void Map(WebApplication app, CloudState state, string stateDirectory, string salesDirectory)
+    internal static SaleCatalog Map(WebApplication app, CloudState state, string stateDirectory, string salesDirectory)
     {
         var catalog = SaleCatalog.Open(stateDirectory, salesDirectory);
 
@@ -145,6 +145,7 @@ internal static class SyncRoutes
                 return Results.StatusCode(StatusCodes.Status412PreconditionFailed);
             return Results.File(found.file, found.item.Mime, entityTag: new EntityTagHeaderValue(CloudETag(found.item)));
         });
+        return catalog;
     }
 
     private static IResult ForSale(HttpContext http, CloudState state, SaleCatalog catalog, int saleId, Func<Device, Sale, IResult> answer) =>

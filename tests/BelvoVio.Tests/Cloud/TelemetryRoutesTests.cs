@@ -56,11 +56,16 @@ public sealed class TelemetryRoutesTests(CloudFixture cloud) : IDisposable
         Assert.True(await heartbeat.SendAsync(default));
         Assert.True(await heartbeat.SendAsync(default));
 
-        var scope = new SyncScope(device.VenueId, device.ServerId, 5, device.CredentialRevision, Guid.NewGuid(), 4);
+        // Lots are taken for a sale assigned to the venue, under its assignment revision.
+        var saleId = Random.Shared.Next(1000, 1_000_000);
+        var folder = Directory.CreateDirectory(Path.Combine(cloud.StateDirectory, "sales", saleId.ToString())).FullName;
+        foreach (var lot in new[] { 101, 102 }) File.WriteAllBytes(Path.Combine(folder, $"{lot}-front.jpg"), [0xFF, 0xD8, 0xFF, 0xE0, (byte)lot]);
+        var assigned = await (await Operator.PutAsJsonAsync($"/operator/sales/{saleId}", new { venueId = device.VenueId })).Content.ReadFromJsonAsync<JsonElement>();
+        var scope = new SyncScope(device.VenueId, device.ServerId, saleId, device.CredentialRevision, assigned.GetProperty("assignmentRevision").GetGuid(), 4);
         ImmutableArray<VenueLotReport> reports = [new(101, new(10, 4, 5, 1), new(2, 2, 0, 0), new(1, 0, 1, 0)), new(102, new(3, 3, 0, 0), new(0, 0, 0, 0), new(0, 0, 0, 0))];
         var lots = new VenueLotTelemetrySender(api, new VenueHeartbeatSequence(directory, device.VenueId, device.ServerId, device.CredentialRevision, _ => { }, name: "lots.json"), clock, _ => false);
         Assert.Equal(VenueLotTelemetrySender.Spacing, await lots.StepAsync([scope], _ => reports, default));
-        Assert.Empty(lots.Pending(5));
+        Assert.Empty(lots.Pending(saleId));
 
         var venue = new Venue();
         Assert.Equal(VenueRegistrationOutcome.Registered,
@@ -72,7 +77,7 @@ public sealed class TelemetryRoutesTests(CloudFixture cloud) : IDisposable
         Assert.True(beats[1].GetProperty("sequence").GetInt64() > beats[0].GetProperty("sequence").GetInt64());
         Assert.Equal((1000, 400, "private"), (beats[1].GetProperty("body").GetProperty("capacityBytes").GetInt64(),
             beats[1].GetProperty("body").GetProperty("usedBytes").GetInt64(), beats[1].GetProperty("body").GetProperty("networkCategory").GetString()));
-        var sale = kept.GetProperty("sales").GetProperty("5");
+        var sale = kept.GetProperty("sales").GetProperty(saleId.ToString());
         Assert.Equal(scope.AssignmentRevision, sale.GetProperty("assignmentRevision").GetGuid());
         Assert.Equal([101, 102], sale.GetProperty("horses").EnumerateObject().Select(h => int.Parse(h.Name)));
         var xray = sale.GetProperty("horses").GetProperty("101").GetProperty("xray");
