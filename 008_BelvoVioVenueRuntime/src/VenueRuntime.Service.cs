@@ -15,9 +15,9 @@ namespace BelvoVio.Venue.Runtime;
 /// The venue role's runtime. Once the venue is enrolled it runs from the enrollment record: the
 /// encrypted store under <c>&lt;data-dir&gt;/venue</c>, the desired-state poller and, for each sale the
 /// plan syncs, its sync passes and downloads; sales the plan no longer keeps are retired, their keys
-/// shredded and their files reclaimed.
+/// shredded and their files reclaimed. It serves the held items over HTTPS (VenueRuntime.Serving.cs).
 /// </summary>
-internal sealed class VenueRuntime(VenuePairing pairing, string dataDirectory, IVenueSecretProtector protector,
+internal sealed partial class VenueRuntime(VenuePairing pairing, string dataDirectory, IVenueSecretProtector protector,
     ILogger<VenueRuntime> logger) : BackgroundService
 {
     private const string StoreMaster = "store-master";
@@ -73,16 +73,19 @@ internal sealed class VenueRuntime(VenuePairing pairing, string dataDirectory, I
         credential = new VenueSyncCredential(enrolled.Credential, enrolled.ServerId, enrolled.Revision);
         api = new VenueDeviceApi(() => enrolled.Credential, clock);
         poller = new VenueDesiredStatePoller(new VenueDesiredStateClient(api), enrolled.VenueId, enrolled.ServerId, enrolled.Revision,
-            enrolled.Issuer, () => clock.ReadCurrent() is { } now ? DateTimeOffset.FromUnixTimeMilliseconds(now.LatestUnixMilliseconds) : null, note);
+            enrolled.Issuer, TrustedNow, note);
         try
         {
             await OpenStoreAsync(stop);
+            OpenServing();
             logger.LogInformation("Venue runtime started: venue {VenueId}, server {ServerId}", enrolled.VenueId, enrolled.ServerId);
-            await Task.WhenAll(Loop("desired-state", DesiredStateStepAsync, stop));
+            await Task.WhenAll(Loop("desired-state", DesiredStateStepAsync, stop), Loop("authority", AuthorityStepAsync, stop),
+                Loop("grant-keys", KeysStepAsync, stop), CertificateAsync(stop), Loop("listener", ListenerStepAsync, stop));
         }
         finally
         {
             await StopSalesAsync();
+            await StopServingAsync();
             State?.Dispose();
             keys?.Dispose();
             budget?.Dispose();
@@ -115,8 +118,7 @@ internal sealed class VenueRuntime(VenuePairing pairing, string dataDirectory, I
             checkPath: files.Check);
         Bytes = new EncryptedSaleStore(objectRoot, keys, budget, files);
         staging = new SyncStagingStore(Bytes);
-        State = new DurableVenueState(stateRoot, staging, new ServingAuthoritySnapshot(
-            new ServingServerBinding(enrolled.VenueId, enrolled.ServerId, enrolled.Revision.ToString("D")), ServingSyncMode.Operational, 0, 0,
+        State = new DurableVenueState(stateRoot, staging, new ServingAuthoritySnapshot(Server, ServingSyncMode.Operational, 0, 0,
             ImmutableDictionary<int, long>.Empty, ImmutableDictionary<int, long>.Empty, [], [],
             ImmutableDictionary<string, ServingPublicKey>.Empty, ImmutableDictionary<ServingIdentity, ServingManifestEntry>.Empty), files);
         foreach (var (code, detail) in State.StartupEvents) logger.LogInformation("Venue store {Code}: {Detail}", code, detail);
@@ -165,7 +167,8 @@ internal sealed class VenueRuntime(VenuePairing pairing, string dataDirectory, I
             else if (retired.Length > 0) logger.LogInformation("Sales retired: {Sales}", string.Join(", ", retired));
         }
         if (transport is not null && !origins.SequenceEqual(next.DownloadOrigins)) await StopSalesAsync();
-        if (next.Sync.IsEmpty) return;
+        // The authority feed reads through the same transport, for as long as the plan names a sale.
+        if (next.Sync.IsEmpty && next.Authority is null) return;
         if (transport is null)
         {
             origins = next.DownloadOrigins;
@@ -257,6 +260,12 @@ internal sealed class VenueRuntime(VenuePairing pairing, string dataDirectory, I
         catch (Exception failure) { logger.LogWarning("Venue store maintenance failed: {Reason}", failure.Message); }
         finally { maintenance.Release(); }
     }
+
+    private ServingServerBinding Server => new(enrolled.VenueId, enrolled.ServerId, enrolled.Revision.ToString("D"));
+
+    // The latest time the cloud's clock allows, or null without a recent cloud reading.
+    private DateTimeOffset? TrustedNow() =>
+        clock.ReadCurrent() is { } now ? DateTimeOffset.FromUnixTimeMilliseconds(now.LatestUnixMilliseconds) : null;
 
     // What the runtime starts from: the enrollment's venue, server, credential revision, issuer and credential.
     private sealed record Enrollment(Guid VenueId, Guid ServerId, Guid Revision, string Issuer, string Credential)
