@@ -14,7 +14,6 @@ internal sealed partial class VenueRuntime
     internal static readonly TimeSpan HeartbeatInterval = TimeSpan.FromMinutes(5);
     private static readonly IReadOnlySet<Guid> NoneFailing = ImmutableHashSet<Guid>.Empty;
 
-    private readonly VenueErrorWindow errors = new(TimeProvider.System);
     private readonly StillAdmissionPolicy stillAdmission = new();
     // Each synced scope's session: the coordinator keeps an item's failures by session.
     private readonly ConcurrentDictionary<SyncScope, VenueSyncSession> sessions = [];
