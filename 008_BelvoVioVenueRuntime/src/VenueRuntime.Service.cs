@@ -81,7 +81,8 @@ internal sealed partial class VenueRuntime(VenuePairing pairing, string dataDire
             logger.LogInformation("Venue runtime started: venue {VenueId}, server {ServerId}", enrolled.VenueId, enrolled.ServerId);
             await Task.WhenAll(Loop("desired-state", DesiredStateStepAsync, stop), Loop("authority", AuthorityStepAsync, stop),
                 Loop("grant-keys", KeysStepAsync, stop), CertificateAsync(stop), Loop("listener", ListenerStepAsync, stop),
-                Loop("heartbeat", HeartbeatStepAsync, stop), Loop("lot-telemetry", LotTelemetryStepAsync, stop));
+                Loop("heartbeat", HeartbeatStepAsync, stop), Loop("lot-telemetry", LotTelemetryStepAsync, stop),
+                Loop("discovery", DiscoveryStepAsync, stop), PresenceAsync(stop));
         }
         finally
         {

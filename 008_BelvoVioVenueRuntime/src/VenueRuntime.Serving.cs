@@ -33,7 +33,7 @@ internal sealed partial class VenueRuntime
 
     private void OpenServing()
     {
-        var authority = new SignedServingAuthority(new ServingAuthorityOptions(ChannelIdentity.Compiled.Name, Server, 30, 64), State, clock, Policy);
+        authority = new SignedServingAuthority(new ServingAuthorityOptions(ChannelIdentity.Compiled.Name, Server, 30, 64), State, clock, Policy);
         var handler = new ServingHandler(authority, (identity, start, count, cancellation) =>
             State!.ReadHeld(identity) is { } held ? Bytes!.ReadAsync(held, start, count, cancellation) : null, errors.Observe);
         certificates = new VenueCertificateLifecycle(pairing.Options.InstallationId, enrolled.ServerId, OpenTlsKey(),

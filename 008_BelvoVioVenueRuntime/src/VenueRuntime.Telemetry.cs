@@ -17,6 +17,7 @@ internal sealed partial class VenueRuntime
     private readonly StillAdmissionPolicy stillAdmission = new();
     // Each synced scope's session: the coordinator keeps an item's failures by session.
     private readonly ConcurrentDictionary<SyncScope, VenueSyncSession> sessions = [];
+    private SignedServingAuthority authority = null!;
     private VenueHeartbeatSender? heartbeat;
     private VenueLotTelemetrySender? lots;
 
@@ -53,7 +54,7 @@ internal sealed partial class VenueRuntime
     {
         if (budget?.MeasureStore() is not { } store) return null;
         var current = Volatile.Read(ref plan);
-        var serving = await ServingHealthAsync(stop);
+        var serving = await authority.HealthAsync(stop);
         var health = serving.Failure is not null ? 4 : store.LowDisk || State!.DegradedReason is not null ? 3
             : current is null || VenueSyncProgress.Syncing(State!, current.Sync) ? 2 : 1;
         var (code, count) = errors.Current(store.LowDisk);
@@ -61,8 +62,4 @@ internal sealed partial class VenueRuntime
         return new VenueHeartbeatSnapshot(VenueHeartbeatWire.HostVersion, health, store.CapacityBytes, store.UsedBytes, store.FreeBytes,
             code, count, stills, serving.UpgradeRequired, SyncProfile: current?.SyncProfile ?? 0);
     }
-
-    // Nothing serves before the serving authority runs.
-    private static ValueTask<ServingHealth> ServingHealthAsync(CancellationToken stop) =>
-        new(new ServingHealth(ServingFailure.AuthorityUnavailable, null));
 }
