@@ -173,4 +173,55 @@ public sealed class VenueDeviceApiTests : IDisposable
         Assert.True(sent.Length > VenueDeviceApi.MaximumBodyBytes);
         Assert.Empty(sender.Pending(5));
     }
+
+    [Fact]
+    public async Task HeartbeatStepsDownToProfileAndLotTelemetryHoldsOnConflictAndRateLimit()
+    {
+        var refuseDetails = false;
+        var cloud = new Cloud((request, body) =>
+        {
+            var sent = JsonNode.Parse(body)!;
+            if (request.RequestUri!.AbsolutePath == VenueLotTelemetry.Path)
+            {
+                var sequence = sent["lots"]![0]!["sequence"]!.GetValue<long>();
+                return sent["saleId"]!.GetValue<int>() switch
+                {
+                    5 => Json(HttpStatusCode.Conflict, new { error = "venue_assignment_conflict" }),
+                    6 => new HttpResponseMessage(HttpStatusCode.TooManyRequests) { Headers = { RetryAfter = new(TimeSpan.FromSeconds(120)) } },
+                    _ => Json(HttpStatusCode.OK, new[] { new { sequence, receivedUtc = Instant(DateTimeOffset.UtcNow), duplicate = false } }),
+                };
+            }
+            if (refuseDetails && sent["selfTest"] is not null) return Json(HttpStatusCode.BadRequest, new { error = "venue_heartbeat_invalid" });
+            if (sent["features"]!.AsArray().Any(f => f!.GetValue<string>() == "sync-v3"))
+                return Json(HttpStatusCode.BadRequest, new { error = "venue_features_invalid" });
+            return Json(HttpStatusCode.OK, new { sequence = sent["sequence"]!.GetValue<long>(), receivedUtc = Instant(DateTimeOffset.UtcNow), duplicate = false });
+        });
+        using var api = Api(cloud);
+        string Features(int at) => string.Join(",", JsonNode.Parse(cloud.Seen[at].Body)!["features"]!.AsArray().Select(f => f!.GetValue<string>()));
+
+        // A profile 2 venue drops sync-v4, then sync-v3, and holds both back on the next heartbeat.
+        var sender = new VenueHeartbeatSender(api, Sequence(), clock, _ => ValueTask.FromResult<VenueHeartbeatSnapshot?>(
+            new(VenueHeartbeatWire.HostVersion, 1, 1000, 400, 500, 0, 0, true, false, [new("disk", "pass")], SyncProfile: 2)));
+        Assert.True(await sender.SendAsync(default));
+        Assert.True(await sender.SendAsync(default));
+        Assert.Equal(4, cloud.Seen.Count);
+        Assert.Equal(("stills,sync-v3,sync-v4", "stills,sync-v3", "stills", "stills"), (Features(0), Features(1), Features(2), Features(3)));
+        // A refusal not about features withholds the details: this heartbeat fails, the next goes without them.
+        refuseDetails = true;
+        Assert.False(await sender.SendAsync(default));
+        Assert.True(await sender.SendAsync(default));
+        Assert.Null(JsonNode.Parse(cloud.Seen[^1].Body)!["selfTest"]);
+
+        // A conflict holds only its sale; a rate limit holds every sale for its Retry-After.
+        cloud.Seen.Clear();
+        SyncScope Scope(int saleId) => new(VenueId, ServerId, saleId, CredentialRevision, Guid.NewGuid(), 4);
+        SyncScope[] scopes = [Scope(5), Scope(6), Scope(8)];
+        var lots = new VenueLotTelemetrySender(api, Sequence(), clock, _ => false, jitter: () => 0);
+        ImmutableArray<VenueLotReport> reports = [new(101, new(1, 1, 0, 0), new(0, 0, 0, 0), new(0, 0, 0, 0))];
+        Assert.Equal(VenueLotTelemetrySender.Spacing, await lots.StepAsync(scopes, _ => reports, default));
+        Assert.Equal(TimeSpan.FromSeconds(120), await lots.StepAsync(scopes, _ => reports, default));
+        Assert.InRange(await lots.StepAsync(scopes, _ => reports, default), TimeSpan.FromSeconds(100), TimeSpan.FromSeconds(120));
+        Assert.Equal(2, cloud.Seen.Count);
+        Assert.Equal((1, 1, 0), (lots.Pending(5).Count, lots.Pending(6).Count, lots.Pending(8).Count));
+    }
 }
