@@ -59,8 +59,9 @@ internal sealed partial class VenueRuntime
     private async Task<TimeSpan> AuthorityStepAsync(CancellationToken stop)
     {
         var (current, feed) = (Volatile.Read(ref plan), transport);
-        var wait = current?.FastAuthority?.Interval ?? AuthorityPoll;
-        if (current?.Authority is not { } scope || feed is null) return wait;
+        // Serving waits for the first read, which follows the plan's first sale at once.
+        if (current?.Authority is not { } scope || feed is null) return TimeSpan.FromSeconds(1);
+        var wait = current.FastAuthority?.Interval ?? AuthorityPoll;
         var expected = State!.ReadState();
         var reader = new AuthorityFeedReader(feed, scope, ChannelIdentity.Compiled.Name, State.ReadRetained, clock, policy: Policy);
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(stop);
