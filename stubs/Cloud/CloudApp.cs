@@ -39,8 +39,8 @@ internal static class CloudApp
             await next();
         });
         PairingRoutes.Map(app, state);
-        VenueAuthorityRoutes.Map(app, state, ca, stateDirectory);
         var catalog = SyncRoutes.Map(app, state, stateDirectory, salesDirectory ?? Path.Combine(stateDirectory, "sales"));
+        VenueAuthorityRoutes.Map(app, state, ca, stateDirectory, catalog.Assigned);
         TelemetryRoutes.Map(app, state, stateDirectory, catalog.Lots);
         return app;
     }

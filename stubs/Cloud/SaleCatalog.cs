@@ -43,6 +43,10 @@ internal sealed partial class SaleCatalog
         sales.FirstOrDefault(s => s.SaleId == saleId && s.VenueId == device.VenueId && s.AssignmentRevision == revision) is { } sale
             ? sale.Items.Where(i => !i.Removed && i.LotId is not null).Select(i => i.LotId!.Value).ToHashSet() : null);
 
+    /// <summary>The sales assigned to a venue, with their epochs.</summary>
+    internal IReadOnlyList<(int SaleId, long Epoch)> Assigned(Guid venueId) => Use(sales =>
+        sales.Where(s => s.VenueId == venueId).Select(s => (s.SaleId, s.SaleEpoch)).ToList());
+
     /// <summary>Scans the folders, then runs <paramref name="use"/> under the catalog's lock; saves what changed.</summary>
     internal T Use<T>(Func<List<Sale>, T> use, bool change = false)
     {

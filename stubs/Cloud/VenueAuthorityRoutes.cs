@@ -15,11 +15,13 @@ internal static partial class VenueAuthorityRoutes
     /// <summary>A grant lives at most 12 hours, so a revocation is kept that long.</summary>
     private const long RetainSeconds = 12 * 60 * 60;
 
-    internal static void Map(WebApplication app, CloudState state, CloudCa ca, string stateDirectory)
+    /// <param name="assigned">The sales assigned to a venue with their epochs; each is listed from the start.</param>
+    internal static void Map(WebApplication app, CloudState state, CloudCa ca, string stateDirectory,
+        Func<Guid, IReadOnlyList<(int SaleId, long Epoch)>> assigned)
     {
         var authority = new StateFile<AuthorityData>(stateDirectory, "venue-authority.json");
-        app.MapGet("/api/venue-authority/snapshot", (HttpContext http) => Feed(http, state, authority, true));
-        app.MapGet("/api/venue-authority/changes", (HttpContext http) => Feed(http, state, authority, false));
+        app.MapGet("/api/venue-authority/snapshot", (HttpContext http) => Feed(http, state, authority, assigned, true));
+        app.MapGet("/api/venue-authority/changes", (HttpContext http) => Feed(http, state, authority, assigned, false));
 
         app.MapPost("/operator/authority/member-epoch", (MemberRequest request) => request.MemberId <= 0
             ? Results.BadRequest()
@@ -86,12 +88,14 @@ internal static partial class VenueAuthorityRoutes
     /// checkpoint up to W. The cursor pins W, so every page of one read has the same binding:
     /// snapshot `gen.W.offset`, changes `gen.after` (the checkpoint) or `gen.after.W`.
     /// </summary>
-    private static IResult Feed(HttpContext http, CloudState state, StateFile<AuthorityData> authority, bool snapshot)
+    private static IResult Feed(HttpContext http, CloudState state, StateFile<AuthorityData> authority,
+        Func<Guid, IReadOnlyList<(int SaleId, long Epoch)>> assigned, bool snapshot)
     {
         if (DeviceAuth.Find(state, http.Request) is not { } device) return Results.Unauthorized();
         var deployment = Deployment(state);
         var cursor = http.Request.Query["cursor"].ToString();
         if (!snapshot && cursor.Length == 0) return Results.BadRequest();
+        var venueSales = assigned(device.VenueId);
         return authority.Read(data =>
         {
             var watermark = (long)data.Events.Count;
@@ -123,8 +127,9 @@ internal static partial class VenueAuthorityRoutes
                 ["venueServerId"] = device.ServerId.ToString("D"), ["credentialRevision"] = device.CredentialRevision.ToString("D"),
                 ["generation"] = data.Generation.ToString("D"), ["highWatermark"] = pinned.ToString(CultureInfo.InvariantCulture),
                 ["authorityTime"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-                ["saleEpochs"] = new JsonArray(data.SaleEpochs.Where(s => s.VenueId == device.VenueId).OrderBy(s => s.SaleId)
-                    .Select(s => (JsonNode)new JsonObject { ["saleId"] = s.SaleId, ["saleEpoch"] = s.Epoch.ToString(CultureInfo.InvariantCulture) }).ToArray()),
+                ["saleEpochs"] = new JsonArray(data.SaleEpochs.Where(s => s.VenueId == device.VenueId).Select(s => (s.SaleId, s.Epoch))
+                    .Concat(venueSales).GroupBy(s => s.SaleId, s => s.Epoch).OrderBy(g => g.Key)
+                    .Select(g => (JsonNode)new JsonObject { ["saleId"] = g.Key, ["saleEpoch"] = g.Max().ToString(CultureInfo.InvariantCulture) }).ToArray()),
                 ["nextCursor"] = next,
             };
             var rows = page.Select(e =>

@@ -138,8 +138,6 @@ public sealed class VenueRuntimeTests(CloudFixture cloud) : IAsyncLifetime
             ["2-hock.dcm"] = [.. new byte[128], .. "DICM"u8, .. RandomNumberGenerator.GetBytes(5000)],
         });
         using var cloudApi = new HttpClient { BaseAddress = new Uri(ChannelIdentity.Compiled.ApiOrigin) };
-        // A sale is served, and reported, once the venue's authority names it: here by a grant for it.
-        (await cloudApi.PostAsJsonAsync("/operator/grants", new { venueId, saleId, memberId = 1, audiences = new[] { "vet" } })).EnsureSuccessStatusCode();
         var serverId = cloud.State.Read(data => data.Devices.Single(d => d.VenueId == venueId).ServerId);
         async Task<JsonElement> Kept() => (await cloudApi.GetFromJsonAsync<JsonElement>("/operator/telemetry?serverId=" + serverId))
             .EnumerateArray().Single().GetProperty("telemetry");
