@@ -1,3 +1,4 @@
+// Part of the cloud stand-in (see Program.cs): the web app: Kestrel on 127.0.0.1 over HTTPS and every route group.
 using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;

@@ -1,3 +1,4 @@
+// Part of the cloud stand-in (see Program.cs): its own certificate authority.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

@@ -1,3 +1,4 @@
+// Part of the cloud stand-in (see Program.cs): its pairing state (invitations and paired devices).
 using System.Text.Json;
 
 namespace BelvoVio.Cloud;

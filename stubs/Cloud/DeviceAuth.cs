@@ -1,3 +1,4 @@
+// Part of the cloud stand-in (see Program.cs): the device API's credential check.
 namespace BelvoVio.Cloud;
 
 /// <summary>

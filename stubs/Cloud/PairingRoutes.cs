@@ -1,3 +1,4 @@
+// Part of the cloud stand-in (see Program.cs): the venue pairing routes.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;

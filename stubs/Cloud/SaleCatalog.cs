@@ -1,3 +1,4 @@
+// Part of the cloud stand-in (see Program.cs): the sales built from folders of media files.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;

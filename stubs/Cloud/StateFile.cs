@@ -1,3 +1,4 @@
+// Part of the cloud stand-in (see Program.cs): a JSON state file in its state folder.
 using System.Text.Json;
 
 namespace BelvoVio.Cloud;

@@ -1,3 +1,4 @@
+// Part of the cloud stand-in (see Program.cs): the desired-state, venue-sync and storage routes.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;

@@ -1,3 +1,4 @@
+// Part of the cloud stand-in (see Program.cs): the telemetry and discovery routes.
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;

@@ -1,3 +1,4 @@
+// Part of the cloud stand-in (see Program.cs): what the telemetry and discovery routes received.
 using System.Text.Json;
 
 namespace BelvoVio.Cloud;

@@ -1,3 +1,4 @@
+// Part of the cloud stand-in (see Program.cs): the venue certificate routes.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;

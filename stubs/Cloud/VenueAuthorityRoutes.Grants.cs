@@ -1,3 +1,4 @@
+// Part of the cloud stand-in (see Program.cs): the grant keys and the grants it issues.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;

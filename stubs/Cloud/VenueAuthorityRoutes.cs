@@ -1,3 +1,4 @@
+// Part of the cloud stand-in (see Program.cs): the venue-authority feed and its operator commands.
 using System.Globalization;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
