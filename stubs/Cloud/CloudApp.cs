@@ -18,7 +18,7 @@ internal static class CloudApp
     internal static WebApplication Build(string stateDirectory, string url, string? salesDirectory = null)
     {
         var ca = CloudCa.Open(stateDirectory);
-        var state = CloudState.Open(stateDirectory);
+        var state = new CloudState(stateDirectory);
         var uri = new Uri(url);
         if (uri.Scheme != "https" || !IPAddress.TryParse(uri.Host, out var address) || !IPAddress.IsLoopback(address))
             throw new ArgumentException("The stand-in listens on https://127.0.0.1:<port> only.");

@@ -7,7 +7,7 @@ namespace BelvoVio.Cloud;
 /// One JSON file of a route group's own state in the stand-in's state folder, written when first
 /// opened and rewritten whole after each change.
 /// </summary>
-internal sealed class StateFile<T> where T : new()
+internal class StateFile<T> where T : new()
 {
     private readonly string path;
     private readonly T data;

@@ -35,7 +35,7 @@ internal static partial class TelemetryRoutes
     internal static void Map(WebApplication app, CloudState state, string stateDirectory,
         Func<Device, int, Guid, IReadOnlySet<int>?>? assigned = null)
     {
-        var store = TelemetryStore.Open(stateDirectory);
+        var store = new StateFile<TelemetryData>(stateDirectory, "telemetry.json");
 
         app.MapPost("/api/venue-telemetry/heartbeat", async (HttpRequest http) =>
         {

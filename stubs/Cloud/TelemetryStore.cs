@@ -5,46 +5,8 @@ namespace BelvoVio.Cloud;
 
 /// <summary>
 /// What the venues reported through the device API (heartbeats, lot progress, their LAN
-/// registration), kept per server as telemetry.json in the state folder and rewritten whole after
-/// each change.
+/// registration), kept per server in telemetry.json in the state folder.
 /// </summary>
-internal sealed class TelemetryStore
-{
-    private readonly string path;
-    private readonly TelemetryData data;
-
-    private TelemetryStore(string path, TelemetryData data)
-    {
-        this.path = path;
-        this.data = data;
-    }
-
-    internal static TelemetryStore Open(string stateDirectory)
-    {
-        var path = Path.Combine(stateDirectory, "telemetry.json");
-        var data = File.Exists(path)
-            ? JsonSerializer.Deserialize<TelemetryData>(File.ReadAllBytes(path)) ?? new TelemetryData()
-            : new TelemetryData();
-        return new TelemetryStore(path, data);
-    }
-
-    internal T Change<T>(Func<TelemetryData, T> change)
-    {
-        lock (this)
-        {
-            var result = change(data);
-            File.WriteAllBytes(path + ".tmp", JsonSerializer.SerializeToUtf8Bytes(data, new JsonSerializerOptions { WriteIndented = true }));
-            File.Move(path + ".tmp", path, overwrite: true);
-            return result;
-        }
-    }
-
-    internal T Read<T>(Func<TelemetryData, T> read)
-    {
-        lock (this) return read(data);
-    }
-}
-
 internal sealed class TelemetryData
 {
     /// <summary>The feature flags this cloud knows; an operator narrows it to stand in for an older cloud.</summary>
