@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using BelvoVio.Cloud;
 using BelvoVio.Server.Installation;
 using Microsoft.AspNetCore.Builder;
@@ -16,6 +17,15 @@ public sealed class CloudFixture : IAsyncLifetime
     public string StateDirectory { get; } = Path.Combine(Path.GetTempPath(), "belvovio-cloud-" + Guid.NewGuid().ToString("N"));
 
     internal CloudState State => app!.Services.GetRequiredService<CloudState>();
+
+    /// <summary>A device paired with the cloud, as the pairing routes would have issued it.</summary>
+    internal Device Paired()
+    {
+        var device = new Device { ServerId = Guid.NewGuid(), VenueId = Guid.NewGuid(), PairingId = Guid.NewGuid(), ServerName = "venue-pc", CredentialRevision = Guid.NewGuid() };
+        device.Credential = $"tvv_{device.ServerId:N}." + PairingRoutes.Base64Url(RandomNumberGenerator.GetBytes(32));
+        State.Change(data => { data.Devices.Add(device); return 0; });
+        return device;
+    }
 
     public async Task InitializeAsync()
     {

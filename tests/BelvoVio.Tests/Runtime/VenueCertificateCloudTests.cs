@@ -11,14 +11,6 @@ public sealed class VenueCertificateCloudTests(CloudFixture cloud) : IDisposable
     readonly string directory = Directory.CreateTempSubdirectory("belvovio-cert-").FullName;
     readonly Guid installation = Guid.NewGuid();
 
-    Device Paired()
-    {
-        var device = new Device { ServerId = Guid.NewGuid(), VenueId = Guid.NewGuid(), PairingId = Guid.NewGuid(), ServerName = "venue-pc", CredentialRevision = Guid.NewGuid() };
-        device.Credential = $"tvv_{device.ServerId:N}." + PairingRoutes.Base64Url(RandomNumberGenerator.GetBytes(32));
-        cloud.State.Change(data => { data.Devices.Add(device); return 0; });
-        return device;
-    }
-
     VenueCertificateLifecycle Lifecycle(Guid serverId, byte[] key, VenueDeviceApi api) =>
         new(installation, serverId, VenueTlsKey.FromPkcs8(key), new VenueCertificateApi(api), new VenueCertificateStore(directory),
             () => DateTimeOffset.UtcNow, check: VenueCertificateLifecycle.TrustStoreWithoutRevocation);
@@ -26,7 +18,7 @@ public sealed class VenueCertificateCloudTests(CloudFixture cloud) : IDisposable
     [Fact]
     public async Task OrdersAChainFromTheCloudCaAndANewLifecycleReloadsItWithoutASecondOrder()
     {
-        var device = Paired();
+        var device = cloud.Paired();
         var key = VenueCertificateMaterial.NewKey();
         using var api = new VenueDeviceApi(() => device.Credential, new VenueCloudClock());
         using (var lifecycle = Lifecycle(device.ServerId, key, api))
@@ -58,7 +50,7 @@ public sealed class VenueCertificateCloudTests(CloudFixture cloud) : IDisposable
         }
 
         // An order for another server's name is refused (422) and resolved so, freeing its slot.
-        var device = Paired();
+        var device = cloud.Paired();
         using var api = new VenueDeviceApi(() => device.Credential, new VenueCloudClock());
         using var refused = Lifecycle(Guid.NewGuid(), VenueCertificateMaterial.NewKey(), api);
         Assert.Equal(VenueCertificateLifecycle.MinimumWait, await refused.StepAsync(default));

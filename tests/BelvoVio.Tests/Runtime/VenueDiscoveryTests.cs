@@ -1,8 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text.Json;
-using BelvoVio.Cloud;
 using BelvoVio.Server.Installation;
 using BelvoVio.Venue.Runtime;
 using BelvoVio.Venue.Serving;
@@ -21,13 +19,7 @@ public sealed class VenueDiscoveryTests(CloudFixture cloud)
     [Fact]
     public async Task APrivateListenerIsRegisteredAndALoopbackOneIsNot()
     {
-        var device = cloud.State.Change(data =>
-        {
-            var paired = new Device { ServerId = Guid.NewGuid(), VenueId = Guid.NewGuid(), PairingId = Guid.NewGuid(), ServerName = "venue-pc", CredentialRevision = Guid.NewGuid() };
-            paired.Credential = $"tvv_{paired.ServerId:N}." + PairingRoutes.Base64Url(RandomNumberGenerator.GetBytes(32));
-            data.Devices.Add(paired);
-            return paired;
-        });
+        var device = cloud.Paired();
         using var api = new VenueDeviceApi(() => device.Credential, new VenueCloudClock());
         using var cloudApi = new HttpClient { BaseAddress = new Uri(ChannelIdentity.Compiled.ApiOrigin) };
         async Task<JsonElement> Registration() => (await cloudApi.GetFromJsonAsync<JsonElement>("/operator/telemetry?serverId=" + device.ServerId))
