@@ -123,8 +123,9 @@ internal sealed partial class VenueRuntime(VenuePairing pairing, string dataDire
         State = new DurableVenueState(stateRoot, staging, new ServingAuthoritySnapshot(Server, ServingSyncMode.Operational, 0, 0,
             ImmutableDictionary<int, long>.Empty, ImmutableDictionary<int, long>.Empty, [], [],
             ImmutableDictionary<string, ServingPublicKey>.Empty, ImmutableDictionary<ServingIdentity, ServingManifestEntry>.Empty), files);
-        foreach (var (code, detail) in State.StartupEvents) logger.LogInformation("Venue store {Code}: {Detail}", code, detail);
-        State.StoreEvent = (code, detail) => logger.LogInformation("Venue store {Code}: {Detail}", code, detail);
+        Action<string, string> storeEvent = (code, detail) => logger.LogInformation("Venue store {Code}: {Detail}", code, detail);
+        foreach (var (code, detail) in State.StartupEvents) storeEvent(code, detail);
+        State.StoreEvent = storeEvent;
         await State.SweepOrphansAsync(stop);
     }
 
