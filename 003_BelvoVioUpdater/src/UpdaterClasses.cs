@@ -131,16 +131,16 @@ public sealed class WindowsBootClock : IBootClock
 public static class UpdaterTrustKeys
 {
     public const string AppInventoryKid = "tv-prod-app-inventory-2026-10";
-    internal const string AppInventorySpki = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEzgPM4lV2EfKXa33XHnA2b+jS+NbtkBg6XKRVOOjlkyduL0QBIe3t8MtyZmO0KYyLBdToR4D8K+x7gsS7GtO89A==";
-    internal const string AppInventorySpkiSha256 =
+    internal const string AppInventorySpki = CompiledTrustKeys.AppInventoryKey != "" ? CompiledTrustKeys.AppInventoryKey : "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEzgPM4lV2EfKXa33XHnA2b+jS+NbtkBg6XKRVOOjlkyduL0QBIe3t8MtyZmO0KYyLBdToR4D8K+x7gsS7GtO89A==";
+    internal const string AppInventorySpkiSha256 = CompiledTrustKeys.AppInventoryKey != "" ? CompiledTrustKeys.AppInventoryKeySha256 :
         "a5e5526b2d6b943b4b5e09cd4e1f18493e93798cc9500a744669eb0c99738a0c";
     public const string DeviceCommandKid = "tv-prod-device-command-2026-10";
     /// <summary>
     /// The device-command key resolves only when a non-empty key and hash are set here; until then
     /// it is left out of Compiled and DeviceCommandProvisioned is false.
     /// </summary>
-    internal const string DeviceCommandSpki = "";
-    internal const string DeviceCommandSpkiSha256 = "";
+    internal const string DeviceCommandSpki = CompiledTrustKeys.DeviceCommandKey;
+    internal const string DeviceCommandSpkiSha256 = CompiledTrustKeys.DeviceCommandKeySha256;
     public static bool AppInventoryProvisioned
         => BelvoVio.Updater.Host.HostTrustKeys.AppInventoryProvisioned;
     public static bool DeviceCommandProvisioned

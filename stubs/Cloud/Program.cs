@@ -2,6 +2,7 @@
 // CA, serving the cloud routes the server calls from its own state (no canned replies).
 //   serve [--state DIR] [--urls https://127.0.0.1:8443] [--sales DIR]   run the cloud (sales: one folder per sale)
 //   ca [--state DIR]                                       create the CA once and print its PEM path
+//   keys [--state DIR]                                     create the update signing keys once and print the build's -p: properties
 using BelvoVio.Cloud;
 
 var command = args.FirstOrDefault() ?? "serve";
@@ -16,11 +17,14 @@ switch (command)
     case "ca":
         Console.WriteLine(CloudCa.Open(state).CertificatePath);
         return 0;
+    case "keys":
+        Console.WriteLine(SigningKeys.BuildProperties(state));
+        return 0;
     case "serve":
         var app = CloudApp.Build(state, Option("--urls", CloudApp.DefaultUrl), Option("--sales", Path.Combine(state, "sales")));
         await app.RunAsync();
         return 0;
     default:
-        Console.Error.WriteLine("usage: serve|ca [--state DIR] [--urls URL] [--sales DIR]");
+        Console.Error.WriteLine("usage: serve|ca|keys [--state DIR] [--urls URL] [--sales DIR]");
         return 2;
 }
