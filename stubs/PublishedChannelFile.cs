@@ -17,4 +17,11 @@ public sealed class PublishedChannelFile(string dataDirectory) : IChannelPublish
             File.SetUnixFileMode(written, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead);
         File.Move(written, path, overwrite: true);
     }
+
+    // One pipe's published channel, as the role's clients read it.
+    public PublishedChannel Read(PipeKind kind)
+    {
+        using var published = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(dataDirectory, "channel.json")));
+        return published.RootElement.GetProperty(kind.ToString()).Deserialize<PublishedChannel>(JsonSerializerOptions.Web);
+    }
 }

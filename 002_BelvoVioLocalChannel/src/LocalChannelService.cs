@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 
 namespace BelvoVio.LocalChannel;
 
-/// <summary>Serves the role's App and Control pipes. Each connection is counted by the authority,
+/// <summary>Serves the role's App and Control pipes, or the role helper's Helper pipe. Each connection is counted by the authority,
 /// its peer is classified from the OS facts of the client process, and its session is run frame by
 /// frame until it closes. Refusals go to the closed-token trace.</summary>
 public sealed class LocalChannelService : BackgroundService
@@ -35,6 +35,15 @@ public sealed class LocalChannelService : BackgroundService
         this.logger = logger;
     }
 
+    /// <summary>The role helper's channel: the Helper pipe named for the App's attempt, each session
+    /// bound to that attempt and admitted for that one App process only. Nothing is published: the
+    /// App chose the attempt and so knows the name.</summary>
+    public LocalChannelService(ChannelRole role, Guid installationId, ProcessFacts app, Guid attempt, IChannelOperations operations,
+        IPeerIdentity peers, IInstalledImageTrust trust, DeferredClosedTrace trace, ILogger<LocalChannelService> logger)
+        : this(role, installationId, Guid.Empty, operations, peers, trust, null!, trace, logger) => helper = (app, attempt);
+
+    private readonly (ProcessFacts App, Guid Attempt)? helper;
+
     private IReadOnlyDictionary<PipeKind, PublishedChannel> channels = new Dictionary<PipeKind, PublishedChannel>();
     private IReadOnlyDictionary<PipeKind, NamedPipeServerStream> first = new Dictionary<PipeKind, NamedPipeServerStream>();
 
@@ -45,9 +54,16 @@ public sealed class LocalChannelService : BackgroundService
         // The context kept from an earlier run is committed again, so approvals bind to it.
         if (committedContext != Guid.Empty)
             authority.ChangeContext(committedContext);
-        channels = new[] { PipeKind.App, PipeKind.Control }.ToDictionary(kind => kind, kind => new PublishedChannel(
-            RoleInstallPolicy.Channel.LocalNamePrefix + role + "." + kind + "." + Guid.NewGuid().ToString("N"), authority.InstallationId));
+        channels = helper is { } bound
+            ? new Dictionary<PipeKind, PublishedChannel> { [PipeKind.Helper] = new(ChannelPolicy.HelperName(bound.Attempt), authority.InstallationId) }
+            : new[] { PipeKind.App, PipeKind.Control }.ToDictionary(kind => kind, kind => new PublishedChannel(
+                RoleInstallPolicy.Channel.LocalNamePrefix + role + "." + kind + "." + Guid.NewGuid().ToString("N"), authority.InstallationId));
         first = channels.ToDictionary(channel => channel.Key, channel => Create(channel.Value.Name, channel.Key));
+        if (helper is { } app)
+        {
+            logger.LogInformation("Role helper serving Helper pipe {Helper} for App process {App}", channels[PipeKind.Helper].Name, app.App.Id);
+            return base.StartAsync(cancellationToken);
+        }
         publisher.Publish(channels);
         logger.LogInformation("Local channel serving App pipe {App} and Control pipe {Control}",
             channels[PipeKind.App].Name, channels[PipeKind.Control].Name);
@@ -83,15 +99,16 @@ public sealed class LocalChannelService : BackgroundService
         finally { await Task.WhenAll(served); }
     }
 
-    // The pipe's access: on Windows its ChannelPolicy ACL; elsewhere the socket's file mode, the App
-    // pipe open to every local user and the Control pipe to the service's own user.
+    // The pipe's access: on Windows its ChannelPolicy ACL (the Helper pipe's for the bound App's logon);
+    // elsewhere the socket's file mode, the App and Helper pipes open to every local user (admission
+    // picks the App) and the Control pipe to the service's own user.
     private NamedPipeServerStream Create(string name, PipeKind kind)
     {
         if (OperatingSystem.IsWindows())
-            return WindowsChannelHost.CreatePipe(name, ChannelPolicy.PipeSddl(role, kind));
+            return WindowsChannelHost.CreatePipe(name, ChannelPolicy.PipeSddl(role, kind, helper is { } bound ? PeerPolicy.LogonSid(bound.App.Token) : null));
         var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        File.SetUnixFileMode(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + name), kind == PipeKind.App
+        File.SetUnixFileMode(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + name), kind is PipeKind.App or PipeKind.Helper
             ? UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.GroupWrite | UnixFileMode.OtherRead | UnixFileMode.OtherWrite
             : UnixFileMode.UserRead | UnixFileMode.UserWrite);
         return pipe;
@@ -113,7 +130,7 @@ public sealed class LocalChannelService : BackgroundService
                 Note(kind, "peer:refused");
                 return;
             }
-            session = new ChannelSession(authority, kind, peer, role, facts.Id, () => pipe.IsConnected && Same(facts), acceptedAt: acceptedAt);
+            session = new ChannelSession(authority, kind, peer, role, facts.Id, () => pipe.IsConnected && Same(facts), helper?.Attempt, acceptedAt);
             using var budget = CancellationTokenSource.CreateLinkedTokenSource(stop);
             budget.CancelAfter(ChannelSession.Budget);
             var handshake = (HandshakeReply)session.Handshake(await ChannelWire.ReadAsync(pipe, budget.Token));
@@ -141,7 +158,7 @@ public sealed class LocalChannelService : BackgroundService
         }
     }
 
-    // The App pipe admits an App; the Control pipe the updater or an elevated administrator. Every
+    // The App pipe admits an App; the Helper pipe the bound App alone; the Control pipe the updater or an elevated administrator. Every
     // peer's process must have been created before it connected; unreadable facts admit no one.
     private (ProcessFacts, PeerKind)? Admit(NamedPipeServerStream pipe, PipeKind kind, long connectedAt)
     {
@@ -152,6 +169,7 @@ public sealed class LocalChannelService : BackgroundService
             {
                 _ when !PeerPolicy.PredatesConnection(facts, connectedAt) => null,
                 PipeKind.App when PeerPolicy.App(facts, trust) => PeerKind.App,
+                PipeKind.Helper when helper is { } bound && PeerPolicy.BoundApp(facts, bound.App, trust) => PeerKind.App,
                 PipeKind.Control when facts.Token.Updater && trust.Verify(facts, PeerKind.Updater) => PeerKind.Updater,
                 PipeKind.Control when facts.Token.ElevatedAdmin => PeerKind.Admin,
                 _ => null

@@ -18,6 +18,9 @@ public static class ServerProgram
 {
     public static async Task<int> Main(string[] args)
     {
+        // The role helper is a mode of this program (RoleHelperProgram).
+        if (args.Length > 0 && args[0] == "helper")
+            return await RoleHelperProgram.Run(args[1..]);
         ServerRunArguments run;
         try
         {
