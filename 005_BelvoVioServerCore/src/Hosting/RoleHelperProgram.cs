@@ -36,7 +36,7 @@ public static class RoleHelperProgram
         IPeerIdentity peers = OperatingSystem.IsWindows() ? new WindowsChannelHost.PeerIdentity() : new PeerCredentials();
         var app = peers.Process(run.AppId);
         var trace = new DeferredClosedTrace(new ClosedTokenLog(
-            day => Path.Combine(run.DataDir, "logs", $"helper-{day:yyyyMMdd}.log"), maxLines: 10_000), maxHeld: 256);
+            day => Path.Combine(run.DataDir, "logs", $"helper-channel-{day:yyyyMMdd}.log"), maxLines: 10_000), maxHeld: 256);
         builder.Services.AddHostedService(services => Compose(run.Role, run.DataDir, app, run.Attempt, peers, new InstalledImageTrust(),
             trace, services.GetRequiredService<ILogger<LocalChannelService>>()));
 
