@@ -16,17 +16,22 @@ internal sealed class ChannelClient(NamedPipeClientStream pipe) : IAsyncDisposab
     public static async Task<ChannelClient> Connect(string dataDir, PipeKind kind, Guid installation, string role)
     {
         using var published = JsonDocument.Parse(File.ReadAllText(Path.Combine(dataDir, "channel.json")));
-        var pipe = new NamedPipeClientStream(".", published.RootElement.GetProperty(kind.ToString()).GetProperty("name").GetString()!,
-            PipeDirection.InOut, PipeOptions.Asynchronous);
+        return await Connect(published.RootElement.GetProperty(kind.ToString()).GetProperty("name").GetString()!, installation, role, Guid.NewGuid());
+    }
+
+    // A pipe by its name, for the attempt the client chose (the role helper's).
+    public static async Task<ChannelClient> Connect(string name, Guid installation, string role, Guid attempt)
+    {
+        var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
         await pipe.ConnectAsync(5000);
         var client = new ChannelClient(pipe);
-        try { await client.Handshake(installation, role); }
+        try { await client.Handshake(installation, role, attempt); }
         catch { await client.DisposeAsync(); throw; }
         return client;
     }
 
-    private async Task Handshake(Guid installation, string role) =>
-        handshake = await Exchange(new { schemaVersion = 2, installationId = installation, attemptId = Guid.NewGuid(), role, clientNonce });
+    private async Task Handshake(Guid installation, string role, Guid attempt) =>
+        handshake = await Exchange(new { schemaVersion = 2, installationId = installation, attemptId = attempt, role, clientNonce });
 
     public Task<JsonElement> Send(string operation, object payload) => Exchange(new
     {

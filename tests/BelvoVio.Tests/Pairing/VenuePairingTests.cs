@@ -141,6 +141,15 @@ public sealed class VenuePairingTests(CloudFixture cloud) : IDisposable
             return await client.Send(operation, payload);
         }
 
+        // The App's session on the App pipe, kept open; the peer facts then play root again (the administrator, the role helper).
+        public async Task<ChannelClient> App()
+        {
+            peers.Uid = Nobody;
+            var app = await ChannelClient.Connect(dataDir, PipeKind.App, installation, "venue");
+            peers.Uid = Root;
+            return app;
+        }
+
         // The App says hello, the administrator approves its nonce for the committed context, then the App runs the operation.
         public async Task<JsonElement> Bound(string operation, object payload)
         {
