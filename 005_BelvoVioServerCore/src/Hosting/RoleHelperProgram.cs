@@ -34,7 +34,16 @@ public static class RoleHelperProgram
         var builder = ServiceHost.CreateBuilder("BelvoVioRoleHelper");
         ServiceHost.UseLogger(builder, logger, setGlobalLogger: true);
         IPeerIdentity peers = OperatingSystem.IsWindows() ? new WindowsChannelHost.PeerIdentity() : new PeerCredentials();
-        var app = peers.Process(run.AppId);
+        ProcessFacts app;
+        try
+        {
+            app = peers.Process(run.AppId);
+        }
+        catch (Exception failure) when (failure is not OutOfMemoryException)
+        {
+            await Console.Error.WriteLineAsync("--app-pid names no running process.");
+            return 2;
+        }
         var trace = new DeferredClosedTrace(new ClosedTokenLog(
             day => Path.Combine(run.DataDir, "logs", $"helper-channel-{day:yyyyMMdd}.log"), maxLines: 10_000), maxHeld: 256);
         builder.Services.AddHostedService(services => Compose(run.Role, run.DataDir, app, run.Attempt, peers, new InstalledImageTrust(),
