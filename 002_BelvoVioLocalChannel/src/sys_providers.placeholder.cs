@@ -9,10 +9,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32.SafeHandles;
 using BelvoVio.Server.Installation;
+using BelvoVio.Server.Stubs;
 
 namespace BelvoVio.LocalChannel;
 
-[SupportedOSPlatform("windows")]
 public sealed class HelperPairingOperations : IChannelOperations
 {
     private readonly ChannelRole role;
@@ -198,7 +198,6 @@ public sealed class HelperPairingOperations : IChannelOperations
 
 internal sealed record AuthorizationPayload(Guid AuthorizationId, uint AppProcessId, string? BindingNonce, Guid? ContextRevision, string Operation);
 
-[SupportedOSPlatform("windows")]
 public sealed class WindowsChannelClient : IAsyncDisposable
 {
     private const uint PipeAccess = 0x00100083u;
@@ -263,7 +262,7 @@ public sealed class WindowsChannelClient : IAsyncDisposable
         NamedPipeClientStream pipe;
         try
         {
-            pipe = Open(published.Name);
+            pipe = OperatingSystem.IsWindows() ? Open(published.Name) : ServerPipeIdentity.Open(published.Name);
         }
         catch
         {
@@ -279,7 +278,7 @@ public sealed class WindowsChannelClient : IAsyncDisposable
         // completes. That is why the null-forgiving uses inside it hold.
         client = new WindowsChannelClient(pipe, gateEntry, () =>
         {
-            string? mismatch = WindowsServiceIdentity.Mismatch(pipe.SafePipeHandle, service, committedBinaryPath);
+            string? mismatch = OperatingSystem.IsWindows() ? WindowsServiceIdentity.Mismatch(pipe.SafePipeHandle, service, committedBinaryPath) : ServerPipeIdentity.Mismatch(pipe.SafePipeHandle, service, committedBinaryPath);
             if (mismatch != null)
             {
                 client!.verifyFailure = mismatch;
@@ -291,12 +290,12 @@ public sealed class WindowsChannelClient : IAsyncDisposable
             {
                 return true;
             }
-            if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle, out uint serverPid))
+            if (!(OperatingSystem.IsWindows() ? GetNamedPipeServerProcessId(pipe.SafePipeHandle, out uint serverPid) : ServerPipeIdentity.ServerProcessId(pipe.SafePipeHandle, out serverPid)))
             {
                 client!.verifyFailure = "serverPidImage";
                 return false;
             }
-            var (created, image) = WindowsIdentityReader.KernelProcess(serverPid);
+            var (created, image) = OperatingSystem.IsWindows() ? WindowsIdentityReader.KernelProcess(serverPid) : ServerPipeIdentity.KernelProcess(serverPid);
             if (created <= 0)
             {
                 client!.verifyFailure = "serverProcess";
