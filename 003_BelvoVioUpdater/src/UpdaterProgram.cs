@@ -6,17 +6,17 @@ using Microsoft.Extensions.Hosting;
 namespace BelvoVio.Updater;
 
 /// <summary>
-/// The updater service's start: --data-dir &lt;absolute path&gt;. Runs until the service is stopped,
-/// Ctrl+C or SIGTERM.
+/// The updater service's start: --data-dir &lt;absolute path&gt; --role venue|gateway --role-data-dir
+/// &lt;absolute path&gt;. Runs its composed services until the service is stopped, Ctrl+C or SIGTERM.
 /// </summary>
 public static class UpdaterProgram
 {
     public static async Task<int> Main(string[] args)
     {
-        string dataDir;
+        UpdaterRunArguments run;
         try
         {
-            dataDir = ParseDataDir(args);
+            run = UpdaterRunArguments.Parse(args);
         }
         catch (ArgumentException e)
         {
@@ -24,6 +24,7 @@ public static class UpdaterProgram
             return 2;
         }
 
+        var dataDir = run.DataDir;
         Directory.CreateDirectory(dataDir);
         var serviceName = RoleInstallPolicy.UpdaterServiceName;
         var logger = ServiceLogging.Create(Path.Combine(dataDir, "logs"), "updater", serviceName,
@@ -31,19 +32,12 @@ public static class UpdaterProgram
             console: !Microsoft.Extensions.Hosting.WindowsServices.WindowsServiceHelpers.IsWindowsService());
         var builder = ServiceHost.CreateBuilder(serviceName);
         ServiceHost.UseLogger(builder, logger, setGlobalLogger: true);
+        UpdaterComposition.Compose(builder.Services, run);
 
         var host = builder.Build();
-        logger.Information("{Service} starting: data dir {DataDir}", serviceName, dataDir);
+        logger.Information("{Service} starting: data dir {DataDir}, role {Role} with data dir {RoleDataDir}", serviceName, dataDir,
+            run.Role.ToString().ToLowerInvariant(), run.RoleDataDir);
         await host.RunAsync();
         return 0;
-    }
-
-    /// <summary>Takes exactly "--data-dir &lt;path&gt;" or "--data-dir=&lt;path&gt;" with an absolute path.</summary>
-    public static string ParseDataDir(string[] args)
-    {
-        var parts = args.Length == 1 ? args[0].Split('=', 2) : args;
-        if (parts.Length != 2 || !parts[0].Equals("--data-dir", StringComparison.OrdinalIgnoreCase))
-            throw new ArgumentException("Usage: --data-dir <absolute path>");
-        return ServiceCommandPath.Validate(parts[1]);
     }
 }

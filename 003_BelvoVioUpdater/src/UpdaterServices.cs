@@ -14,7 +14,7 @@ namespace BelvoVio.Updater;
 /// </summary>
 public interface IUpdateTransaction
 {
-    System.IDisposable TryAcquire();
+    System.IDisposable? TryAcquire();
     bool MigrationOpen { get; }
     bool ForkSuspected { get; }
     bool AppPresent { get; }

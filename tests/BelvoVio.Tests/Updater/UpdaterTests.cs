@@ -114,11 +114,13 @@ public sealed class UpdaterTests
     }
 
     [Fact]
-    public async Task UpdaterStartTakesOnlyAnAbsoluteDataDir()
+    public async Task UpdaterStartTakesItsDataDirAndTheRoleWithItsDataDir()
     {
         var dir = Path.GetTempPath();
-        Assert.Equal(Path.GetFullPath(dir), UpdaterProgram.ParseDataDir(["--data-dir=" + dir]));
-        string[][] refused = [[], ["--data-dir", "relative"], ["--role", "venue"], ["--data-dir", dir, "extra"]];
+        Assert.Equal(new UpdaterRunArguments(Path.GetFullPath(dir), BelvoVio.Server.Core.Hosting.ServerRole.Gateway, Path.GetFullPath(dir)),
+            UpdaterRunArguments.Parse(["--data-dir=" + dir, "--role", "gateway", "--role-data-dir", dir]));
+        string[][] refused = [[], ["--data-dir", dir], ["--data-dir", "relative", "--role", "venue", "--role-data-dir", dir],
+            ["--data-dir", dir, "--role", "hub", "--role-data-dir", dir], ["--data-dir", dir, "--role", "venue", "--role-data-dir", dir, "extra"]];
         foreach (var args in refused)
             Assert.Equal(2, await UpdaterProgram.Main(args));
     }

@@ -1,0 +1,37 @@
+using BelvoVio.Server.Installation;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace BelvoVio.Updater;
+
+/// <summary>
+/// The updater's services, one registration a line: the boot clock, cloud time from the update
+/// feed, the compiled trust keys and the command verifier, the ledger and its dispatcher, the update
+/// lease, the role's Control pipe, the engine and app updates, the coordinator for the role's
+/// installation, and the loops that run them.
+/// </summary>
+public static class UpdaterComposition
+{
+    public static void Compose(IServiceCollection services, UpdaterRunArguments run)
+    {
+        services.AddSingleton(run);
+        services.AddSingleton<IBootClock>(_ => OperatingSystem.IsWindows() ? new WindowsBootClock() : new LinuxBootClock());
+        services.AddSingleton(services => new DownloadsOrigin(services.GetRequiredService<IBootClock>()));
+        services.AddSingleton<IUpdaterCloudTime>(services => services.GetRequiredService<DownloadsOrigin>());
+        services.AddSingleton(_ => UpdaterTrustKeys.CreateDocuments());
+        services.AddSingleton<CommandVerifier>();
+        services.AddSingleton<ICommandLedger>(_ => new CommandLedgerFile(run.DataDir));
+        services.AddSingleton(services => new CommandDispatcher(services.GetRequiredService<ICommandLedger>(),
+            services.GetRequiredService<IBootClock>(), services.GetRequiredService<IUpdaterCloudTime>(), LocalInstallation.Id(run.RoleDataDir)));
+        services.AddSingleton<IUpdateTransaction>(_ => new UpdateTransaction());
+        services.AddSingleton<IRoleUpdateControl>(_ => new RoleUpdateControl(run.Role, run.RoleDataDir));
+        services.AddSingleton(services => new EngineUpdates(services.GetRequiredService<IEnginePlatform>(), services.GetRequiredService<IBootClock>(),
+            services.GetRequiredService<IUpdaterCloudTime>(), services.GetService<IUpdaterApiProbe>(), services.GetRequiredService<IRoleUpdateControl>()));
+        services.AddSingleton(services => new AppSlotManager(services.GetRequiredService<IAppSlotPlatform>(), services.GetRequiredService<ICommandLedger>()));
+        services.AddSingleton(services => new UpdateCoordinator(services.GetRequiredService<IUpdateTransaction>(),
+            services.GetRequiredService<IRoleUpdateControl>(), services.GetRequiredService<CommandVerifier>(),
+            services.GetRequiredService<CommandDispatcher>(), services.GetRequiredService<ICommandLedger>(), services.GetRequiredService<IBootClock>(),
+            services.GetRequiredService<IUpdaterCloudTime>(), services.GetRequiredService<EngineUpdates>(),
+            services.GetRequiredService<AppSlotManager>(), LocalInstallation.Id(run.RoleDataDir)));
+        services.AddHostedService<CommandPullService>();
+    }
+}
