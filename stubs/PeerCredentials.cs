@@ -1,7 +1,8 @@
 // Stands in for the Windows pipe peer identity (GetNamedPipeClientProcessId and WindowsIdentityReader):
 // the client's pid and uid from SO_PEERCRED on the pipe's Unix socket, its image, command line and start
 // time from /proc, and a token mapped from the uid: root is an elevated administrator, any other user a
-// medium-integrity interactive user. Unix users and the logon (the kernel session) get SIDs of their own.
+// medium-integrity interactive user; a root process whose command line runs the updater's assembly is the updater
+// service (SYSTEM with the updater's service SID). Unix users and the logon (the kernel session) get SIDs of their own.
 using System.Globalization;
 using System.IO.Pipes;
 using System.Net.Sockets;
@@ -37,11 +38,12 @@ public sealed class PeerCredentials : IPeerIdentity
         var started = DateTime.UnixEpoch.AddSeconds(boot).AddTicks(long.Parse(fields[19], CultureInfo.InvariantCulture) * TimeSpan.TicksPerSecond / ClockTicks);
         var image = File.ResolveLinkTarget($"/proc/{pid}/exe", returnFinalTarget: false)?.FullName ?? "";
         var commandLine = string.Join(' ', File.ReadAllText($"/proc/{pid}/cmdline").Split('\0', StringSplitOptions.RemoveEmptyEntries));
+        var updater = commandLine.Split(' ').Take(3).Any(argument => Path.GetFileName(argument) is "BelvoVio.Updater" or "BelvoVio.Updater.dll");
         return new ProcessFacts(pid, started.ToFileTimeUtc(), image, commandLine,
-            Token(uid, int.Parse(fields[3], CultureInfo.InvariantCulture)), fields[0] is not ("Z" or "X"));
+            Token(uid, int.Parse(fields[3], CultureInfo.InvariantCulture), updater), fields[0] is not ("Z" or "X"));
     }
 
-    internal static TokenFacts Token(uint uid, int session)
+    internal static TokenFacts Token(uint uid, int session, bool updater = false)
     {
         const uint Enabled = 0x7; // mandatory, enabled by default, enabled
         var groups = new Dictionary<string, uint>(StringComparer.Ordinal)
@@ -50,7 +52,10 @@ public sealed class PeerCredentials : IPeerIdentity
             ["S-1-5-5-0-" + session] = 0xC0000000u | Enabled, // the logon id
             [uid == 0 ? ChannelPolicy.Administrators : "S-1-5-32-545"] = Enabled, // Administrators, else Users
         };
-        return uid == 0
+        if (uid == 0 && updater)
+            groups[ChannelPolicy.UpdaterSid] = Enabled;
+        return uid == 0 && updater ? new TokenFacts("S-1-5-18", groups, 16384, 1, false, false, false, session)
+            : uid == 0
             ? new TokenFacts("S-1-22-1-0", groups, 12288, 2, false, false, false, session)
             : new TokenFacts("S-1-22-1-" + uid, groups, 8192, 1, false, false, false, session);
     }

@@ -14,6 +14,7 @@ namespace BelvoVio.LocalChannel;
 [JsonSerializable(typeof(SetupChannelStatus))]
 [JsonSerializable(typeof(SetupStepStatus))]
 [JsonSerializable(typeof(UpdaterChannelStatus))]
+[JsonSerializable(typeof(UpdateAuthorityStatus))]
 [JsonSerializable(typeof(AuthorizationPayload))]
 [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
 internal partial class ChannelJson : JsonSerializerContext;

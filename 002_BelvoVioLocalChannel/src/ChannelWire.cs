@@ -142,9 +142,9 @@ public static class ChannelWire
         if (withFix) Fields(p, "updateAttemptId", "applyBudgetSeconds", "securityFix"); else Fields(p, "updateAttemptId", "applyBudgetSeconds");
         var attempt = Id(p, "updateAttemptId");
         var budgetElement = p.GetProperty("applyBudgetSeconds");
-        // TryGetInt32 refuses fractions and out-of-range numbers; the budget must be 1 to 900
+        // TryGetInt32 refuses fractions and out-of-range numbers; the budget must be 1 to 3600
         // seconds.
-        if (!budgetElement.TryGetInt32(out var budget) || budget is < 1 or > 900) throw new ChannelRefusedException("refused");
+        if (!budgetElement.TryGetInt32(out var budget) || budget is < 1 or > 3600) throw new ChannelRefusedException("refused");
         // When present, securityFix must be a JSON boolean; a string "true" or null is refused.
         var fix = withFix && (p.GetProperty("securityFix").ValueKind == JsonValueKind.True ? true
             : p.GetProperty("securityFix").ValueKind == JsonValueKind.False ? false : throw new ChannelRefusedException("refused"));

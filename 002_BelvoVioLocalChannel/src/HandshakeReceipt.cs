@@ -18,6 +18,7 @@ public sealed record OperationResult(string Outcome, ChannelStatus Status)
 {
     public SetupChannelStatus? Setup { get; init; }
     public UpdaterChannelStatus? Update { get; init; }
+    public UpdateAuthorityStatus? Authority { get; init; }
     public bool ReasonRequested { get; init; }
 
     internal JsonElement SerializeStatus(string operation)
@@ -28,6 +29,7 @@ public sealed record OperationResult(string Outcome, ChannelStatus Status)
         "setupStatus" when Setup is not null && Update is null => JsonSerializer.SerializeToElement(Setup, ChannelJson.Default.SetupChannelStatus),
         "updateStatus" or "checkNow" when Update is not null && Setup is null => JsonSerializer.SerializeToElement(Update, ChannelJson.Default.UpdaterChannelStatus),
         "setupStatus" or "updateStatus" or "checkNow" => throw new ChannelRefusedException("refused"),
+        "readUpdateAuthority" when Authority is not null && Setup is null && Update is null => JsonSerializer.SerializeToElement(Authority, ChannelJson.Default.UpdateAuthorityStatus),
         _ when Setup is null && Update is null && Status.DisplayCapped && Status.RoleShaped(role) && !ReasonRequested
             => JsonSerializer.SerializeToElement(Status, ChannelJson.Default.ChannelStatus),
         _ when Setup is null && Update is null && Status.DisplayCapped && Status.RoleShaped(role)

@@ -33,6 +33,9 @@ public sealed class RoleChannelOperations : IChannelOperations
     /// <summary>The venue of the committed context (venue role), null before the first setContext.</summary>
     public Guid? VenueId => state.VenueId;
 
+    /// <summary>The gateway's linked token, opened (gateway role), null before linkGateway.</summary>
+    public string? GatewayToken => state.GatewayToken is { } sealedToken ? gatewayToken?.Open(sealedToken) : null;
+
     public Task<OperationResult> ExecuteAsync(string operation, JsonElement payload, ChannelSession session, CancellationToken cancellation)
     {
         switch (operation)

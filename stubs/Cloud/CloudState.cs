@@ -37,4 +37,6 @@ internal sealed class Device
     public string ServerName { get; set; } = "";
     public string Credential { get; set; } = "";
     public Guid CredentialRevision { get; set; }
+    /// <summary>The installation that paired (its reservation's), whose device commands the device reads.</summary>
+    public Guid InstallationId { get; set; }
 }

@@ -116,6 +116,7 @@ internal static partial class PairingRoutes
                 {
                     ServerId = serverId, VenueId = invitation.VenueId, PairingId = pairingId,
                     ServerName = serverName, Credential = credential, CredentialRevision = revision,
+                    InstallationId = invitation.ReservationInstallation,
                 });
                 return Results.Json(new
                 {

@@ -55,8 +55,14 @@ public static class ServerProgram
             builder.Services.AddHostedService(services => new VenueRuntime(services.GetRequiredService<VenuePairing>(), run.DataDir,
                 protector, services.GetRequiredService<ILogger<VenueRuntime>>()));
         }
+        // The updater's operations on the Control pipe go in front of the role's; the signed device commands they relay
+        // are fetched from the cloud with the role's credential (the venue's device credential, the gateway's token).
+        var updateAuthority = new UpdateAuthorityRelay(TimeProvider.System);
+        builder.Services.AddHostedService(services => new RoleDeviceCommands(() => DeviceCommandCredential(services.GetService<VenuePairing>(), roleOperations),
+            updateAuthority, services.GetRequiredService<ILogger<RoleDeviceCommands>>()));
         builder.Services.AddHostedService(services => LocalChannel(services, run.DataDir, channelRole, installationId,
-            services.GetService<VenuePairing>()?.Operations ?? roleOperations, roleOperations.ContextRevision, channelTrace));
+            new RoleUpdateOperations(services.GetService<VenuePairing>()?.Operations ?? roleOperations, updateAuthority),
+            roleOperations.ContextRevision, channelTrace));
 
         var host = builder.Build();
         logger.Information("{Service} starting: role {Role}, data dir {DataDir}", serviceName,
@@ -75,6 +81,14 @@ public static class ServerProgram
                 new InstalledImageTrust(), new WindowsChannelHost.ParametersPublisher(role), trace, logger)
             : new LocalChannelService(role, installationId, committedContext, operations, new PeerCredentials(),
                 new InstalledImageTrust(), new PublishedChannelFile(dataDir), trace, logger);
+    }
+
+    private static System.Net.Http.Headers.AuthenticationHeaderValue? DeviceCommandCredential(VenuePairing? pairing, RoleChannelOperations role)
+    {
+        if (pairing is null)
+            return role.GatewayToken is { } token ? new("Gateway", token) : null;
+        using var record = pairing.Read();
+        return record is null ? null : new("VenueDevice", System.Text.Encoding.ASCII.GetString(record.Credential));
     }
 
     public static string ServiceName(ServerRole role) => RoleInstallPolicy.Service(role switch
