@@ -1,5 +1,6 @@
 using BelvoVio.Server.Installation;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace BelvoVio.Updater;
 
@@ -33,5 +34,27 @@ public static class UpdaterComposition
             services.GetRequiredService<IUpdaterCloudTime>(), services.GetRequiredService<EngineUpdates>(),
             services.GetRequiredService<AppSlotManager>(), LocalInstallation.Id(run.RoleDataDir)));
         services.AddHostedService<CommandPullService>();
+        // Until the engine and app slot platforms are composed, everything that needs them refuses.
+        services.TryAddSingleton<IEnginePlatform, Uncomposed>();
+        services.TryAddSingleton<IAppSlotPlatform, Uncomposed>();
+    }
+
+    private sealed class Uncomposed : IEnginePlatform, IAppSlotPlatform
+    {
+        private static UpdateRefused Refused => new("incompatible");
+        public EngineState Read() => throw Refused;
+        public void Commit(EngineState state) => throw Refused;
+        public Task CaptureVerifiedPredecessorAsync(CancellationToken ct) => throw Refused;
+        public Task StopAndWaitForExitAsync(CancellationToken ct) => throw Refused;
+        public Task SwapAdmittedAsync(Server.Core.Security.VerifiedVenueRelease release, CancellationToken ct) => throw Refused;
+        public Task StartAndVerifyAsync(CancellationToken ct) => throw Refused;
+        public Task RestoreVerifiedPredecessorAsync(string version, string hash, CancellationToken ct) => throw Refused;
+        public Task<EngineHealth> HealthAsync(CancellationToken ct) => throw Refused;
+        public string CurrentHash => throw Refused;
+        public bool HasProcesses(string version) => throw Refused;
+        public void SetUsersExecute(string version, bool enabled) => throw Refused;
+        public void DeleteVerifiedDirectory(string version, string inventorySha256) => throw Refused;
+        public void PopulateNew(VerifiedAppInventory inventory) => throw Refused;
+        public void Commit(AppSlots state) => throw Refused;
     }
 }

@@ -34,6 +34,8 @@ public sealed class CloudFixture : IAsyncLifetime
             throw new InvalidOperationException("Build the tests pointed at the cloud stand-in: -p:ApiOrigin=https://127.0.0.1:8443");
         Directory.CreateDirectory(StateDirectory);
         File.Copy(Path.Combine(CloudApp.DefaultStateDirectory, "ca.pfx"), Path.Combine(StateDirectory, "ca.pfx"));
+        // The device-command key the updater was built to trust.
+        File.Copy(Path.Combine(CloudApp.DefaultStateDirectory, SigningKeys.DeviceCommandFile), Path.Combine(StateDirectory, SigningKeys.DeviceCommandFile));
         app = CloudApp.Build(StateDirectory, origin);
         await app.StartAsync();
     }
