@@ -16,10 +16,13 @@ public sealed class VerifiedAppInventory
     public InventoryBinary Engine { get; }
     public InventoryBinary Updater { get; }
     public IReadOnlyList<InventoryFile> Files { get; }
+    /// <summary>The signed payload itself (its SHA-256 is Sha256), as the cache keeps it.</summary>
+    internal byte[] Payload { get; }
 
     internal VerifiedAppInventory(string version, string sha256, InventoryBinary engine,
-        InventoryBinary updater, IReadOnlyList<InventoryFile> files)
+        InventoryBinary updater, IReadOnlyList<InventoryFile> files, byte[]? payload = null)
     {
+        Payload = payload ?? [];
         Version = version;
         Sha256 = sha256;
         Engine = engine;
