@@ -20,7 +20,7 @@ public sealed partial class AppInventoryFeed(DownloadsOrigin origin, SignedDocum
     private static partial Regex PathPattern();
 
     /// <summary>Takes the feed's cloud time (a first-hand answer with a Date), then reads and verifies the inventory.</summary>
-    public async Task<VerifiedAppInventory> ReadAsync(CancellationToken ct)
+    public async Task<VerifiedAppInventory?> ReadAsync(CancellationToken ct)
     {
         await origin.ReadAsync(ct);
         return Verify(await origin.ReadAsync(DownloadsOrigin.Feed, MaximumPayloadBytes * 2 + 1024, ct));

@@ -36,10 +36,10 @@ public sealed class UpdaterSlots(string dataDirectory, DownloadsOrigin origin, U
         if (sha256 != inventory.Updater.Sha256)
             return sha256;
         var slot = Path.Combine(folder, next);
-        File.Delete(slot + ".version");
         if (Directory.Exists(slot))
             Directory.Delete(slot, recursive: true);
         Directory.CreateDirectory(slot);
+        File.Delete(slot + ".version");
         using (var unzip = new GZipStream(new MemoryStream(package), CompressionMode.Decompress))
             await TarFile.ExtractToDirectoryAsync(unzip, slot, overwriteFiles: false, ct);
         File.WriteAllText(slot + ".version", inventory.Updater.Version);

@@ -15,7 +15,7 @@ internal static class CloudApp
             ? configured
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".belvovio-cloud");
 
-    internal static WebApplication Build(string stateDirectory, string url, string? salesDirectory = null)
+    internal static WebApplication Build(string stateDirectory, string url, string? salesDirectory = null, string? releasesDirectory = null)
     {
         var ca = CloudCa.Open(stateDirectory);
         var state = new CloudState(stateDirectory);
@@ -43,6 +43,7 @@ internal static class CloudApp
         var catalog = SyncRoutes.Map(app, state, stateDirectory, salesDirectory ?? Path.Combine(stateDirectory, "sales"));
         VenueAuthorityRoutes.Map(app, state, ca, stateDirectory, catalog.Assigned);
         TelemetryRoutes.Map(app, state, stateDirectory, catalog.Lots);
+        ReleaseRoutes.Map(app, stateDirectory, releasesDirectory ?? Path.Combine(stateDirectory, "releases"));
         return app;
     }
 }

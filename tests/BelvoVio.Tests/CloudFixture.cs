@@ -34,6 +34,9 @@ public sealed class CloudFixture : IAsyncLifetime
             throw new InvalidOperationException("Build the tests pointed at the cloud stand-in: -p:ApiOrigin=https://127.0.0.1:8443");
         Directory.CreateDirectory(StateDirectory);
         File.Copy(Path.Combine(CloudApp.DefaultStateDirectory, "ca.pfx"), Path.Combine(StateDirectory, "ca.pfx"));
+        // The signing keys whose public halves the build compiled in.
+        foreach (var key in new[] { SigningKeys.DeviceCommandFile, SigningKeys.AppInventoryFile, SigningKeys.ReleaseFile })
+            File.Copy(Path.Combine(CloudApp.DefaultStateDirectory, key), Path.Combine(StateDirectory, key));
         app = CloudApp.Build(StateDirectory, origin);
         await app.StartAsync();
     }
