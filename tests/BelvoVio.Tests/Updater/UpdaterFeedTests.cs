@@ -57,7 +57,10 @@ public sealed class UpdaterFeedTests(CloudFixture cloud) : IDisposable
         // A file changed in the releases folder after it was published.
         Release("1.1.0", "app.bin", "lib/core.dll");
         var tampered = (await feed.ReadAsync(default))!;
-        File.AppendAllText(Path.Combine(cloud.StateDirectory, "releases", "app", "1.1.0", "lib", "core.dll"), "x");
+        var core = Path.Combine(cloud.StateDirectory, "releases", "app", "1.1.0", "lib", "core.dll");
+        var bytes = File.ReadAllBytes(core);
+        bytes[0] ^= 0xff;
+        File.WriteAllBytes(core, bytes);
         await Refused(tampered);
 
         // A published file no longer there.
