@@ -43,7 +43,7 @@ internal static partial class ReleaseRoutes
         var releaseKey = SigningKeys.Open(stateDirectory, SigningKeys.ReleaseFile);
         var root = Path.GetFullPath(releasesDirectory);
 
-        app.MapMethods(FeedPath, ["GET", "HEAD"], () =>
+        app.MapGet(FeedPath, () =>
         {
             var payload = published.Change(data => Inventory(Publish(data, root)));
             if (payload is null) return Results.NotFound();
