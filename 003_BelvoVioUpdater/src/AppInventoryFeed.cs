@@ -19,12 +19,13 @@ public sealed partial class AppInventoryFeed(DownloadsOrigin origin, SignedDocum
     [GeneratedRegex(@"\A[A-Za-z0-9_][A-Za-z0-9._-]{0,127}(/[A-Za-z0-9_][A-Za-z0-9._-]{0,127}){0,15}\z")]
     private static partial Regex PathPattern();
 
-    /// <summary>The inventory the last read verified.</summary>
+    /// <summary>The inventory the last read verified; null when it was refused.</summary>
     public VerifiedAppInventory? Latest { get; private set; }
 
     /// <summary>Takes the feed's cloud time (a first-hand answer with a Date), then reads and verifies the inventory.</summary>
     public async Task<VerifiedAppInventory?> ReadAsync(CancellationToken ct)
     {
+        Latest = null;
         await origin.ReadAsync(ct);
         return Latest = Verify(await origin.ReadAsync(DownloadsOrigin.Feed, MaximumPayloadBytes * 2 + 1024, ct));
     }
