@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 
 namespace BelvoVio.LocalChannel;
 
-/// <summary>Serves the role's App and Control pipes. Each connection is counted by the authority,
+/// <summary>Serves the role's App and Control pipes (or the updater's own Updater pipe). Each connection is counted by the authority,
 /// its peer is classified from the OS facts of the client process, and its session is run frame by
 /// frame until it closes. Refusals go to the closed-token trace.</summary>
 public sealed class LocalChannelService : BackgroundService
@@ -20,10 +20,13 @@ public sealed class LocalChannelService : BackgroundService
     private readonly IChannelPublisher publisher;
     private readonly DeferredClosedTrace trace;
     private readonly ILogger logger;
+    private readonly PipeKind[] kinds;
 
     public LocalChannelService(ChannelRole role, Guid installationId, Guid committedContext, IChannelOperations operations,
-        IPeerIdentity peers, IInstalledImageTrust trust, IChannelPublisher publisher, DeferredClosedTrace trace, ILogger<LocalChannelService> logger)
+        IPeerIdentity peers, IInstalledImageTrust trust, IChannelPublisher publisher, DeferredClosedTrace trace, ILogger<LocalChannelService> logger,
+        params PipeKind[] kinds)
     {
+        this.kinds = kinds.Length > 0 ? kinds : [PipeKind.App, PipeKind.Control];
         this.role = role;
         authority = new ChannelAuthority(installationId, TimeProvider.System);
         this.committedContext = committedContext;
@@ -45,12 +48,11 @@ public sealed class LocalChannelService : BackgroundService
         // The context kept from an earlier run is committed again, so approvals bind to it.
         if (committedContext != Guid.Empty)
             authority.ChangeContext(committedContext);
-        channels = new[] { PipeKind.App, PipeKind.Control }.ToDictionary(kind => kind, kind => new PublishedChannel(
+        channels = kinds.ToDictionary(kind => kind, kind => new PublishedChannel(
             RoleInstallPolicy.Channel.LocalNamePrefix + role + "." + kind + "." + Guid.NewGuid().ToString("N"), authority.InstallationId));
         first = channels.ToDictionary(channel => channel.Key, channel => Create(channel.Value.Name, channel.Key));
         publisher.Publish(channels);
-        logger.LogInformation("Local channel serving App pipe {App} and Control pipe {Control}",
-            channels[PipeKind.App].Name, channels[PipeKind.Control].Name);
+        logger.LogInformation("Local channel serving {Pipes}", string.Join(", ", channels.Select(c => c.Key + " pipe " + c.Value.Name)));
         return base.StartAsync(cancellationToken);
     }
 
@@ -84,14 +86,14 @@ public sealed class LocalChannelService : BackgroundService
     }
 
     // The pipe's access: on Windows its ChannelPolicy ACL; elsewhere the socket's file mode, the App
-    // pipe open to every local user and the Control pipe to the service's own user.
+    // and Updater pipes open to every local user and the Control pipe to the service's own user.
     private NamedPipeServerStream Create(string name, PipeKind kind)
     {
         if (OperatingSystem.IsWindows())
             return WindowsChannelHost.CreatePipe(name, ChannelPolicy.PipeSddl(role, kind));
         var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        File.SetUnixFileMode(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + name), kind == PipeKind.App
+        File.SetUnixFileMode(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + name), kind != PipeKind.Control
             ? UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.GroupWrite | UnixFileMode.OtherRead | UnixFileMode.OtherWrite
             : UnixFileMode.UserRead | UnixFileMode.UserWrite);
         return pipe;
@@ -141,7 +143,8 @@ public sealed class LocalChannelService : BackgroundService
         }
     }
 
-    // The App pipe admits an App; the Control pipe the updater or an elevated administrator. Every
+    // The App pipe admits an App; the Control pipe the updater or an elevated administrator; the
+    // Updater pipe the App's launcher (a medium App token on the launcher's trusted image) or an App. Every
     // peer's process must have been created before it connected; unreadable facts admit no one.
     private (ProcessFacts, PeerKind)? Admit(NamedPipeServerStream pipe, PipeKind kind, long connectedAt)
     {
@@ -154,6 +157,8 @@ public sealed class LocalChannelService : BackgroundService
                 PipeKind.App when PeerPolicy.App(facts, trust) => PeerKind.App,
                 PipeKind.Control when facts.Token.Updater && trust.Verify(facts, PeerKind.Updater) => PeerKind.Updater,
                 PipeKind.Control when facts.Token.ElevatedAdmin => PeerKind.Admin,
+                PipeKind.Updater when facts.Token.MediumApp && trust.Verify(facts, PeerKind.Launcher) => PeerKind.Launcher,
+                PipeKind.Updater when PeerPolicy.App(facts, trust) => PeerKind.App,
                 _ => null
             };
             return peer is { } admitted ? (facts, admitted) : null;

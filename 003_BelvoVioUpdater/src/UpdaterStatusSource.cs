@@ -1,0 +1,73 @@
+namespace BelvoVio.Updater;
+
+/// <summary>
+/// The updater's UpdateStatus, as the pipe and the heartbeat report it: the installed app (its slots)
+/// and engine (its state), the updater's own version, the versions the cache holds verified, then the
+/// pending update and the engine's service fields. A hold from the cloud shows as state "held" (reason
+/// "operatorHold"); otherwise the state is the engine's phase and the reason its held reason.
+/// </summary>
+public sealed class UpdaterStatusSource(ICommandLedger ledger, IEnginePlatform engine, EngineUpdates engines,
+    Func<AppSlots?> appSlots, Func<string> updaterVersion, Func<VerifiedAppInventory?> offered,
+    Func<DateTimeOffset, PendingUpdateStatus?> pending, IUpdaterCloudTime cloudTime, IBootClock clock)
+{
+    public async Task<UpdateStatus> ReadAsync(CancellationToken ct)
+    {
+        var cloudUtc = await CloudUtcAsync(ct);
+        var state = engine.Read();
+        var inventory = offered();
+        var held = ledger.Read().Held;
+        return new UpdateStatus(appSlots()?.Current!, inventory?.Version!, state.RunningVersion, updaterVersion(),
+                inventory?.Engine.Version!, held ? "held" : state.Phase, held ? "operatorHold" : state.HeldReason,
+                null, cloudUtc ?? DateTimeOffset.UtcNow)
+            .WithServiceFields(engines.StatusFields(cloudUtc), cloudUtc is { } utc ? pending(utc) : null);
+    }
+
+    // Cloud time carried to now on the boot clock; none when the feed's origin cannot be read.
+    private async Task<DateTimeOffset?> CloudUtcAsync(CancellationToken ct)
+    {
+        try
+        {
+            var sample = await cloudTime.ReadAsync(ct);
+            var now = clock.Milliseconds;
+            return sample.BootId == clock.BootId && now >= sample.ReceivedAt ? sample.Utc.AddMilliseconds(now - sample.ReceivedAt) : null;
+        }
+        catch (Exception failure) when (failure is HttpRequestException or UpdateRefused or TaskCanceledException && !ct.IsCancellationRequested)
+        {
+            return null;
+        }
+    }
+}
+
+/// <summary>
+/// The launcher's reports of app starts and failed starts, counted per app version over the last
+/// WindowMinutes for the heartbeat.
+/// </summary>
+public sealed class AppStartCounter(TimeProvider time)
+{
+    public const int WindowMinutes = 60;
+    private readonly Dictionary<string, List<(DateTimeOffset At, bool Failed)>> seen = new(StringComparer.Ordinal);
+    private string? latest;
+
+    public void Record(string version, bool failed)
+    {
+        lock (seen)
+        {
+            (seen.TryGetValue(Versions.App(version), out var events) ? events : seen[version] = []).Add((time.GetUtcNow(), failed));
+            latest = version;
+        }
+    }
+
+    /// <summary>The counts of the version the launcher last reported, else of the given current version.</summary>
+    public AppStartReport Report(string? current)
+    {
+        lock (seen)
+        {
+            var version = latest ?? current ?? "0.0.0";
+            var since = time.GetUtcNow().AddMinutes(-WindowMinutes);
+            foreach (var events in seen.Values)
+                events.RemoveAll(e => e.At < since);
+            var counted = seen.GetValueOrDefault(version) ?? [];
+            return new AppStartReport(version, counted.Count(e => e.Failed), counted.Count(e => !e.Failed), WindowMinutes);
+        }
+    }
+}
