@@ -43,6 +43,7 @@ internal static class CloudApp
         var catalog = SyncRoutes.Map(app, state, stateDirectory, salesDirectory ?? Path.Combine(stateDirectory, "sales"));
         VenueAuthorityRoutes.Map(app, state, ca, stateDirectory, catalog.Assigned);
         TelemetryRoutes.Map(app, state, stateDirectory, catalog.Lots);
+        UpdaterHeartbeatRoutes.Map(app, state, stateDirectory);
         return app;
     }
 }
