@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 
 namespace BelvoVio.LocalChannel;
 
-/// <summary>Serves the role's App and Control pipes (or the updater's own Updater pipe). Each connection is counted by the authority,
+/// <summary>Serves the role's App and Control pipes. Each connection is counted by the authority,
 /// its peer is classified from the OS facts of the client process, and its session is run frame by
 /// frame until it closes. Refusals go to the closed-token trace.</summary>
 public sealed class LocalChannelService : BackgroundService
@@ -20,6 +20,7 @@ public sealed class LocalChannelService : BackgroundService
     private readonly IChannelPublisher publisher;
     private readonly DeferredClosedTrace trace;
     private readonly ILogger logger;
+    // The pipes served: the role's App and Control pipes unless others are given (the updater's Updater pipe).
     private readonly PipeKind[] kinds;
 
     public LocalChannelService(ChannelRole role, Guid installationId, Guid committedContext, IChannelOperations operations,
@@ -86,7 +87,7 @@ public sealed class LocalChannelService : BackgroundService
     }
 
     // The pipe's access: on Windows its ChannelPolicy ACL; elsewhere the socket's file mode, the App
-    // and Updater pipes open to every local user and the Control pipe to the service's own user.
+    // pipe open to every local user and the Control pipe to the service's own user.
     private NamedPipeServerStream Create(string name, PipeKind kind)
     {
         if (OperatingSystem.IsWindows())
@@ -143,8 +144,7 @@ public sealed class LocalChannelService : BackgroundService
         }
     }
 
-    // The App pipe admits an App; the Control pipe the updater or an elevated administrator; the
-    // Updater pipe the App's launcher (a medium App token on the launcher's trusted image) or an App. Every
+    // The App pipe admits an App; the Control pipe the updater or an elevated administrator. Every
     // peer's process must have been created before it connected; unreadable facts admit no one.
     private (ProcessFacts, PeerKind)? Admit(NamedPipeServerStream pipe, PipeKind kind, long connectedAt)
     {
@@ -157,6 +157,8 @@ public sealed class LocalChannelService : BackgroundService
                 PipeKind.App when PeerPolicy.App(facts, trust) => PeerKind.App,
                 PipeKind.Control when facts.Token.Updater && trust.Verify(facts, PeerKind.Updater) => PeerKind.Updater,
                 PipeKind.Control when facts.Token.ElevatedAdmin => PeerKind.Admin,
+                // The updater's own pipe (open to every local user as the App pipe is): the App's launcher, a
+                // medium App token on the launcher's trusted image, or an App.
                 PipeKind.Updater when facts.Token.MediumApp && trust.Verify(facts, PeerKind.Launcher) => PeerKind.Launcher,
                 PipeKind.Updater when PeerPolicy.App(facts, trust) => PeerKind.App,
                 _ => null
