@@ -7,16 +7,17 @@ namespace BelvoVio.Updater;
 /// "operatorHold"); otherwise the state is the engine's phase and the reason its held reason.
 /// </summary>
 public sealed class UpdaterStatusSource(ICommandLedger ledger, IEnginePlatform engine, EngineUpdates engines,
-    Func<AppSlots?> appSlots, Func<string> updaterVersion, Func<VerifiedAppInventory?> offered,
+    Func<AppSlots?> appSlots, IUpdaterSlots updater, AppInventoryFeed feed, IUpdateCache cache,
     Func<DateTimeOffset, PendingUpdateStatus?> pending, IUpdaterCloudTime cloudTime, IBootClock clock)
 {
     public async Task<UpdateStatus> ReadAsync(CancellationToken ct)
     {
         var cloudUtc = await CloudUtcAsync(ct);
         var state = engine.Read();
-        var inventory = offered();
+        // Offered: the inventory the feed last verified, once the cache holds its files verified.
+        var inventory = feed.Latest is { } latest && await cache.HasVerifiedAsync(latest.Version, latest.Sha256, ct) ? latest : null;
         var held = ledger.Read().Held;
-        return new UpdateStatus(appSlots()?.Current!, inventory?.Version!, state.RunningVersion, updaterVersion(),
+        return new UpdateStatus(appSlots()?.Current!, inventory?.Version!, state.RunningVersion, updater.CurrentVersion,
                 inventory?.Engine.Version!, held ? "held" : state.Phase, held ? "operatorHold" : state.HeldReason,
                 null, cloudUtc ?? DateTimeOffset.UtcNow)
             .WithServiceFields(engines.StatusFields(cloudUtc), cloudUtc is { } utc ? pending(utc) : null);
