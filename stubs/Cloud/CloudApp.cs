@@ -44,6 +44,7 @@ internal static class CloudApp
         VenueAuthorityRoutes.Map(app, state, ca, stateDirectory, catalog.Assigned);
         TelemetryRoutes.Map(app, state, stateDirectory, catalog.Lots);
         ReleaseRoutes.Map(app, stateDirectory, releasesDirectory ?? Path.Combine(stateDirectory, "releases"));
+        DeviceCommandRoutes.Map(app, state, stateDirectory);
         UpdaterHeartbeatRoutes.Map(app, state, stateDirectory);
         return app;
     }
