@@ -16,8 +16,9 @@ public sealed record EngineJournal(string Operation, string Version, string Sha2
 /// <see cref="EngineState"/>), <c>journal.json</c> (a swap in progress), <c>current/</c> (the engine
 /// the role runs from), <c>predecessor/</c> (a verified copy of the engine before the last swap) and
 /// <c>packages/</c> (verified release packages, <c>&lt;version&gt;-&lt;sha256&gt;.tar.gz</c>). A tree's
-/// hash is the SHA-256 of its files' relative paths and hashes in ordinal order; its version is the
-/// product version of its BelvoVio.Server.dll.
+/// hash is the SHA-256 of its files' relative paths and hashes in ordinal order. The first state takes
+/// the installed engine's version from the product version of its BelvoVio.Server.dll; later ones
+/// name the signed release swapped in.
 /// </summary>
 public sealed class EngineInstall(string dataDirectory)
 {
@@ -88,15 +89,13 @@ public sealed class EngineInstall(string dataDirectory)
         await using (var file = File.OpenRead(package))
         await using (var unzipped = new GZipStream(file, CompressionMode.Decompress))
             await TarFile.ExtractToDirectoryAsync(unzipped, Incoming, overwriteFiles: false, ct);
-        if (VersionOf(Incoming) != version)
-            throw new UpdateRefused("trustRefused");
         Finish(new EngineJournal("swap", version, release.Sha256));
     }
 
-    /// <summary>Swaps predecessor/ back into current/ once its version and hash are the ones recorded.</summary>
+    /// <summary>Swaps predecessor/ back into current/ once its hash is the one recorded.</summary>
     public Task RestoreVerifiedPredecessorAsync(string version, string hash, CancellationToken ct)
     {
-        if (VersionOf(Predecessor) != version || TreeHash(Predecessor) != hash)
+        if (TreeHash(Predecessor) != hash)
             throw new UpdateRefused("recoveryFailed");
         DeleteTree(Incoming);
         CopyTree(Predecessor, Incoming, ct);
