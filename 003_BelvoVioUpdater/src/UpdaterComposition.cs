@@ -34,6 +34,7 @@ public static class UpdaterComposition
             services.GetRequiredService<IUpdaterCloudTime>(), services.GetRequiredService<EngineUpdates>(),
             services.GetRequiredService<AppSlotManager>(), LocalInstallation.Id(run.RoleDataDir)));
         services.AddHostedService<CommandPullService>();
+        UpdaterPipeComposition.Compose(services, run);
         // Until the engine and app slot platforms are composed, everything that needs them refuses.
         services.TryAddSingleton<IEnginePlatform, Uncomposed>();
         services.TryAddSingleton<IAppSlotPlatform, Uncomposed>();

@@ -6,11 +6,12 @@ using BelvoVio.Updater;
 namespace BelvoVio.Cloud;
 
 /// <summary>
-/// `POST /api/updater/heartbeat` (the role's device credential): a ForkRequest whose body is an
+/// `POST /api/updater/heartbeat` (the venue role's device credential, as its installation's device commands
+/// are read): a ForkRequest whose body is an
 /// UpdateHeartbeatV2, accepted by the updater's own ForkGuardCloud under the device's enrollment epoch
 /// with the HMAC key `forkguard.key` of the state folder; the ForkAck is the answer. Each installation's
 /// fork state and last accepted heartbeat are kept in `updater-heartbeats.json` and read back on
-/// `GET /operator/updater/heartbeats[?installationId=…|serverId=…]`.
+/// `GET /operator/updater/heartbeats[?installationId=…]`.
 /// </summary>
 internal static class UpdaterHeartbeatRoutes
 {
@@ -21,7 +22,7 @@ internal static class UpdaterHeartbeatRoutes
 
         app.MapPost("/api/updater/heartbeat", async (HttpRequest http) =>
         {
-            if (DeviceAuth.Find(state, http) is not { } device) return Results.Unauthorized();
+            if (DeviceAuth.Find(state, http) is not { } device || device.InstallationId == Guid.Empty) return Results.Unauthorized();
             ForkRequest request;
             JsonElement heartbeat;
             try
@@ -35,12 +36,10 @@ internal static class UpdaterHeartbeatRoutes
             {
                 return Results.Json(new { error = "updater_heartbeat_invalid" }, statusCode: StatusCodes.Status400BadRequest);
             }
-            var installation = state.Read(data => data.Invitations.FirstOrDefault(i => i.PairingId == device.PairingId)?.ReservationInstallation);
             return store.Change(records =>
             {
-                var record = records.FirstOrDefault(r => r.ServerId == device.ServerId);
-                if (record is null) records.Add(record = new UpdaterHeartbeatRecord { ServerId = device.ServerId });
-                record.InstallationId = installation;
+                var record = records.FirstOrDefault(r => r.InstallationId == device.InstallationId);
+                if (record is null) records.Add(record = new UpdaterHeartbeatRecord { InstallationId = device.InstallationId });
                 // A new enrollment starts a new chain.
                 if (record.Epoch != device.CredentialRevision)
                     (record.Epoch, record.Fork) = (device.CredentialRevision, new ForkCloudState(0, null!, [], false));
@@ -58,9 +57,8 @@ internal static class UpdaterHeartbeatRoutes
             });
         });
 
-        app.MapGet("/operator/updater/heartbeats", (Guid? installationId, Guid? serverId) => store.Read(records => Results.Json(records
-            .Where(r => (installationId is null || r.InstallationId == installationId) && (serverId is null || r.ServerId == serverId))
-            .ToArray())));
+        app.MapGet("/operator/updater/heartbeats", (Guid? installationId) => store.Read(records => Results.Json(records
+            .Where(r => installationId is null || r.InstallationId == installationId).ToArray())));
     }
 
     // 32 random bytes, created once in the state folder, owner-only.
@@ -79,8 +77,7 @@ internal static class UpdaterHeartbeatRoutes
 
 internal sealed class UpdaterHeartbeatRecord
 {
-    public Guid ServerId { get; set; }
-    public Guid? InstallationId { get; set; }
+    public Guid InstallationId { get; set; }
     public Guid Epoch { get; set; }
     public ForkCloudState Fork { get; set; } = new(0, null!, [], false);
     public string? LastAck { get; set; }
