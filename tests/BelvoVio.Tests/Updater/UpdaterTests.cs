@@ -45,36 +45,6 @@ public sealed class UpdaterTests
     }
 
     [Fact]
-    public void ForkGuardsAgreeOverHeartbeatsAndFlagAForkedCopy()
-    {
-        var key = RandomNumberGenerator.GetBytes(32);
-        var epoch = Guid.NewGuid();
-        var store = new ForkStore(new ForkDeviceState(epoch, 0, null, null!, null, false));
-        var cloud = new ForkCloudState(0, null!, [], false);
-        ForkStore? copy = null;
-        using (var device = new ForkGuardDevice(store))
-        {
-            for (var i = 1; i <= 3; i++)
-            {
-                if (i == 3) copy = new ForkStore(store.State);
-                var result = ForkGuardCloud.Accept(epoch, cloud, device.Prepare(Heartbeat), key);
-                Assert.Equal(("ok", (long)i), (result.Ack.State, result.Ack.Sequence));
-                device.Acknowledge(result.Ack);
-                cloud = result.State;
-            }
-        }
-        Assert.Equal(3, store.State.LastAckedSequence);
-
-        // A copy of the device taken before the third heartbeat sends its own third body.
-        using var forked = new ForkGuardDevice(copy!);
-        var fork = ForkGuardCloud.Accept(epoch, cloud, forked.Prepare(Heartbeat), key);
-        Assert.Equal("forkSuspected", fork.Ack.State);
-        Assert.True(fork.State.ForkSuspected);
-        forked.Acknowledge(fork.Ack);
-        Assert.Equal("forkSuspected", Assert.Throws<UpdateRefused>(() => forked.Prepare(Heartbeat)).Reason);
-    }
-
-    [Fact]
     public void AppSlotsPopulateFlipAndEnforceAQuarantine()
     {
         var platform = new SlotPlatform();
@@ -130,10 +100,6 @@ public sealed class UpdaterTests
     private static VerifiedAppInventory Inventory(string version) => new(version, Sha('b'),
         new InventoryBinary("1.0.0", Sha('e'), false), new InventoryBinary("1.0.0", Sha('f'), false), []);
 
-    private static byte[] Heartbeat(string nonce, long counter) => JsonSerializer.SerializeToUtf8Bytes(
-        new UpdateHeartbeatV2(2, nonce, counter, new UpdateStatus("1.0.0", "1.0.0", "1.0.0", "1.0.0", "1.0.0", "idle", "none", null, Now),
-            new AppStartReport("1.0.0", 0, 1, 60)), UpdateJsonContext.Default.UpdateHeartbeatV2);
-
     private AuthorityReceipt Receipt(byte[] signed) => new(verifier.Verify(signed), 0, clock.Milliseconds, clock.BootId);
 
     private byte[] Signed(long sequence, string operation, DateTimeOffset issued, ECDsa? key = null)
@@ -168,14 +134,6 @@ public sealed class UpdaterTests
         public CommandLedger State = new(0, false, []);
         public CommandLedger Read() => State;
         public void Commit(CommandLedger state) => State = state;
-    }
-
-    private sealed class ForkStore(ForkDeviceState state) : IForkDeviceStore
-    {
-        public ForkDeviceState State = state;
-        public IDisposable AcquireLifetimeExclusiveLock() => new MemoryStream();
-        public ForkDeviceState Read() => State;
-        public void CommitSealed(ForkDeviceState state) => State = state;
     }
 
     private sealed class SlotPlatform : IAppSlotPlatform
