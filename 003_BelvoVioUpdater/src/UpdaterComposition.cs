@@ -8,7 +8,7 @@ namespace BelvoVio.Updater;
 /// The updater's services, one registration a line: the boot clock, cloud time from the update
 /// feed, the compiled trust keys and the command verifier, the ledger and its dispatcher, the update
 /// lease, the role's Control pipe, the engine and app updates, the coordinator for the role's
-/// installation, and the loops that run them.
+/// installation, the feed with its download cache and the updater's own slots, and the loops that run them.
 /// </summary>
 public static class UpdaterComposition
 {
@@ -34,6 +34,13 @@ public static class UpdaterComposition
             services.GetRequiredService<IUpdaterCloudTime>(), services.GetRequiredService<EngineUpdates>(),
             services.GetRequiredService<AppSlotManager>(), LocalInstallation.Id(run.RoleDataDir)));
         services.AddHostedService<CommandPullService>();
+        services.AddSingleton(services => new AppInventoryFeed(services.GetRequiredService<DownloadsOrigin>(), services.GetRequiredService<SignedDocuments>()));
+        services.AddSingleton(services => new UpdateCache(run.DataDir, services.GetRequiredService<DownloadsOrigin>()));
+        services.AddSingleton(services => new UpdateChecks(services.GetRequiredService<IBootClock>(),
+            services.GetRequiredService<AppInventoryFeed>().ReadAsync, services.GetRequiredService<UpdateCache>()));
+        services.AddSingleton(services => new UpdaterSlots(run.DataDir, services.GetRequiredService<DownloadsOrigin>(),
+            new UpdaterServiceRecord(run.DataDir), AppContext.BaseDirectory));
+        services.AddHostedService<UpdateFeedService>();
         UpdaterPipeComposition.Compose(services, run);
         // Until the engine and app slot platforms are composed, everything that needs them refuses.
         services.TryAddSingleton<IEnginePlatform, Uncomposed>();

@@ -18,15 +18,6 @@ public static class UpdaterPipeComposition
     public static void Compose(IServiceCollection services, UpdaterRunArguments run)
     {
         var role = Enum.Parse<ChannelRole>(run.Role.ToString());
-        // The feed, cache and slots the status reads, unless the feed's own composition gave them.
-        services.TryAddSingleton(services => new AppInventoryFeed(services.GetRequiredService<DownloadsOrigin>(), services.GetRequiredService<SignedDocuments>()));
-        services.TryAddSingleton(services => new UpdateCache(run.DataDir, services.GetRequiredService<DownloadsOrigin>()));
-        services.TryAddSingleton<IUpdateCache>(services => services.GetRequiredService<UpdateCache>());
-        services.TryAddSingleton(services => new UpdaterSlots(run.DataDir, services.GetRequiredService<DownloadsOrigin>(),
-            new UpdaterServiceRecord(run.DataDir), AppContext.BaseDirectory));
-        services.TryAddSingleton<IUpdaterSlots>(services => services.GetRequiredService<UpdaterSlots>());
-        services.TryAddSingleton(services => new UpdateChecks(services.GetRequiredService<IBootClock>(),
-            services.GetRequiredService<AppInventoryFeed>().ReadAsync, services.GetRequiredService<IUpdateCache>()));
         // The pipe's OS side: the Windows facilities on Windows, their stand-ins elsewhere.
         services.TryAddSingleton<IPeerIdentity>(_ => OperatingSystem.IsWindows() ? new WindowsChannelHost.PeerIdentity() : new PeerCredentials());
         services.TryAddSingleton<IInstalledImageTrust, InstalledImageTrust>();
@@ -34,7 +25,7 @@ public static class UpdaterPipeComposition
         services.AddSingleton(_ => new AppStartCounter(TimeProvider.System));
         services.AddSingleton(services => new UpdaterStatusSource(services.GetRequiredService<ICommandLedger>(),
             services.GetRequiredService<IEnginePlatform>(), services.GetRequiredService<EngineUpdates>(), () => null,
-            services.GetRequiredService<IUpdaterSlots>(), services.GetRequiredService<AppInventoryFeed>(), services.GetRequiredService<IUpdateCache>(),
+            services.GetRequiredService<UpdaterSlots>(), services.GetRequiredService<AppInventoryFeed>(), services.GetRequiredService<UpdateCache>(),
             _ => null, services.GetRequiredService<IUpdaterCloudTime>(), services.GetRequiredService<IBootClock>()));
         services.AddSingleton(services => new UpdaterChannelOperations(role, services.GetRequiredService<IPeerIdentity>(),
             services.GetRequiredService<IInstalledImageTrust>(), services.GetRequiredService<UpdaterStatusSource>(),

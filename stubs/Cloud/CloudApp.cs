@@ -43,8 +43,8 @@ internal static class CloudApp
         var catalog = SyncRoutes.Map(app, state, stateDirectory, salesDirectory ?? Path.Combine(stateDirectory, "sales"));
         VenueAuthorityRoutes.Map(app, state, ca, stateDirectory, catalog.Assigned);
         TelemetryRoutes.Map(app, state, stateDirectory, catalog.Lots);
-        ReleaseRoutes.Map(app, stateDirectory, releasesDirectory ?? Path.Combine(stateDirectory, "releases"));
         DeviceCommandRoutes.Map(app, state, stateDirectory);
+        ReleaseRoutes.Map(app, stateDirectory, releasesDirectory ?? Path.Combine(stateDirectory, "releases"));
         UpdaterHeartbeatRoutes.Map(app, state, stateDirectory);
         return app;
     }

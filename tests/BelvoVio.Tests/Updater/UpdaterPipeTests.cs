@@ -39,7 +39,7 @@ public sealed class UpdaterPipeTests(CloudFixture cloud) : IAsyncLifetime
 
         Release("2.0.0");
         Assert.Equal("ok", (await Send("checkNow", new { })).GetProperty("outcome").GetString());
-        var cache = updater!.GetRequiredService<IUpdateCache>();
+        var cache = updater!.GetRequiredService<UpdateCache>();
         var feed = updater!.GetRequiredService<AppInventoryFeed>();
         for (var i = 0; i < 100 && !(feed.Latest is { } latest && await cache.HasVerifiedAsync(latest.Version, latest.Sha256, default)); i++)
             await Task.Delay(100);
