@@ -1,6 +1,7 @@
 using BelvoVio.Server.Installation;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Logging;
 
 namespace BelvoVio.Updater;
 
@@ -23,7 +24,7 @@ public static class UpdaterComposition
         services.AddSingleton<ICommandLedger>(_ => new CommandLedgerFile(run.DataDir));
         services.AddSingleton(services => new CommandDispatcher(services.GetRequiredService<ICommandLedger>(),
             services.GetRequiredService<IBootClock>(), services.GetRequiredService<IUpdaterCloudTime>(), LocalInstallation.Id(run.RoleDataDir)));
-        services.AddSingleton<IUpdateTransaction>(_ => new UpdateTransaction());
+        services.AddSingleton<IUpdateTransaction>(services => new UpdateTransaction(appPresent: () => services.GetRequiredService<AppSlotFolders>().AppPresent));
         services.AddSingleton<IRoleUpdateControl>(_ => new RoleUpdateControl(run.Role, run.RoleDataDir));
         services.AddSingleton(services => new EngineUpdates(services.GetRequiredService<IEnginePlatform>(), services.GetRequiredService<IBootClock>(),
             services.GetRequiredService<IUpdaterCloudTime>(), services.GetService<IUpdaterApiProbe>(), services.GetRequiredService<IRoleUpdateControl>()));
@@ -33,28 +34,21 @@ public static class UpdaterComposition
             services.GetRequiredService<CommandDispatcher>(), services.GetRequiredService<ICommandLedger>(), services.GetRequiredService<IBootClock>(),
             services.GetRequiredService<IUpdaterCloudTime>(), services.GetRequiredService<EngineUpdates>(),
             services.GetRequiredService<AppSlotManager>(), LocalInstallation.Id(run.RoleDataDir)));
+        services.AddSingleton(_ => new EngineInstall(run.DataDir));
+        services.AddSingleton(services => new RoleServiceControl(run.Role.ToString().ToLowerInvariant(), run.RoleDataDir,
+            services.GetRequiredService<EngineInstall>().Current, services.GetRequiredService<ILogger<RoleServiceControl>>()));
+        services.AddSingleton<IEnginePlatform, EnginePlatform>();
+        services.AddSingleton<IUpdaterApiProbe, ApiOriginProbe>();
+        services.TryAddSingleton(services => new UpdateCache(run.DataDir, services.GetRequiredService<DownloadsOrigin>()));
+        services.AddSingleton(services => new AppSlotFolders(run.DataDir, services.GetRequiredService<UpdateCache>()));
+        services.AddSingleton<IAppSlotPlatform>(services => services.GetRequiredService<AppSlotFolders>());
+        services.AddSingleton<ReleasePlans>();
+        services.AddSingleton<ILegacyRetirementPort>(_ => new LegacyGatewayInstall(Path.Combine(run.DataDir, "legacy-gateway")));
+        services.AddSingleton<UpdateApplyPath>();
+        services.AddSingleton<IBootRecoveryPlatform>(services => new UpdaterBootRecovery(run.DataDir, services.GetRequiredService<EngineInstall>(),
+            services.GetRequiredService<RoleServiceControl>(), services.GetRequiredService<IBootClock>()));
+        services.AddHostedService<BootRecoveryService>();
         services.AddHostedService<CommandPullService>();
-        // Until the engine and app slot platforms are composed, everything that needs them refuses.
-        services.TryAddSingleton<IEnginePlatform, Uncomposed>();
-        services.TryAddSingleton<IAppSlotPlatform, Uncomposed>();
-    }
-
-    private sealed class Uncomposed : IEnginePlatform, IAppSlotPlatform
-    {
-        private static UpdateRefused Refused => new("incompatible");
-        public EngineState Read() => throw Refused;
-        public void Commit(EngineState state) => throw Refused;
-        public Task CaptureVerifiedPredecessorAsync(CancellationToken ct) => throw Refused;
-        public Task StopAndWaitForExitAsync(CancellationToken ct) => throw Refused;
-        public Task SwapAdmittedAsync(Server.Core.Security.VerifiedVenueRelease release, CancellationToken ct) => throw Refused;
-        public Task StartAndVerifyAsync(CancellationToken ct) => throw Refused;
-        public Task RestoreVerifiedPredecessorAsync(string version, string hash, CancellationToken ct) => throw Refused;
-        public Task<EngineHealth> HealthAsync(CancellationToken ct) => throw Refused;
-        public string CurrentHash => throw Refused;
-        public bool HasProcesses(string version) => throw Refused;
-        public void SetUsersExecute(string version, bool enabled) => throw Refused;
-        public void DeleteVerifiedDirectory(string version, string inventorySha256) => throw Refused;
-        public void PopulateNew(VerifiedAppInventory inventory) => throw Refused;
-        public void Commit(AppSlots state) => throw Refused;
+        services.AddHostedService<EngineProbationService>();
     }
 }

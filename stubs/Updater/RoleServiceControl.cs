@@ -5,6 +5,7 @@
 // --data-dir <role-data-dir>`); pid, start time and alive come from /proc. The updater's start-pending and
 // running notices are logged.
 using System.Diagnostics;
+using Microsoft.Extensions.Logging;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text.Json;
@@ -13,7 +14,7 @@ using BelvoVio.Server.Stubs;
 
 namespace BelvoVio.Updater;
 
-public sealed class RoleServiceControl(string role, string roleDataDirectory, string installFolder, Serilog.ILogger logger)
+public sealed class RoleServiceControl(string role, string roleDataDirectory, string installFolder, ILogger<RoleServiceControl> logger)
 {
     [DllImport("libc", SetLastError = true)]
     private static extern int kill(int pid, int signal);
@@ -73,11 +74,11 @@ public sealed class RoleServiceControl(string role, string roleDataDirectory, st
     {
         if (Running() is not { } process)
             return;
-        logger.Information("Service manager: stopping the {Role} role (pid {Pid})", role, process.Id);
+        logger.LogInformation("Service manager: stopping the {Role} role (pid {Pid})", role, process.Id);
         kill((int)process.Id, 15);
         while (Facts(process.Id) is { Alive: true } still && still.CreationTime == process.CreationTime)
             await Task.Delay(200, ct);
-        logger.Information("Service manager: the {Role} role (pid {Pid}) exited", role, process.Id);
+        logger.LogInformation("Service manager: the {Role} role (pid {Pid}) exited", role, process.Id);
     }
 
     /// <summary>
@@ -86,7 +87,7 @@ public sealed class RoleServiceControl(string role, string roleDataDirectory, st
     /// </summary>
     public async Task<ProcessFacts> StartAsync(CancellationToken ct)
     {
-        logger.Information("Service manager: starting the {Role} role from {Image}", role, Image);
+        logger.LogInformation("Service manager: starting the {Role} role from {Image}", role, Image);
         var start = new ProcessStartInfo("/bin/sh") { UseShellExecute = false, RedirectStandardOutput = true };
         foreach (var argument in new[] { "-c", "setsid \"$0\" \"$@\" </dev/null >/dev/null 2>&1 & echo $!", "dotnet", Image, "--role", role, "--data-dir", roleDataDirectory })
             start.ArgumentList.Add(argument);
@@ -102,12 +103,12 @@ public sealed class RoleServiceControl(string role, string roleDataDirectory, st
         {
             if (Running() is { } process && process.Id == started)
             {
-                logger.Information("Service manager: the {Role} role is running (pid {Pid})", role, process.Id);
+                logger.LogInformation("Service manager: the {Role} role is running (pid {Pid})", role, process.Id);
                 return process;
             }
             if (Facts(started) is not { Alive: true })
             {
-                logger.Warning("Service manager: the {Role} role (pid {Pid}) exited before it served its pipes", role, started);
+                logger.LogWarning("Service manager: the {Role} role (pid {Pid}) exited before it served its pipes", role, started);
                 throw new UpdateRefused("healthFailed");
             }
             await Task.Delay(250, timeout.Token);
@@ -127,8 +128,8 @@ public sealed class RoleServiceControl(string role, string roleDataDirectory, st
 
     /// <summary>The updater's own start: SERVICE_START_PENDING with its checkpoint and wait hint.</summary>
     public void StartPending(int checkpoint, int waitHintMilliseconds) =>
-        logger.Information("Service manager: updater start pending (checkpoint {Checkpoint}, wait hint {WaitHint} ms)", checkpoint, waitHintMilliseconds);
+        logger.LogInformation("Service manager: updater start pending (checkpoint {Checkpoint}, wait hint {WaitHint} ms)", checkpoint, waitHintMilliseconds);
 
     /// <summary>The updater's own start: SERVICE_RUNNING.</summary>
-    public void UpdaterRunning() => logger.Information("Service manager: updater running");
+    public void UpdaterRunning() => logger.LogInformation("Service manager: updater running");
 }
