@@ -118,6 +118,20 @@ public sealed class UpdaterApplyTests(CloudFixture cloud) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ARetirementRemovesTheLegacyGatewayInstall()
+    {
+        var legacy = (LegacyGatewayInstall)updater.GetRequiredService<ILegacyRetirementPort>();
+        Directory.CreateDirectory(legacy.Folder);
+        var migration = Guid.NewGuid();
+        await Issue(new { operation = "retireLegacyGateway", migrationId = migration, clinicId = 7, legacyGatewayId = 3, revokedUtc = "2026-01-01T00:00:00Z" });
+        await Apply.AfterPullAsync(await Pull(), default);
+        Assert.False(Directory.Exists(legacy.Folder));
+        var ledger = updater.GetRequiredService<ICommandLedger>().Read();
+        Assert.Equal(new LegacyRetirementReport(migration, LegacyRetirementOutcome.Finalized, null), ledger.LastRetirement);
+        Assert.Null(ledger.PendingRetirement);
+    }
+
+    [Fact]
     public async Task BootRecoveryFinishesAHalfDoneSwapAndStartsTheRoleFromIt()
     {
         var before = await Service.StartAsync(default);
