@@ -23,10 +23,7 @@ public static class UpdaterPipeComposition
         services.TryAddSingleton<IInstalledImageTrust, InstalledImageTrust>();
 
         services.AddSingleton(_ => new AppStartCounter(TimeProvider.System));
-        services.AddSingleton(services => new UpdaterStatusSource(services.GetRequiredService<ICommandLedger>(),
-            services.GetRequiredService<IEnginePlatform>(), services.GetRequiredService<EngineUpdates>(), () => null,
-            services.GetRequiredService<UpdaterSlots>(), services.GetRequiredService<AppInventoryFeed>(), services.GetRequiredService<UpdateCache>(),
-            _ => null, services.GetRequiredService<IUpdaterCloudTime>(), services.GetRequiredService<IBootClock>()));
+        services.AddSingleton<UpdaterStatusSource>();
         services.AddSingleton(services => new UpdaterChannelOperations(role, services.GetRequiredService<IPeerIdentity>(),
             services.GetRequiredService<IInstalledImageTrust>(), services.GetRequiredService<UpdaterStatusSource>(),
             services.GetRequiredService<AppStartCounter>(), services.GetRequiredService<UpdateChecks>(),

@@ -3,12 +3,13 @@ namespace BelvoVio.Updater;
 /// <summary>
 /// The updater's UpdateStatus, as the pipe and the heartbeat report it: the installed app (its slots)
 /// and engine (its state), the updater's own version, the versions the cache holds verified, then the
-/// pending update and the engine's service fields. A hold from the cloud shows as state "held" (reason
-/// "operatorHold"); otherwise the state is the engine's phase and the reason its held reason.
+/// pending update of the offered version and the engine's service fields. A hold from the cloud shows
+/// as state "held" (reason "operatorHold"); otherwise the state is the engine's phase and the reason its
+/// held reason, else the last apply's outcome.
 /// </summary>
-public sealed class UpdaterStatusSource(ICommandLedger ledger, IEnginePlatform engine, EngineUpdates engines,
-    Func<AppSlots?> appSlots, IUpdaterSlots updater, AppInventoryFeed feed, IUpdateCache cache,
-    Func<DateTimeOffset, PendingUpdateStatus?> pending, IUpdaterCloudTime cloudTime, IBootClock clock)
+public sealed class UpdaterStatusSource(ICommandLedger ledger, IEnginePlatform engine, EngineUpdates engines, AppSlotFolders apps,
+    UpdaterSlots updater, AppInventoryFeed feed, UpdateCache cache, ReleasePlans plans, UpdateCoordinator coordinator,
+    UpdateApplyPath applied, IUpdaterCloudTime cloudTime, IBootClock clock)
 {
     public async Task<UpdateStatus> ReadAsync(CancellationToken ct)
     {
@@ -17,10 +18,23 @@ public sealed class UpdaterStatusSource(ICommandLedger ledger, IEnginePlatform e
         // Offered: the inventory the feed last verified, once the cache holds its files verified.
         var inventory = feed.Latest is { } latest && await cache.HasVerifiedAsync(latest.Version, latest.Sha256, ct) ? latest : null;
         var held = ledger.Read().Held;
-        return new UpdateStatus(appSlots()?.Current!, inventory?.Version!, state.RunningVersion, updater.CurrentVersion,
-                inventory?.Engine.Version!, held ? "held" : state.Phase, held ? "operatorHold" : state.HeldReason,
+        return new UpdateStatus(apps.Read().Current, inventory?.Version!, state.RunningVersion, updater.CurrentVersion,
+                inventory?.Engine.Version!, held ? "held" : state.Phase, held ? "operatorHold" : state.HeldReason ?? applied.LastOutcome?.Outcome!,
                 null, cloudUtc ?? DateTimeOffset.UtcNow)
-            .WithServiceFields(engines.StatusFields(cloudUtc), cloudUtc is { } utc ? pending(utc) : null);
+            .WithServiceFields(engines.StatusFields(cloudUtc), cloudUtc is { } utc && inventory is not null ? await PendingAsync(inventory, utc, ct) : null);
+    }
+
+    // The offered version's plan, as the apply path builds it; none while it cannot be built.
+    private async Task<PendingUpdateStatus?> PendingAsync(VerifiedAppInventory inventory, DateTimeOffset cloudUtc, CancellationToken ct)
+    {
+        try
+        {
+            return await plans.ForAsync(inventory.Version, ct) is { } plan ? coordinator.PendingUpdate(cloudUtc, plan) : null;
+        }
+        catch (Exception failure) when (failure is HttpRequestException or UpdateRefused or TaskCanceledException && !ct.IsCancellationRequested)
+        {
+            return null;
+        }
     }
 
     // Cloud time carried to now on the boot clock; none when the feed's origin cannot be read.

@@ -102,9 +102,6 @@ public sealed class UpdaterPipeTests(CloudFixture cloud) : IAsyncLifetime
     {
         var services = new ServiceCollection().AddLogging();
         services.AddSingleton<IPeerIdentity>(peer).AddSingleton<IInstalledImageTrust>(trust);
-        var install = new EngineInstall(dataDir);
-        services.AddSingleton<IEnginePlatform>(new EnginePlatform(install, new RoleServiceControl("venue", roleDir, install.Current,
-            new Serilog.LoggerConfiguration().CreateLogger())));
         UpdaterComposition.Compose(services, new UpdaterRunArguments(dataDir, ServerRole.Venue, roleDir));
         return services.BuildServiceProvider();
     }
