@@ -34,7 +34,8 @@ public sealed class UpdaterPipeTests(CloudFixture cloud) : IAsyncLifetime
         Assert.Equal("ok", (await Send("appStarted", new { version = "1.0.0" })).GetProperty("outcome").GetString());
         trust.Launcher = false;
         var status = (await Send("updateStatus", new { })).GetProperty("status");
-        Assert.Equal(("1.0.0", "idle"), (status.GetProperty("engineVersion").GetString(), status.GetProperty("state").GetString()));
+        Assert.Equal(("1.0.0", "1.0.0", "idle"), (status.GetProperty("appVersion").GetString(), status.GetProperty("engineVersion").GetString(),
+            status.GetProperty("state").GetString()));
         Assert.Equal(new AppStartReport("1.0.0", 0, 1, 60), updater!.GetRequiredService<AppStartCounter>().Report(null));
 
         Release("2.0.0");
@@ -106,11 +107,12 @@ public sealed class UpdaterPipeTests(CloudFixture cloud) : IAsyncLifetime
         return services.BuildServiceProvider();
     }
 
-    // The engine installed in the updater's engine/current (the server assembly of this build: 1.0.0).
+    // The app 1.0.0 installed in its slot and the engine in engine/current (the server assembly of this build: 1.0.0).
     public async Task InitializeAsync()
     {
         installation = LocalInstallation.Id(roleDir);
         Directory.CreateDirectory(Path.Combine(updaterDir, "engine", "current"));
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(updaterDir, "app", "1.0.0")).FullName, "app.bin"), "app");
         File.Copy(typeof(ServerProgram).Assembly.Location, Path.Combine(updaterDir, "engine", "current", "BelvoVio.Server.dll"));
         updater = Compose(updaterDir);
         pipe = updater.GetServices<IHostedService>().OfType<LocalChannelService>().Single();
