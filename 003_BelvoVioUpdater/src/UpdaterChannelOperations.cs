@@ -11,7 +11,7 @@ namespace BelvoVio.Updater;
 /// reports appStarted / appStartFailed for an app version.
 /// </summary>
 public sealed class UpdaterChannelOperations(ChannelRole role, IPeerIdentity peers, IInstalledImageTrust trust,
-    UpdaterStatusSource status, AppStartCounter starts, UpdateChecks checks, CancellationToken lifetime,
+    UpdaterStatusSource status, AppStartCounter starts, UpdateChecks checks, AppInventoryFeed feed, CancellationToken lifetime,
     ILogger<UpdaterChannelOperations> logger) : IChannelOperations
 {
     public async Task<OperationResult> ExecuteAsync(string operation, JsonElement payload, ChannelSession session, CancellationToken cancellation)
@@ -26,9 +26,7 @@ public sealed class UpdaterChannelOperations(ChannelRole role, IPeerIdentity pee
                 case "checkNow":
                     logger.LogInformation("Feed check asked for on the updater pipe");
                     // The check runs for the service's lifetime, not the request's: the answer does not wait for it.
-                    _ = checks.CheckNowAsync(lifetime).ContinueWith(check => logger.LogWarning("Feed check failed: {Reason}",
-                        check.Exception!.GetBaseException() is UpdateRefused refused ? refused.Reason : check.Exception.GetBaseException().GetType().Name),
-                        CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
+                    _ = Checked(checks.CheckNowAsync(lifetime));
                     return Answer("ok", await status.ReadAsync(cancellation));
                 case "appStarted" or "appStartFailed":
                     var version = Versions.App(payload.GetProperty("version").GetString()!);
@@ -42,6 +40,19 @@ public sealed class UpdaterChannelOperations(ChannelRole role, IPeerIdentity pee
         catch (UpdateRefused refused)
         {
             return Refused(operation, refused.Reason);
+        }
+    }
+
+    private async Task Checked(Task check)
+    {
+        try
+        {
+            await check;
+            logger.LogInformation("Feed check: app {Version} offered", feed.Latest?.Version ?? "none");
+        }
+        catch (Exception failure) when (failure is UpdateRefused or HttpRequestException or IOException or OperationCanceledException)
+        {
+            logger.LogWarning("Feed check failed: {Reason}", failure is UpdateRefused refused ? refused.Reason : failure.GetType().Name);
         }
     }
 

@@ -26,7 +26,7 @@ public static class UpdaterPipeComposition
         services.AddSingleton<UpdaterStatusSource>();
         services.AddSingleton(services => new UpdaterChannelOperations(role, services.GetRequiredService<IPeerIdentity>(),
             services.GetRequiredService<IInstalledImageTrust>(), services.GetRequiredService<UpdaterStatusSource>(),
-            services.GetRequiredService<AppStartCounter>(), services.GetRequiredService<UpdateChecks>(),
+            services.GetRequiredService<AppStartCounter>(), services.GetRequiredService<UpdateChecks>(), services.GetRequiredService<AppInventoryFeed>(),
             services.GetService<IHostApplicationLifetime>()?.ApplicationStopping ?? CancellationToken.None, services.GetRequiredService<ILogger<UpdaterChannelOperations>>()));
         services.AddHostedService(services => new LocalChannelService(role, LocalInstallation.Id(run.RoleDataDir), Guid.Empty,
             services.GetRequiredService<UpdaterChannelOperations>(), services.GetRequiredService<IPeerIdentity>(),
