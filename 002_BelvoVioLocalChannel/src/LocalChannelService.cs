@@ -20,10 +20,14 @@ public sealed class LocalChannelService : BackgroundService
     private readonly IChannelPublisher publisher;
     private readonly DeferredClosedTrace trace;
     private readonly ILogger logger;
+    // The pipes served: the role's App and Control pipes unless others are given (the updater's Updater pipe).
+    private readonly PipeKind[] kinds;
 
     public LocalChannelService(ChannelRole role, Guid installationId, Guid committedContext, IChannelOperations operations,
-        IPeerIdentity peers, IInstalledImageTrust trust, IChannelPublisher publisher, DeferredClosedTrace trace, ILogger<LocalChannelService> logger)
+        IPeerIdentity peers, IInstalledImageTrust trust, IChannelPublisher publisher, DeferredClosedTrace trace, ILogger<LocalChannelService> logger,
+        params PipeKind[] kinds)
     {
+        this.kinds = kinds.Length > 0 ? kinds : [PipeKind.App, PipeKind.Control];
         this.role = role;
         authority = new ChannelAuthority(installationId, TimeProvider.System);
         this.committedContext = committedContext;
@@ -56,7 +60,7 @@ public sealed class LocalChannelService : BackgroundService
             authority.ChangeContext(committedContext);
         channels = helper is { } bound
             ? new Dictionary<PipeKind, PublishedChannel> { [PipeKind.Helper] = new(ChannelPolicy.HelperName(bound.Attempt), authority.InstallationId) }
-            : new[] { PipeKind.App, PipeKind.Control }.ToDictionary(kind => kind, kind => new PublishedChannel(
+            : kinds.ToDictionary(kind => kind, kind => new PublishedChannel(
                 RoleInstallPolicy.Channel.LocalNamePrefix + role + "." + kind + "." + Guid.NewGuid().ToString("N"), authority.InstallationId));
         first = channels.ToDictionary(channel => channel.Key, channel => Create(channel.Value.Name, channel.Key));
         if (helper is { } app)
@@ -65,8 +69,7 @@ public sealed class LocalChannelService : BackgroundService
             return base.StartAsync(cancellationToken);
         }
         publisher.Publish(channels);
-        logger.LogInformation("Local channel serving App pipe {App} and Control pipe {Control}",
-            channels[PipeKind.App].Name, channels[PipeKind.Control].Name);
+        logger.LogInformation("Local channel serving {Pipes}", string.Join(", ", channels.Select(c => c.Key + " pipe " + c.Value.Name)));
         return base.StartAsync(cancellationToken);
     }
 
@@ -108,7 +111,7 @@ public sealed class LocalChannelService : BackgroundService
             return WindowsChannelHost.CreatePipe(name, ChannelPolicy.PipeSddl(role, kind, helper is { } bound ? PeerPolicy.LogonSid(bound.App.Token) : null));
         var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        File.SetUnixFileMode(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + name), kind is PipeKind.App or PipeKind.Helper
+        File.SetUnixFileMode(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + name), kind != PipeKind.Control
             ? UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.GroupWrite | UnixFileMode.OtherRead | UnixFileMode.OtherWrite
             : UnixFileMode.UserRead | UnixFileMode.UserWrite);
         return pipe;
@@ -172,6 +175,10 @@ public sealed class LocalChannelService : BackgroundService
                 PipeKind.Helper when helper is { } bound && PeerPolicy.BoundApp(facts, bound.App, trust) => PeerKind.App,
                 PipeKind.Control when facts.Token.Updater && trust.Verify(facts, PeerKind.Updater) => PeerKind.Updater,
                 PipeKind.Control when facts.Token.ElevatedAdmin => PeerKind.Admin,
+                // The updater's own pipe (open to every local user as the App pipe is): the App's launcher, a
+                // medium App token on the launcher's trusted image, or an App.
+                PipeKind.Updater when facts.Token.MediumApp && trust.Verify(facts, PeerKind.Launcher) => PeerKind.Launcher,
+                PipeKind.Updater when PeerPolicy.App(facts, trust) => PeerKind.App,
                 _ => null
             };
             return peer is { } admitted ? (facts, admitted) : null;

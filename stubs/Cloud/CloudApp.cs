@@ -45,6 +45,7 @@ internal static class CloudApp
         TelemetryRoutes.Map(app, state, stateDirectory, catalog.Lots);
         DeviceCommandRoutes.Map(app, state, stateDirectory);
         ReleaseRoutes.Map(app, stateDirectory, releasesDirectory ?? Path.Combine(stateDirectory, "releases"));
+        UpdaterHeartbeatRoutes.Map(app, state, stateDirectory);
         return app;
     }
 }
