@@ -1,6 +1,5 @@
 using BelvoVio.Server.Installation;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 
 namespace BelvoVio.Updater;
@@ -9,7 +8,7 @@ namespace BelvoVio.Updater;
 /// The updater's services, one registration a line: the boot clock, cloud time from the update
 /// feed, the compiled trust keys and the command verifier, the ledger and its dispatcher, the update
 /// lease, the role's Control pipe, the engine and app updates, the coordinator for the role's
-/// installation, and the loops that run them.
+/// installation, the feed with its download cache and the updater's own slots, and the loops that run them.
 /// </summary>
 public static class UpdaterComposition
 {
@@ -39,7 +38,6 @@ public static class UpdaterComposition
             services.GetRequiredService<EngineInstall>().Current, services.GetRequiredService<ILogger<RoleServiceControl>>()));
         services.AddSingleton<IEnginePlatform, EnginePlatform>();
         services.AddSingleton<IUpdaterApiProbe, ApiOriginProbe>();
-        services.TryAddSingleton(services => new UpdateCache(run.DataDir, services.GetRequiredService<DownloadsOrigin>()));
         services.AddSingleton(services => new AppSlotFolders(run.DataDir, services.GetRequiredService<UpdateCache>()));
         services.AddSingleton<IAppSlotPlatform>(services => services.GetRequiredService<AppSlotFolders>());
         services.AddSingleton<ReleasePlans>();
@@ -50,5 +48,12 @@ public static class UpdaterComposition
         services.AddHostedService<BootRecoveryService>();
         services.AddHostedService<CommandPullService>();
         services.AddHostedService<EngineProbationService>();
+        services.AddSingleton(services => new AppInventoryFeed(services.GetRequiredService<DownloadsOrigin>(), services.GetRequiredService<SignedDocuments>()));
+        services.AddSingleton(services => new UpdateCache(run.DataDir, services.GetRequiredService<DownloadsOrigin>()));
+        services.AddSingleton(services => new UpdateChecks(services.GetRequiredService<IBootClock>(),
+            services.GetRequiredService<AppInventoryFeed>().ReadAsync, services.GetRequiredService<UpdateCache>()));
+        services.AddSingleton(services => new UpdaterSlots(run.DataDir, services.GetRequiredService<DownloadsOrigin>(),
+            new UpdaterServiceRecord(run.DataDir), AppContext.BaseDirectory));
+        services.AddHostedService<UpdateFeedService>();
     }
 }

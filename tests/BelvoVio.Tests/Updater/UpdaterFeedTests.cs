@@ -2,7 +2,10 @@ using System.Formats.Tar;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
+using BelvoVio.Server.Core.Hosting;
 using BelvoVio.Updater;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace BelvoVio.Tests.Updater;
 
@@ -17,24 +20,32 @@ public sealed class UpdaterFeedTests(CloudFixture cloud) : IDisposable
     public async Task ACheckFillsTheCacheWithEveryVerifiedFileAndASecondCheckWithinFiveMinutesDoesNothing()
     {
         var files = Release("1.0.1", "app.bin", "resources/app.asar");
-        using var origin = new DownloadsOrigin(clock);
-        var feed = new AppInventoryFeed(origin, UpdaterTrustKeys.CreateDocuments());
-        var cache = new UpdateCache(dataDirectory, origin);
-        var checks = new UpdateChecks(clock, feed.ReadAsync, cache);
+        var services = new ServiceCollection().AddLogging();
+        UpdaterComposition.Compose(services, new UpdaterRunArguments(dataDirectory, ServerRole.Venue, Directory.CreateDirectory(Path.Combine(dataDirectory, "role")).FullName));
+        await using var updater = services.BuildServiceProvider();
+        var feed = updater.GetRequiredService<AppInventoryFeed>();
+        var cache = updater.GetRequiredService<UpdateCache>();
 
-        await checks.CheckNowAsync(default);
-        var inventory = (await feed.ReadAsync(default))!;
+        // The updater's feed job checks at its start.
+        var job = updater.GetServices<IHostedService>().OfType<UpdateFeedService>().Single();
+        await job.StartAsync(default);
+        for (var waited = 0; feed.Latest is null || !await cache.HasVerifiedAsync("1.0.1", feed.Latest.Sha256, default); waited += 100)
+        {
+            Assert.True(waited < 10_000, "the start's check did not fill the cache");
+            await Task.Delay(100);
+        }
+        var inventory = feed.Latest;
         Assert.Equal("1.0.1", inventory.Version);
-        Assert.True(await cache.HasVerifiedAsync("1.0.1", inventory.Sha256, default));
         var folder = cache.FolderOf("1.0.1", inventory.Sha256);
         foreach (var (path, bytes) in files)
             Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(folder, path)));
         Assert.Equal(inventory.Sha256, Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(folder + ".json"))));
 
         Release("1.0.2", "app.bin");
-        clock.Milliseconds += 240_000;
-        await checks.CheckNowAsync(default);
+        await updater.GetRequiredService<UpdateChecks>().CheckNowAsync(default);
+        Assert.Same(inventory, feed.Latest);
         Assert.Single(Directory.GetDirectories(cache.Root));
+        await job.StopAsync(default);
     }
 
     [Fact]
