@@ -1,6 +1,5 @@
 using BelvoVio.Server.Installation;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 
 namespace BelvoVio.Updater;
@@ -39,7 +38,6 @@ public static class UpdaterComposition
             services.GetRequiredService<EngineInstall>().Current, services.GetRequiredService<ILogger<RoleServiceControl>>()));
         services.AddSingleton<IEnginePlatform, EnginePlatform>();
         services.AddSingleton<IUpdaterApiProbe, ApiOriginProbe>();
-        services.TryAddSingleton(services => new UpdateCache(run.DataDir, services.GetRequiredService<DownloadsOrigin>()));
         services.AddSingleton(services => new AppSlotFolders(run.DataDir, services.GetRequiredService<UpdateCache>()));
         services.AddSingleton<IAppSlotPlatform>(services => services.GetRequiredService<AppSlotFolders>());
         services.AddSingleton<ReleasePlans>();
