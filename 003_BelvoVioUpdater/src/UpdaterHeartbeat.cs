@@ -130,7 +130,8 @@ public sealed class ForkDeviceFile(string dataDirectory, Guid epoch, IMachineSec
 /// <summary>
 /// The cloud credential of the role this updater serves, read from the role's data dir, and the
 /// enrollment epoch the fork guard runs under. The venue's enrollment is sealed in
-/// &lt;role-data-dir&gt;/pairing under the purpose the venue's pairing store gives it.
+/// &lt;role-data-dir&gt;/pairing under the purpose the venue's pairing store gives it; the gateway's token is
+/// opened as the role opens it, and its epoch is the first 16 bytes of the token's SHA-256, as the cloud that issued it derives it.
 /// </summary>
 public sealed record RoleCredential(string Authorization, Guid Epoch)
 {
@@ -138,6 +139,9 @@ public sealed record RoleCredential(string Authorization, Guid Epoch)
     {
         var enrollment = Path.Combine(roleDataDirectory, "pairing", "enrollment.protected");
         var context = Path.Combine(roleDataDirectory, "channel-state.json");
+        if (role == ChannelRole.Gateway && File.Exists(Path.Combine(roleDataDirectory, "machine.key")))
+            return new RoleChannelOperations(role, roleDataDirectory, new Server.Stubs.KeyFileProtector(roleDataDirectory)).GatewayToken is { } token
+                ? new RoleCredential("Gateway " + token, GatewayEpoch(token)) : null;
         if (role != ChannelRole.Venue || !File.Exists(enrollment) || !File.Exists(context)
             || !File.Exists(Path.Combine(roleDataDirectory, "machine.key")))
             return null;
@@ -150,6 +154,8 @@ public sealed record RoleCredential(string Authorization, Guid Epoch)
         return new RoleCredential("VenueDevice " + record.RootElement.GetProperty("credential").GetString(),
             record.RootElement.GetProperty("enrollmentEpoch").GetGuid());
     }
+
+    public static Guid GatewayEpoch(string token) => new(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(token)).AsSpan(0, 16));
 
     public override string ToString() => "[credential redacted]";
 }

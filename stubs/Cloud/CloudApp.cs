@@ -43,9 +43,9 @@ internal static class CloudApp
         var catalog = SyncRoutes.Map(app, state, stateDirectory, salesDirectory ?? Path.Combine(stateDirectory, "sales"));
         VenueAuthorityRoutes.Map(app, state, ca, stateDirectory, catalog.Assigned);
         TelemetryRoutes.Map(app, state, stateDirectory, catalog.Lots);
-        DeviceCommandRoutes.Map(app, state, stateDirectory);
+        var gateways = DeviceCommandRoutes.Map(app, state, stateDirectory);
         ReleaseRoutes.Map(app, stateDirectory, releasesDirectory ?? Path.Combine(stateDirectory, "releases"));
-        UpdaterHeartbeatRoutes.Map(app, state, stateDirectory);
+        UpdaterHeartbeatRoutes.Map(app, state, stateDirectory, gateways);
         return app;
     }
 }

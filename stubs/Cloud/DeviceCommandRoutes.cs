@@ -22,9 +22,13 @@ internal static class DeviceCommandRoutes
     internal const string FeedPath = "/updates/feed.json";
     private const int MaximumValidSeconds = 900;
 
-    internal static void Map(WebApplication app, CloudState state, string stateDirectory)
+    /// <summary>Maps the routes; answers the lookup of the gateway a <c>Gateway &lt;token&gt;</c> request is authenticated as.</summary>
+    internal static Func<HttpRequest, GatewayRecord?> Map(WebApplication app, CloudState state, string stateDirectory)
     {
         var store = new StateFile<DeviceCommandData>(stateDirectory, "device-commands.json");
+        GatewayRecord? Gateway(HttpRequest http) => http.Headers.Authorization.ToString() is var header && header.StartsWith("Gateway ", StringComparison.Ordinal)
+            ? store.Read(data => data.Gateways.FirstOrDefault(g => CryptographicOperations.FixedTimeEquals(
+                Encoding.ASCII.GetBytes(g.Token), Encoding.ASCII.GetBytes(header["Gateway ".Length..])))) : null;
         var key = SigningKeys.Open(stateDirectory, SigningKeys.DeviceCommandFile);
 
         app.MapMethods(FeedPath, ["HEAD"], () => Results.Ok());
@@ -87,11 +91,7 @@ internal static class DeviceCommandRoutes
 
         app.MapGet("/api/device-commands", (HttpRequest http) =>
         {
-            var header = http.Headers.Authorization.ToString();
-            Guid? installation = header.StartsWith("Gateway ", StringComparison.Ordinal)
-                ? store.Read(data => data.Gateways.FirstOrDefault(g => CryptographicOperations.FixedTimeEquals(
-                    Encoding.ASCII.GetBytes(g.Token), Encoding.ASCII.GetBytes(header["Gateway ".Length..])))?.InstallationId)
-                : DeviceAuth.Find(state, http)?.InstallationId;
+            Guid? installation = Gateway(http)?.InstallationId ?? DeviceAuth.Find(state, http)?.InstallationId;
             if (installation is not { } id || id == Guid.Empty) return Results.Unauthorized();
             var now = DateTime.UtcNow;
             return Results.Json(new
@@ -99,6 +99,7 @@ internal static class DeviceCommandRoutes
                 commands = store.Read(data => data.Commands.Where(c => c.DeliverTo == id && c.NotAfterUtc > now).Select(c => c.Signed).ToArray()),
             });
         });
+        return Gateway;
     }
 
     private static Guid? Id(JsonObject body, string name) =>

@@ -6,23 +6,25 @@ using BelvoVio.Updater;
 namespace BelvoVio.Cloud;
 
 /// <summary>
-/// `POST /api/updater/heartbeat` (the venue role's device credential, as its installation's device commands
-/// are read): a ForkRequest whose body is an
-/// UpdateHeartbeatV2, accepted by the updater's own ForkGuardCloud under the device's enrollment epoch
+/// `POST /api/updater/heartbeat` (the venue role's device credential or the gateway's token, as its installation's
+/// device commands are read): a ForkRequest whose body is an
+/// UpdateHeartbeatV2, accepted by the updater's own ForkGuardCloud under the device's enrollment epoch (a gateway: its token's epoch)
 /// with the HMAC key `forkguard.key` of the state folder; the ForkAck is the answer. Each installation's
 /// fork state and last accepted heartbeat are kept in `updater-heartbeats.json` and read back on
 /// `GET /operator/updater/heartbeats[?installationId=…]`.
 /// </summary>
 internal static class UpdaterHeartbeatRoutes
 {
-    internal static void Map(WebApplication app, CloudState state, string stateDirectory)
+    internal static void Map(WebApplication app, CloudState state, string stateDirectory, Func<HttpRequest, GatewayRecord?> gateways)
     {
         var store = new StateFile<List<UpdaterHeartbeatRecord>>(stateDirectory, "updater-heartbeats.json");
         var key = ForkKey(stateDirectory);
 
         app.MapPost("/api/updater/heartbeat", async (HttpRequest http) =>
         {
-            if (DeviceAuth.Find(state, http) is not { } device || device.InstallationId == Guid.Empty) return Results.Unauthorized();
+            var (installation, epoch) = DeviceAuth.Find(state, http) is { } device ? (device.InstallationId, device.CredentialRevision)
+                : gateways(http) is { } gateway ? (gateway.InstallationId, RoleCredential.GatewayEpoch(gateway.Token)) : default;
+            if (installation == Guid.Empty) return Results.Unauthorized();
             ForkRequest request;
             JsonElement heartbeat;
             try
@@ -38,11 +40,11 @@ internal static class UpdaterHeartbeatRoutes
             }
             return store.Change(records =>
             {
-                var record = records.FirstOrDefault(r => r.InstallationId == device.InstallationId);
-                if (record is null) records.Add(record = new UpdaterHeartbeatRecord { InstallationId = device.InstallationId });
+                var record = records.FirstOrDefault(r => r.InstallationId == installation);
+                if (record is null) records.Add(record = new UpdaterHeartbeatRecord { InstallationId = installation });
                 // A new enrollment starts a new chain.
-                if (record.Epoch != device.CredentialRevision)
-                    (record.Epoch, record.Fork) = (device.CredentialRevision, new ForkCloudState(0, null!, [], false));
+                if (record.Epoch != epoch)
+                    (record.Epoch, record.Fork) = (epoch, new ForkCloudState(0, null!, [], false));
                 ForkResult result;
                 try { result = ForkGuardCloud.Accept(record.Epoch, record.Fork, request, key); }
                 catch (UpdateRefused refused)

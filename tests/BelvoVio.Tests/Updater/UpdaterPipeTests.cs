@@ -4,8 +4,10 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using BelvoVio.LocalChannel;
+using BelvoVio.Server.Core.Security;
 using BelvoVio.Server.Core.Hosting;
 using BelvoVio.Server.Installation;
+using BelvoVio.Server.Stubs;
 using BelvoVio.Tests.LocalChannel;
 using BelvoVio.Updater;
 using Microsoft.Extensions.DependencyInjection;
@@ -74,6 +76,12 @@ public sealed class UpdaterPipeTests(CloudFixture cloud) : IAsyncLifetime
         Assert.Equal("forkSuspected", (await forked.BeatAsync(credential, default)).State);
         Assert.Equal("forkSuspected", (await Assert.ThrowsAsync<UpdateRefused>(() => forked.BeatAsync(credential, default))).Reason);
         Directory.Delete(copy, recursive: true);
+
+        // Linked as a gateway, the role's sealed token is the credential and starts a chain of its own.
+        var gateway = await (await operatorApi.PostAsJsonAsync("/operator/gateways", new { installationId = installation })).Content.ReadFromJsonAsync<JsonElement>();
+        File.WriteAllText(Path.Combine(roleDir, "channel-state.json"), JsonSerializer.Serialize(new { contextRevision = Guid.NewGuid(), gatewayId = 1,
+            gatewayToken = new MachineSecretEnvelope(new KeyFileProtector(roleDir), RoleInstallPolicy.GatewayServiceName, "gateway-token").Seal(gateway.GetProperty("gatewayToken").GetString()!) }));
+        Assert.Equal(("ok", 1L), (await heartbeat.BeatAsync(RoleCredential.Read(roleDir, ChannelRole.Gateway)!, default)) is var linked ? (linked.State, linked.Sequence) : default);
     }
 
     [Fact]
