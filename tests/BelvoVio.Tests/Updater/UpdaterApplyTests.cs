@@ -37,7 +37,8 @@ public sealed class UpdaterApplyTests(CloudFixture cloud) : IAsyncLifetime
         InstalledApp("2.9.0");
         var files = Release("3.0.0", "0.9.0", Random(100));
         await Check();
-        Assert.Equal("restartPending", await Authorize("3.0.0"));
+        Assert.Equal("restartPending", await Authorize("3.0.0", updateNow: true));
+        Assert.Equal("updateNow", Apply.LastOutcome!.Operation);
         var slots = Apps.Read();
         Assert.Equal(("3.0.0", "2.9.0"), (slots.Current, slots.Previous));
         Assert.Equal(files, File.ReadAllBytes(Path.Combine(dataDirectory, "app", "3.0.0", "app.bin")));
@@ -163,11 +164,14 @@ public sealed class UpdaterApplyTests(CloudFixture cloud) : IAsyncLifetime
         Assert.Equal("ok", JsonDocument.Parse(File.ReadAllBytes(recovery.BootPassPath)).RootElement.GetProperty("result").GetString());
     }
 
-    /// <summary>Issues an update authority for the version, due now (the feed's Date counts whole seconds), then pulls and applies; the apply's outcome.</summary>
-    private async Task<string> Authorize(string version)
+    /// <summary>Issues an update authority for the version, due now (the feed's Date counts whole seconds), and with
+    /// <paramref name="updateNow"/> the operator's updateNow after it, then pulls and applies; the apply's outcome.</summary>
+    private async Task<string> Authorize(string version, bool updateNow = false)
     {
         var notBefore = DateTimeOffset.UtcNow.AddTicks(-(DateTimeOffset.UtcNow.Ticks % TimeSpan.TicksPerSecond)).AddSeconds(1);
         await Issue(new { operation = "updateAuthority", version, notBeforeUtc = notBefore.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"), liveWindows = Array.Empty<object>() });
+        if (updateNow)
+            await Issue(new { operation = "updateNow", version });
         await Task.Delay(notBefore.AddMilliseconds(1100) - DateTimeOffset.UtcNow is { Ticks: > 0 } wait ? wait : TimeSpan.Zero);
         await Apply.AfterPullAsync(await Pull(), default);
         Assert.Equal(version, Apply.LastOutcome!.Version);
