@@ -2,6 +2,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using BelvoVio.Server.Core.Security;
 
 namespace BelvoVio.Cloud;
 
@@ -62,7 +63,7 @@ internal static partial class ReleaseRoutes
             var sha256 = published.Change(data => Publish(data, root).Engine.GetValueOrDefault(version));
             if (sha256 is null) return Results.NotFound();
             const string minVersion = "0.0.0", channel = "prod";
-            var signature = releaseKey.SignData(CanonicalPayload(version, sha256, minVersion, channel, ReleaseKid),
+            var signature = releaseKey.SignData(VenueReleaseManifestVerifier.CanonicalPayload(version, sha256, minVersion, channel, ReleaseKid),
                 HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
             return Results.Json(new { version, sha256, minVersion, channel, kid = ReleaseKid, signature = Convert.ToBase64String(signature) });
         });
@@ -139,22 +140,5 @@ internal static partial class ReleaseRoutes
     {
         using var stream = File.OpenRead(file);
         return Convert.ToHexStringLower(SHA256.HashData(stream));
-    }
-
-    /// <summary>Part 005's canonical manifest payload: these five fields in this order, no signature.</summary>
-    private static byte[] CanonicalPayload(string version, string sha256, string minVersion, string channel, string kid)
-    {
-        using var stream = new MemoryStream();
-        using (var writer = new Utf8JsonWriter(stream))
-        {
-            writer.WriteStartObject();
-            writer.WriteString("version", version);
-            writer.WriteString("sha256", sha256);
-            writer.WriteString("minVersion", minVersion);
-            writer.WriteString("channel", channel);
-            writer.WriteString("kid", kid);
-            writer.WriteEndObject();
-        }
-        return stream.ToArray();
     }
 }
