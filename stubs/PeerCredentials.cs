@@ -20,10 +20,17 @@ public sealed class PeerCredentials : IPeerIdentity
 
     public ProcessFacts Client(NamedPipeServerStream pipe)
     {
-        using var socket = new Socket(new SafeSocketHandle(pipe.SafePipeHandle.DangerousGetHandle(), ownsHandle: false));
+        var (pid, uid) = Peer(pipe.SafePipeHandle);
+        return Facts(pid, uid);
+    }
+
+    /// <summary>The pid and uid of the process at the other end of a pipe's Unix socket (SO_PEERCRED).</summary>
+    internal static (uint Pid, uint Uid) Peer(SafeHandle pipe)
+    {
+        using var socket = new Socket(new SafeSocketHandle(pipe.DangerousGetHandle(), ownsHandle: false));
         var credentials = new byte[12]; // struct ucred: pid, uid, gid
         socket.GetRawSocketOption(1, 17, credentials); // SOL_SOCKET, SO_PEERCRED
-        return Facts(BitConverter.ToUInt32(credentials, 0), BitConverter.ToUInt32(credentials, 4));
+        return (BitConverter.ToUInt32(credentials, 0), BitConverter.ToUInt32(credentials, 4));
     }
 
     public ProcessFacts Process(uint processId) => Facts(processId, uint.Parse(

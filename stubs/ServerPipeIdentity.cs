@@ -5,7 +5,6 @@
 // trusted as installed; the service name and configured command have no record here) and the kernel's
 // process table (WindowsIdentityReader.KernelProcess: start time and image from /proc).
 using System.IO.Pipes;
-using System.Net.Sockets;
 using BelvoVio.LocalChannel;
 using Microsoft.Win32.SafeHandles;
 
@@ -35,10 +34,7 @@ public static class ServerPipeIdentity
     {
         try
         {
-            using var socket = new Socket(new SafeSocketHandle(pipe.DangerousGetHandle(), ownsHandle: false));
-            var credentials = new byte[12]; // struct ucred: pid, uid, gid
-            socket.GetRawSocketOption(1, 17, credentials); // SOL_SOCKET, SO_PEERCRED
-            pid = BitConverter.ToUInt32(credentials, 0);
+            pid = PeerCredentials.Peer(pipe).Pid;
             return pid != 0;
         }
         catch (Exception failure) when (failure is not OutOfMemoryException)

@@ -6,7 +6,6 @@
 // running notices are logged.
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using BelvoVio.LocalChannel;
@@ -41,14 +40,10 @@ public sealed class RoleServiceControl(string role, string roleDataDirectory, st
             return null;
         try
         {
-            using var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
-            socket.Connect(new UnixDomainSocketEndPoint(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + channel.Name)));
-            var credentials = new byte[12]; // struct ucred: pid, uid, gid
-            socket.GetRawSocketOption(1, 17, credentials); // SOL_SOCKET, SO_PEERCRED
-            var pid = BitConverter.ToUInt32(credentials, 0);
-            return pid != 0 && Facts(pid) is { Alive: true } ? pid : null;
+            using var pipe = ServerPipeIdentity.Open(channel.Name);
+            return ServerPipeIdentity.ServerProcessId(pipe.SafePipeHandle, out var pid) && Facts(pid) is { Alive: true } ? pid : null;
         }
-        catch (SocketException)
+        catch (ChannelRefusedException)
         {
             return null;
         }
