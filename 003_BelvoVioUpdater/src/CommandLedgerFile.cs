@@ -21,14 +21,6 @@ public sealed class CommandLedgerFile : ICommandLedger
         ? JsonSerializer.Deserialize(File.ReadAllBytes(path), UpdateJsonContext.Default.CommandLedger)!
         : new CommandLedger(0, false, []);
 
-    public void Commit(CommandLedger state)
-    {
-        var written = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        using (var file = new FileStream(written, FileMode.CreateNew, FileAccess.Write))
-        {
-            JsonSerializer.Serialize(file, state, UpdateJsonContext.Default.CommandLedger);
-            file.Flush(flushToDisk: true);
-        }
-        File.Move(written, path, overwrite: true);
-    }
+    public void Commit(CommandLedger state) =>
+        EngineInstall.Write(path, JsonSerializer.SerializeToUtf8Bytes(state, UpdateJsonContext.Default.CommandLedger));
 }

@@ -181,12 +181,13 @@ public sealed class EngineInstall(string dataDirectory)
             Directory.Delete(tree, recursive: true);
     }
 
-    // Written beside the file, flushed and moved over it, so a crash leaves the old content or the new.
+    // Written beside the file under a name of its own, flushed and moved over it, so a crash leaves the old
+    // content or the new and two writers never share the temporary file.
     internal static void Write(string path, byte[] content)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var written = path + ".tmp";
-        using (var file = new FileStream(written, FileMode.Create, FileAccess.Write))
+        var written = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        using (var file = new FileStream(written, FileMode.CreateNew, FileAccess.Write))
         {
             file.Write(content);
             file.Flush(flushToDisk: true);

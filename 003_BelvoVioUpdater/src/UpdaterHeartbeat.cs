@@ -115,16 +115,8 @@ public sealed class ForkDeviceFile(string dataDirectory, Guid epoch, IMachineSec
             ? state
             : new ForkDeviceState(epoch, 0, null, null!, null, false);
 
-    public void CommitSealed(ForkDeviceState state)
-    {
-        var written = Sealed + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        using (var file = new FileStream(written, FileMode.CreateNew, FileAccess.Write))
-        {
-            file.Write(protector.Protect(JsonSerializer.SerializeToUtf8Bytes(state, UpdateJsonContext.Default.ForkDeviceState), Purpose));
-            file.Flush(flushToDisk: true);
-        }
-        File.Move(written, Sealed, overwrite: true);
-    }
+    public void CommitSealed(ForkDeviceState state) =>
+        EngineInstall.Write(Sealed, protector.Protect(JsonSerializer.SerializeToUtf8Bytes(state, UpdateJsonContext.Default.ForkDeviceState), Purpose));
 }
 
 /// <summary>
