@@ -163,7 +163,7 @@ public sealed class EngineInstall(string dataDirectory)
         return Convert.ToHexStringLower(hash.GetHashAndReset());
     }
 
-    private static void CopyTree(string from, string to, CancellationToken ct)
+    internal static void CopyTree(string from, string to, CancellationToken ct)
     {
         foreach (var directory in Directory.EnumerateDirectories(from, "*", SearchOption.AllDirectories))
             Directory.CreateDirectory(Path.Combine(to, Path.GetRelativePath(from, directory)));

@@ -144,7 +144,7 @@ public sealed class UpdaterApplyTests(CloudFixture cloud) : IAsyncLifetime
 
         // The swap stopped between its two moves: the new tree staged and journaled, current/ moved out.
         var engine = Path.GetDirectoryName(Install.Current)!;
-        Copy(Install.Current, Path.Combine(engine, "incoming"));
+        EngineInstall.CopyTree(Install.Current, Path.Combine(engine, "incoming"), default);
         File.WriteAllText(Path.Combine(engine, "incoming", "release.txt"), "1.0.1");
         File.WriteAllText(Path.Combine(engine, "journal.json"), """{"operation":"swap","version":"1.0.1","sha256":"00"}""");
         Directory.Move(Install.Current, Path.Combine(engine, "outgoing"));
@@ -228,7 +228,7 @@ public sealed class UpdaterApplyTests(CloudFixture cloud) : IAsyncLifetime
         var tree = Directory.CreateTempSubdirectory("belvovio-engine-").FullName;
         try
         {
-            Copy(ServerOutput(), tree);
+            EngineInstall.CopyTree(ServerOutput(), tree, default);
             File.WriteAllText(Path.Combine(tree, "release.txt"), version);
             if (broken)
                 File.WriteAllBytes(Path.Combine(tree, EngineInstall.ServerAssembly), Random(1000));
@@ -254,16 +254,6 @@ public sealed class UpdaterApplyTests(CloudFixture cloud) : IAsyncLifetime
         return Path.Combine(folder.FullName, "bin", "Debug", "net10.0");
     }
 
-    private static void Copy(string from, string to)
-    {
-        foreach (var file in Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(to, Path.GetRelativePath(from, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
-    }
-
     public async Task InitializeAsync()
     {
         installation = LocalInstallation.Id(roleDirectory);
@@ -273,7 +263,7 @@ public sealed class UpdaterApplyTests(CloudFixture cloud) : IAsyncLifetime
         services.AddSingleton<IBootClock>(clock);
         services.AddSingleton<IRoleUpdateControl>(new CloudRelay(gateway.GetProperty("gatewayToken").GetString()!));
         updater = services.BuildServiceProvider();
-        Copy(ServerOutput(), Install.Current);
+        EngineInstall.CopyTree(ServerOutput(), Install.Current, default);
     }
 
     public async Task DisposeAsync()
