@@ -50,9 +50,7 @@ public sealed class RoleUpdateControl(ServerRole role, string roleDataDirectory)
 
     private async Task<JsonDocument> SendAsync(string operation, object payload, CancellationToken cancellationToken)
     {
-        using var published = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(roleDataDirectory, "channel.json")));
-        var control = published.RootElement.GetProperty(nameof(PipeKind.Control));
-        var channel = new PublishedChannel(control.GetProperty("name").GetString()!, control.GetProperty("installationId").GetGuid());
+        var channel = new PublishedChannelFile(roleDataDirectory).Read(PipeKind.Control);
         // The role's registered command is the service manager's to give; off Windows the server is
         // checked by its process (root's, its image trusted) instead.
         await using var client = await WindowsChannelClient.ConnectService(channelRole, PipeKind.Control, channel, "",
