@@ -57,7 +57,8 @@ public sealed class DownloadPacer
         // The end event is produced once: holding is cleared after the deadline passes.
         if (holding is not { } cause || holdUntil > now) return null;
         holding = null;
-        return new DownloadHoldEvent(false, cause, Seconds(time.GetElapsedTime(holdStarted, now)));
+        // The hold lasted until its deadline, however much later the end is observed.
+        return new DownloadHoldEvent(false, cause, Seconds(time.GetElapsedTime(holdStarted, holdUntil)));
     }
     /// <summary>
     /// Rounds half away from zero and saturates. Example: 2.5 s gives 3.

@@ -104,7 +104,7 @@ public static class SyncWire
             {
                 // Kind is read before Keys so each branch can require its own exact member set;
                 // any kind other than the two below refuses.
-                var kind = Text(e.GetProperty("kind"));
+                var kind = Text(e.ValueKind == JsonValueKind.Object && e.TryGetProperty("kind", out var named) ? named : default);
                 if (kind == "upsert")
                 {
                     Keys(e, ["sequence", "kind", "entry"]);
@@ -265,7 +265,7 @@ public static class SyncWire
         }
 
         var audienceRow = row.GetProperty("audience");
-        var kind = Name(Text(audienceRow.GetProperty("kind")));
+        var kind = Name(Text(audienceRow.ValueKind == JsonValueKind.Object && audienceRow.TryGetProperty("kind", out var named) ? named : default));
         Audience audience;
         // The audience grammar (§5.5) mirrors the coordinator's half (Codex
         // round 60): a public audience admits no member ids at all; a member
