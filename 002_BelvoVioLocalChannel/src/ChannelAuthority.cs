@@ -142,7 +142,8 @@ public sealed partial class ChannelAuthority
     {
         lock (Gate)
         {
-            if (session.BindingNonce is not null)
+            // Only this session's own entry leaves; another session waiting under the same nonce stays.
+            if (session.BindingNonce is not null && waiting.TryGetValue(session.BindingNonce, out var waiter) && ReferenceEquals(waiter, session))
                 waiting.Remove(session.BindingNonce);
             if (ReferenceEquals(authorized, session))
                 ClearAuthorization();

@@ -36,8 +36,9 @@ public sealed class ClosedTokenLog(Func<DateTime, string> fileFor, int maxLines,
             lock (gate)
             {
                 var path = fileFor(utc);
+                // Counts still pending for the previous file are written there before it is left.
                 if (!string.Equals(path, file, StringComparison.Ordinal))
-                { file = path; lines = -1; lastByClass.Clear(); repeats.Clear(); }
+                { if (file is not null && repeats.Count > 0) Write(file, utc, Counted()); file = path; lines = -1; lastByClass.Clear(); repeats.Clear(); }
                 var klass = Class(durable);
                 // Only an exact repeat of the last durable text in the same class is folded into a
                 // count; a different value in that class is written and becomes the new last

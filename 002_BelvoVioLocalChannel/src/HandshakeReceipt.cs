@@ -175,9 +175,8 @@ public sealed class DeferredClosedTrace : IClosedTrace
         // block other callers, and an inner failure never reaches the caller.
         try
         {
-            // Passes the raw token, not the ClosedToken.Of form that held records use, so live
-            // records aren't narrowed to the token vocabulary here.
-            inner.Record(token, attempt);
+            // Live records are narrowed to the token vocabulary, as held records are.
+            inner.Record(ClosedToken.Of(token), attempt);
         }
         catch (Exception failure) when (failure is not OutOfMemoryException)
         {

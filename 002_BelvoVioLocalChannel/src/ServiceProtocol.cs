@@ -95,11 +95,10 @@ public static class Base64Url
         Convert.ToBase64String(bytes).Replace('+', '-').Replace('/', '_').TrimEnd('=');
 
     /// <summary>
-    /// maxBytes of 0 means any non-empty text fails the length check, so in practice this accepts
-    /// only the empty string, and only if allowEmpty is true.
+    /// Any non-empty canonical unpadded base64url text is accepted; the empty string never is.
     /// </summary>
     public static bool IsCanonicalBase64Url(string text, out byte[]? bytes) =>
-        SharedValues.IsBase64Url(text, false, 0, 0, out bytes);
+        SharedValues.IsBase64Url(text, false, 0, int.MaxValue, out bytes);
 
     public static bool NormalizeForJcs(string text, out string normalized) =>
         SharedValues.NormalizeBase64Url(text, out normalized);
@@ -262,15 +261,15 @@ public static partial class SharedValues
             if (firstDigit == digitStart)
             {
                 // One digit before the dot is the "R" scientific layout, so the decimal point sits
-                // after zero digits here. The first significant digit is then placed by exp below.
-                decimalPoint = seenDot ? 0 : digitCount;
+                // after one digit here. The first significant digit is then placed by exp below.
+                decimalPoint = seenDot ? 1 : digitCount;
                 // skip leading zeros after a non-canonical dot first-form
                 while (i < digitCount && digits[i] == '0')
                     i++;
                 decimalPoint -= i;
                 // now digits[i..digitCount) is the significant span
                 var sigCount = 0;
-                while (i + sigCount < digitCount && digits[i + sigCount] != '0')
+                while (i + sigCount < digitCount)
                     sigCount++;
                 while (sigCount > 0 && digits[i + sigCount - 1] == '0')
                     sigCount--;
@@ -284,7 +283,7 @@ public static partial class SharedValues
                 if (negative)
                     destination[index2++] = (byte)'-';
                 // exp is the power of ten of the first significant digit. For "1.5E+21":
-                // decimalPoint 0, exponent 21, exp 20.
+                // decimalPoint 1, exponent 21, exp 21.
                 var exp = exponent + decimalPoint - 1;
                 // Exponents 0 to 20 print in plain notation. For "1E+20" with one significant
                 // digit, the branch below pads with zeros to "100000000000000000000".
@@ -312,10 +311,26 @@ public static partial class SharedValues
                     return true;
                 }
 
-                // Outside 0..20 the output is scientific with a lowercase "e", an explicit sign
-                // and at least two exponent digits. For 1.5E-07 this gives "15e-07", with no dot
-                // between the digits.
-                for (var j = 0; j < sigCount; j++)
+                // From -6 to -1 the value prints as a plain fraction, e.g. 1.5E-06 gives "0.0000015".
+                if (exp >= -6 && exp < 0)
+                {
+                    destination[index2++] = (byte)'0';
+                    destination[index2++] = (byte)'.';
+                    for (var j = exp + 1; j < 0; j++)
+                        destination[index2++] = (byte)'0';
+                    for (var j = 0; j < sigCount; j++)
+                        destination[index2++] = (byte)digits[i + j];
+                    written = index2;
+                    return true;
+                }
+
+                // Otherwise the output is scientific with a lowercase "e" and an explicit sign, a
+                // dot after the first digit when more follow, and no padded exponent digits. For
+                // 1.5E-07 this gives "1.5e-7".
+                destination[index2++] = (byte)digits[i];
+                if (sigCount > 1)
+                    destination[index2++] = (byte)'.';
+                for (var j = 1; j < sigCount; j++)
                     destination[index2++] = (byte)digits[i + j];
                 destination[index2++] = (byte)'e';
                 var magnitude = exp < 0 ? -exp : exp;
@@ -324,7 +339,8 @@ public static partial class SharedValues
                 // this needs to print.
                 if (magnitude >= 100)
                     destination[index2++] = (byte)('0' + magnitude / 100 % 10);
-                destination[index2++] = (byte)('0' + magnitude / 10 % 10);
+                if (magnitude >= 10)
+                    destination[index2++] = (byte)('0' + magnitude / 10 % 10);
                 destination[index2++] = (byte)('0' + magnitude % 10);
                 written = index2;
                 return true;

@@ -111,6 +111,24 @@ public sealed class LocalChannelTests
         File.Delete(path);
     }
 
+    [Fact]
+    public void Base64UrlTokensAreReadAndJcsNumbersWrittenCanonically()
+    {
+        Assert.True(Base64Url.IsArgvBase64Url("AQID_w", out var bytes));
+        Assert.Equal(new byte[] { 1, 2, 3, 255 }, bytes);
+        Assert.False(Base64Url.IsCanonicalBase64Url("", out _));
+        Assert.False(Base64Url.IsCanonicalBase64Url("AQID_x", out _));
+
+        static string Jcs(double value)
+        {
+            Span<byte> text = stackalloc byte[32];
+            Assert.True(SharedValues.TryJcsNumberToBytes(value, text, out var written));
+            return Encoding.ASCII.GetString(text[..written]);
+        }
+        Assert.Equal(["1.5e+21", "1.05e+25", "1e+21", "1.5e-7", "5e-324", "0.000001", "1500000000000000", "-0.25"],
+            new[] { 1.5e21, 1.05e25, 1e21, 1.5e-7, 5e-324, 1e-6, 1.5e15, -0.25 }.Select(Jcs));
+    }
+
     private async Task<string> Authorize(string nonce, Guid revision)
     {
         var (admin, closed) = await Connect(PipeKind.Control, PeerKind.Admin, Answer("ready"));
