@@ -91,6 +91,10 @@ public class SaleKeyHierarchy : ISaleKeyVault, IStoreKeyInventory, ISaleKeyShred
             ct.ThrowIfCancellationRequested();
             var keyPath = KeyPath(sale);
             CheckPath(keyPath);
+            // A key that a predecessor left at the flat path is read where it lies; the file name,
+            // and so the AAD, is the same in both places.
+            if (!File.Exists(keyPath) && File.Exists(FlatKeyPath(sale)))
+                CheckPath(keyPath = FlatKeyPath(sale));
             if (File.Exists(keyPath))
             {
                 var record = File.ReadAllBytes(keyPath);
@@ -132,6 +136,11 @@ public class SaleKeyHierarchy : ISaleKeyVault, IStoreKeyInventory, ISaleKeyShred
                 // CreateNew fails if the file already exists, so a concurrent or repeated creation
                 // can never overwrite a key another caller already holds.
                 WriteNew(keyPath, record);
+                // The new entry in its shard, and the shard's own entry in the root, are flushed
+                // before the key is handed out, so no object is encrypted under a key whose file
+                // a crash could still lose.
+                if (!StoreDurability.TryFlushDirectory(Path.GetDirectoryName(keyPath))) DirectoryFlushDegraded = true;
+                if (!StoreDurability.TryFlushDirectory(directory)) DirectoryFlushDegraded = true;
                 return ValueTask.FromResult(secret);
             }
             catch

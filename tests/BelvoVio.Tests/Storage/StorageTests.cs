@@ -162,6 +162,8 @@ public sealed class StorageTests : IDisposable
         var name = $"5_{sale.Generation:N}";
         var shard = "x" + name[2..4];
         File.Move(Path.Combine(keyRoot, shard, name + ".key"), Path.Combine(keyRoot, name + ".key"));
+        // a predecessor's flat key is the generation's key before the layout moves it, not a new one
+        using (var hierarchy = new SaleKeyHierarchy(keyRoot, master)) Assert.Equal(key, await hierarchy.GetAsync(sale, true, default));
         Directory.CreateDirectory(Path.Combine(dataRoot, name));
         File.WriteAllText(marker, "TVK2");
         Assert.False(StoreLayout.EnsureCurrent(files, keyRoot, dataRoot));
