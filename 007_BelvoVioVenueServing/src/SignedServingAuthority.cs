@@ -160,7 +160,7 @@ public sealed class SignedServingAuthority : IServingAuthority, IServingHealthAu
             return ServingFailure.Denied;
         // When no sync version is recorded for a sale, version 1 is assumed; entry and ACL must
         // match that exact version.
-        int version = state.ManifestSyncVersions?.GetValueOrDefault(identity.SaleId) ?? 1;
+        int version = state.ManifestSyncVersions?.GetValueOrDefault(identity.SaleId, 1) ?? 1;
         if (CommittedMemberAcl.Limit(version) is 0 || entry.SyncVersion != version || entry.Acl is not { } acl || !acl.Allows(grant.MemberId, sale.Audiences)) return ServingFailure.Denied;
         return null;
     }
