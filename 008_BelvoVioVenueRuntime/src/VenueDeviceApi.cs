@@ -344,7 +344,7 @@ internal sealed class VenueDeviceApi : IDisposable
                     tier == 3 ? Mode.Standard : Mode.Registration);
                 break;
             }
-            catch (UnsupportedRegistrationFeatures) when (tier < 2)
+            catch (UnsupportedRegistrationFeatures) when (tier < 3)
             {
                 // The fallback callback runs at most once for the life of this instance, even
                 // across concurrent registrations, because the flag is swapped atomically and

@@ -16,6 +16,16 @@ public sealed class VenueDiscoveryTests(CloudFixture cloud)
         public ValueTask<bool> StillsActiveAsync(CancellationToken cancellation) => new(true);
     }
 
+    private sealed class Stalled : IServingHealthAuthority, IServingCapabilities
+    {
+        public async ValueTask<ServingHealth> HealthAsync(CancellationToken cancellation)
+        {
+            await Task.Delay(Timeout.Infinite, cancellation);
+            return new ServingHealth(null, null);
+        }
+        public ValueTask<bool> StillsActiveAsync(CancellationToken cancellation) => new(true);
+    }
+
     [Fact]
     public async Task APrivateListenerIsRegisteredAndALoopbackOneIsNot()
     {
@@ -34,5 +44,20 @@ public sealed class VenueDiscoveryTests(CloudFixture cloud)
             await VenueDiscovery.RegisterOnceAsync(api, IPAddress.Parse("10.20.30.40"), VenueTlsListener.TablePort, venue, venue, default));
         var kept = await Registration();
         Assert.Equal(("10.20.30.40", VenueTlsListener.TablePort), (kept.GetProperty("lanAddress").GetString(), kept.GetProperty("lanPort").GetInt32()));
+
+        // A cloud that knows no stills refuses even the smallest feature list: the address and port go alone.
+        await cloudApi.PutAsJsonAsync("/operator/telemetry/features", new { features = new[] { "browser", "sync-v3", "sync-v4" } });
+        try
+        {
+            Assert.Equal(VenueRegistrationOutcome.Registered,
+                await VenueDiscovery.RegisterOnceAsync(api, IPAddress.Parse("10.20.30.41"), VenueTlsListener.TablePort, venue, venue, default));
+        }
+        finally { await cloudApi.PutAsJsonAsync("/operator/telemetry/features", new { features = new[] { "stills", "browser", "sync-v3", "sync-v4" } }); }
+        Assert.Equal("10.20.30.41", (await Registration()).GetProperty("lanAddress").GetString());
+
+        // A health check that does not answer within the attempt's ten seconds ends it as HealthFailed.
+        var stalled = new Stalled();
+        Assert.Equal(VenueRegistrationOutcome.HealthFailed,
+            await VenueDiscovery.RegisterOnceAsync(api, IPAddress.Parse("10.20.30.40"), VenueTlsListener.TablePort, stalled, stalled, default));
     }
 }
