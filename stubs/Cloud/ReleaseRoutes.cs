@@ -57,7 +57,7 @@ internal static partial class ReleaseRoutes
             }), "application/json");
         });
 
-        // The engine release manifest (part 005's shape): the signature covers its canonical payload.
+        // The engine release manifest: the signature covers its canonical payload.
         app.MapGet("/updates/engine/{version}.manifest.json", (string version) =>
         {
             var sha256 = published.Change(data => Publish(data, root).Engine.GetValueOrDefault(version));
