@@ -44,22 +44,22 @@ internal static class ServingConditions
         if (!match.Success || !match.Groups[1].Success && !match.Groups[2].Success)
             return ignored;
         // Group 1 is the first byte. Without it, group 2 is a suffix length.
-        var relative = match.Groups[1].Success;
-        var firstValue = relative ? BigInteger.Parse(match.Groups[1].Value) : BigInteger.Zero;
+        var fromStart = match.Groups[1].Success;
+        var firstValue = fromStart ? BigInteger.Parse(match.Groups[1].Value) : BigInteger.Zero;
         var lastValue = match.Groups[2].Success
             ? BigInteger.Parse(match.Groups[2].Value)
             : new BigInteger(length - 1);
         // A start past the end counts as a malformed header: the full body is sent, not 416.
-        if (relative && match.Groups[2].Success && firstValue > lastValue)
+        if (fromStart && match.Groups[2].Success && firstValue > lastValue)
             return ignored;
         // When If-Range does not match exactly, the whole current body is sent instead of a part.
         if (ifRange is not null && ifRange != etag)
             return ignored;
-        if (length == 0 || (relative ? firstValue >= length : lastValue == 0))
+        if (length == 0 || (fromStart ? firstValue >= length : lastValue == 0))
             return new SelectedRange(0, 0, false, true);
         // For length 100, "bytes=-30" gives start 70, count 30. A suffix longer than the body
         // selects all of it.
-        if (!relative)
+        if (!fromStart)
         {
             var suffix = BigInteger.Min(lastValue, length);
             return new SelectedRange(
