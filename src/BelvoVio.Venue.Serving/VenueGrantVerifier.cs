@@ -36,7 +36,7 @@ internal static class VenueGrantVerifier
         var padded = value.Replace('-', '+').Replace('_', '/') + new string('=', (4 - value.Length % 4) % 4);
         // Re-encoding and comparing rejects inputs with nonzero trailing bits, so each byte string
         // has a single accepted text form.
-        var value2 = Convert.FromBase64String(padded); if ((length.HasValue && value2.Length != length.Value) || Convert.ToBase64String(value2).TrimEnd('=').Replace('+', '-').Replace('/', '_') != value) throw new FormatException(); return value2;
+        var decoded = Convert.FromBase64String(padded); if ((length.HasValue && decoded.Length != length.Value) || Convert.ToBase64String(decoded).TrimEnd('=').Replace('+', '-').Replace('/', '_') != value) throw new FormatException(); return decoded;
     }
     private static void Shape(JsonElement element, params string[] fields)
     {
