@@ -18,7 +18,7 @@ public sealed class SignedServingAuthority : IServingAuthority, IServingHealthAu
         // A policy that throws falls back to a strict 5-second freshness, while no policy at all
         // allows 45 seconds.
         try { policy = policyFactory?.Invoke(); } catch { return 5000L; }
-        return policy is not null ? (long)policy.Freshness.TotalMilliseconds : 45000L;
+        return policy is not null ? (long)policy.Freshness.TotalMilliseconds : FastAuthorityPolicy.MaximumFreshnessMilliseconds;
     }
     static ServingAdmission Refuse(ServingFailure failure) => new(failure, null, null, null);
     /// <summary>
@@ -80,7 +80,7 @@ public sealed class SignedServingAuthority : IServingAuthority, IServingHealthAu
         if (snapshot.SessionRetainUntil is not null &&
             (snapshot.SessionRetainUntil.Count != snapshot.RevokedSessions.Count ||
              snapshot.SessionRetainUntil.Keys.Except(snapshot.RevokedSessions).Any() ||
-             snapshot.SessionRetainUntil.Any(p => p.Value < 0 || p.Value > 9007199254740)))
+             snapshot.SessionRetainUntil.Any(p => p.Value < 0 || p.Value > VenueGrantVerifier.MaximumNumericDate)))
             return ServingFailure.AuthorityUnavailable;
         // Sale epoch floors merge the previous floor with this snapshot's floors, or its plain
         // sale epochs when none are given, and no current sale epoch may sit below the merged
@@ -174,7 +174,7 @@ public sealed class SignedServingAuthority : IServingAuthority, IServingHealthAu
         long? secondsValue = state.LastSyncedAtUnixSeconds;
         // The last sync time must be in range and not later than the clock's latest bound, once
         // converted to milliseconds.
-        if (secondsValue is { } seconds && (seconds < 0 || seconds > 9007199254740) || secondsValue is not null && secondsValue.Value * 1000 > now!.LatestUnixMilliseconds) return ValueTask.FromResult(new ServingHealth(ServingFailure.AuthorityUnavailable, null, false) { AuthorityAgeMilliseconds = age });
+        if (secondsValue is { } seconds && (seconds < 0 || seconds > VenueGrantVerifier.MaximumNumericDate) || secondsValue is not null && secondsValue.Value * 1000 > now!.LatestUnixMilliseconds) return ValueTask.FromResult(new ServingHealth(ServingFailure.AuthorityUnavailable, null, false) { AuthorityAgeMilliseconds = age });
         return ValueTask.FromResult(new ServingHealth(null, state.LastSyncedAtUnixSeconds, state.UpgradeRequired) { AuthorityAgeMilliseconds = age });
     }
     public ValueTask<ServingAdmission> AdmitAsync(ServingIdentity identity, string token, CancellationToken cancellation)
