@@ -139,7 +139,7 @@ public sealed class PairingChannelOperations : IChannelOperations
                 ReservationExpiresUtc: confirmation?.ReservationExpiresUtc ?? status.RetryAfterUtc));
     }
 
-    private sealed class BoundSession : IB2ProtectedPairingSession
+    private sealed class BoundSession : IPairingSession
     {
         private readonly ChannelSession channel;
         private readonly PairingOptions options;

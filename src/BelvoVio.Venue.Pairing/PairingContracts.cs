@@ -9,7 +9,7 @@ public enum PairingOutcome
 }
 
 /// The local session a pairing request arrived on; null when it is no longer bound to it.
-public interface IB2ProtectedPairingSession
+public interface IPairingSession
 {
     PairingPeer? ReadCurrent();
 }

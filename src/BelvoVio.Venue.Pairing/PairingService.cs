@@ -150,7 +150,7 @@ public sealed class PairingService : IDisposable
 
     // The peer must be a mutually authenticated local administrator of this
     // exact installation, talking to the verified installed service.
-    private bool Current(IB2ProtectedPairingSession? session)
+    private bool Current(IPairingSession? session)
     {
         var peer = session?.ReadCurrent();
         return peer is not null
@@ -177,7 +177,7 @@ public sealed class PairingService : IDisposable
         : notLive() ?? "laneBusy";
 
     private string? NotLive(CancellationToken cancellation, Func<TimeSpan> left,
-        IB2ProtectedPairingSession? session) =>
+        IPairingSession? session) =>
         cancellation.IsCancellationRequested ? "notLive:cancelled"
         : left() <= TimeSpan.Zero ? "notLive:noTimeLeft"
         : !Current(session) ? "notLive:notBound" : null;
@@ -291,7 +291,7 @@ public sealed class PairingService : IDisposable
 
     // Bounded: one service deadline enforced end to end.
     public async Task<PairingResult> HandleAsync(byte[] frame,
-        IB2ProtectedPairingSession? session,
+        IPairingSession? session,
         CancellationToken cancellation = default, TimeSpan? remaining = null)
     {
         var started = time.GetTimestamp();
@@ -374,7 +374,7 @@ public sealed class PairingService : IDisposable
     // --- v3 interactive result machine ---------------------------------
 
     public async Task<LocalEnrollmentStatus> CheckAsync(byte[] frame,
-        IB2ProtectedPairingSession? session, TimeSpan remaining,
+        IPairingSession? session, TimeSpan remaining,
         CancellationToken cancellation = default)
     {
         var started = time.GetTimestamp();
@@ -485,7 +485,7 @@ public sealed class PairingService : IDisposable
     }
 
     public async Task<LocalEnrollmentStatus> ConfirmAsync(byte[] frame,
-        IB2ProtectedPairingSession? session, TimeSpan remaining,
+        IPairingSession? session, TimeSpan remaining,
         CancellationToken cancellation = default)
     {
         var started = time.GetTimestamp();
@@ -773,7 +773,7 @@ public sealed class PairingService : IDisposable
 
     // Status that never waits behind a pairing operation; it reads only the
     // local store.
-    public PairingResult ReadStatus(IB2ProtectedPairingSession? session)
+    public PairingResult ReadStatus(IPairingSession? session)
     {
         // A busy lane answers unconfirmed at once. This reader never waits, so it can be called
         // during a pairing.

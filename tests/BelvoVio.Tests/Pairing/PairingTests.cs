@@ -128,7 +128,7 @@ public sealed class PairingTests : IDisposable
             reply(JsonDocument.Parse(await request.Content!.ReadAsByteArrayAsync(cancellation)).RootElement.Clone());
     }
 
-    private sealed class Session(PairingPeer peer) : IB2ProtectedPairingSession
+    private sealed class Session(PairingPeer peer) : IPairingSession
     {
         public PairingPeer? ReadCurrent() => peer;
     }
