@@ -416,11 +416,11 @@ public sealed class PairingService : IDisposable
             var heldCode = this.held;
             if (heldCode is not null)
             {
-                var held2 = heldCode.Code;
+                var heldBytes = heldCode.Code;
                 // A held reservation is replayed only for the exact same code within its lifetime.
                 // Any other code falls through and supersedes it.
-                if (held2 is not null && heldCode.Check is not null
-                    && Now < heldCode.RetryAfterUtc && SameCode(held2, code))
+                if (heldBytes is not null && heldCode.Check is not null
+                    && Now < heldCode.RetryAfterUtc && SameCode(heldBytes, code))
                     return Status();
             }
             // A new code supersedes an earlier attempt entirely.
@@ -514,7 +514,7 @@ public sealed class PairingService : IDisposable
             stage = "state";
             // Confirmation requires both the code and the check. A lost-check hold or a dropped
             // code has nothing to confirm.
-            if (this.held is not { Code: not null } held1 || held1.Check is not { } check)
+            if (this.held is not { Code: not null } reservation || reservation.Check is not { } check)
                 return Refused("noReservation");
             if (check.PairingId != pairingId)
             {
