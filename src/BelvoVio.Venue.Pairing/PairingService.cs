@@ -413,14 +413,13 @@ public sealed class PairingService : IDisposable
             if (held is not null && held.Code is null && held.Selector == selector
                 && Now < held.RetryAfterUtc)
                 return Status();
-            var heldCode = this.held;
-            if (heldCode is not null)
+            if (held is not null)
             {
-                var heldBytes = heldCode.Code;
+                var heldBytes = held.Code;
                 // A held reservation is replayed only for the exact same code within its lifetime.
                 // Any other code falls through and supersedes it.
-                if (heldBytes is not null && heldCode.Check is not null
-                    && Now < heldCode.RetryAfterUtc && SameCode(heldBytes, code))
+                if (heldBytes is not null && held.Check is not null
+                    && Now < held.RetryAfterUtc && SameCode(heldBytes, code))
                     return Status();
             }
             // A new code supersedes an earlier attempt entirely.
