@@ -25,7 +25,7 @@ public sealed class PairingChannelOperations : IChannelOperations
     {
         // Server-service-channel only; never a client or user pipe.
         if (session.Role != ChannelRole.Venue || session.InstallationId != options.InstallationId
-            || session.Live != true)
+            || !session.Live)
         {
             // Only the operation name and a fixed reason are traced, never the payload.
             Note(operation, session.Live ? "session" : "sessionNotLive");
