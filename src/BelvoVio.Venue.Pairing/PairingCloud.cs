@@ -47,7 +47,7 @@ internal sealed class PairingCloud : IPairingCloud, IDisposable
                 : path.EndsWith("/confirm", StringComparison.Ordinal) ? "confirm" : "post";
             trace?.Record($"cloud:{endpoint}:{what}");
         }
-        catch (Exception remote) when (remote is not OutOfMemoryException) { }
+        catch (Exception exception) when (exception is not OutOfMemoryException) { }
     }
 
     public async Task<PairingChecked> Check(PairingCheckRequest request, CancellationToken cancellation)
