@@ -56,7 +56,7 @@ public sealed class UpdaterChannelOperations(ChannelRole role, IPeerIdentity pee
         }
     }
 
-    /// <summary>notes/003.md §5.6: the updater's peer evidence taken from 002's process and token facts.
+    /// <summary>The updater's peer evidence taken from the local channel's process and token facts.
     /// The session was admitted only for a process created before it connected, so now stands for the
     /// connection time; the token's session is the process's own.</summary>
     public static UpdaterPeerEvidence Evidence(ProcessFacts facts, PeerKind peer, IInstalledImageTrust trust) => new(
@@ -77,7 +77,7 @@ public sealed class UpdaterChannelOperations(ChannelRole role, IPeerIdentity pee
 
     private ChannelStatus Channel(string phase) => new(role.ToString().ToLowerInvariant(), phase);
 
-    // The pipe carries 002's status shape: the owner pid as unsigned, the observation time as ISO 8601
+    // The pipe carries the local channel's status shape: the owner pid as unsigned, the observation time as ISO 8601
     // text; the hold, security-fix, installing and failed fields stay in the updater's own status.
     private OperationResult Answer(string outcome, UpdateStatus s) => new(outcome, Channel(s.State))
     {
