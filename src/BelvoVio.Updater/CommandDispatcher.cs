@@ -40,7 +40,7 @@ public sealed class CommandDispatcher(ICommandLedger ledger, IBootClock clock, I
             // sequence the commit below will replace.
             var cloudNow = await cloudTime.ReadAsync(ct);
             var ledgerState = ledger.Read();
-            var issuedAt = CommandFreshness.Require(receipt, cloudNow, clock, installationId,
+            var trustedNow = CommandFreshness.Require(receipt, cloudNow, clock, installationId,
                 ledgerState.LastAppliedSequence);
             var command = receipt.Command!.Value;
 
@@ -94,7 +94,7 @@ public sealed class CommandDispatcher(ICommandLedger ledger, IBootClock clock, I
                 AppQuarantineOverflow = quarantineOverflow,
                 PendingRetirement = retire
             });
-            return issuedAt;
+            return trustedNow;
         }
         finally { gate.Release(); }
     }

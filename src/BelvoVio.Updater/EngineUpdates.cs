@@ -217,11 +217,11 @@ public sealed partial class EngineUpdates(
             throw new UpdateRefused("busy");
         }
         RequireAdmissible(state, release, inventoryPin, floor);
-        var saleAtLegacyStart = cloudUtc is DateTimeOffset startUtc &&
+        var duringLiveWindow = cloudUtc is DateTimeOffset startUtc &&
             CommandFreshness.Overlaps(startUtc, 1800, liveWindows ?? []);
         // During a sale in the next 30 minutes, only security fixes with a usable rollback target
         // may apply.
-        if (saleAtLegacyStart &&
+        if (duringLiveWindow &&
             (!inventoryPin.SecurityFix ||
             !RollbackPossibleAfterApply(state, floor)))
         {
@@ -282,7 +282,7 @@ public sealed partial class EngineUpdates(
             ServiceUpdate = new(
                 release.Version.ToString(),
                 inventoryPin.SecurityFix,
-                saleAtLegacyStart,
+                duringLiveWindow,
                 cloudUtc),
         });
         // Stop, swap, then record probation. A crash in between leaves the phase "applying",
