@@ -218,7 +218,7 @@ public sealed partial class EngineUpdates(
         }
         RequireAdmissible(state, release, inventoryPin, floor);
         var duringLiveWindow = cloudUtc is DateTimeOffset startUtc &&
-            CommandFreshness.Overlaps(startUtc, 1800, liveWindows ?? []);
+            CommandFreshness.Overlaps(startUtc, UpdateCoordinator.ApplyBudgetSeconds, liveWindows ?? []);
         // During a sale in the next 30 minutes, only security fixes with a usable rollback target
         // may apply.
         if (duringLiveWindow &&
