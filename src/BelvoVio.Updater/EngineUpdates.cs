@@ -100,8 +100,8 @@ public sealed partial class EngineUpdates(
     private static DateTimeOffset? CloudTimeLowerBound(EngineState state) =>
         state.CloudTimeAnchorUtc is { } anchor &&
         state.ProbationAccruedMilliseconds >= state.CloudTimeAnchorAccruedMilliseconds
-            ? anchor.AddMilliseconds((double)(
-                state.ProbationAccruedMilliseconds - state.CloudTimeAnchorAccruedMilliseconds))
+            ? anchor.AddMilliseconds(
+                state.ProbationAccruedMilliseconds - state.CloudTimeAnchorAccruedMilliseconds)
             : null;
 
     public void RequireReadmissible(
@@ -636,7 +636,7 @@ public sealed partial class EngineUpdates(
         {
             return null;
         }
-        return sample.Utc.AddMilliseconds((double)(now - sample.ReceivedAt));
+        return sample.Utc.AddMilliseconds(now - sample.ReceivedAt);
     }
 
     private async Task<string> CheckCloudRecoveryAsync(
