@@ -58,7 +58,7 @@ public sealed class ForkGuardDevice(IForkDeviceStore store) : IDisposable
         lock (gate)
         {
             var state = store.Read(); if (state.ForkSuspected) throw new UpdateRefused("forkSuspected")
-            ; if ((state.Pending) is ForkRequest pending) return Copy(pending);
+            ; if (state.Pending is ForkRequest pending) return Copy(pending);
             if (state.LastAckedSequence >= ForkGuardCloud.MaxSequence) throw new UpdateRefused("recoveryFailed");
             // The body must embed this instance's nonce and a fresh counter, which line 55 checks,
             // so a body from another process or an earlier call is refused.
