@@ -100,8 +100,8 @@ public sealed partial class EngineUpdates(
     private static DateTimeOffset? CloudTimeLowerBound(EngineState state) =>
         state.CloudTimeAnchorUtc is { } anchor &&
         state.ProbationAccruedMilliseconds >= state.CloudTimeAnchorAccruedMilliseconds
-            ? anchor.AddMilliseconds((double)(
-                state.ProbationAccruedMilliseconds - state.CloudTimeAnchorAccruedMilliseconds))
+            ? anchor.AddMilliseconds(
+                state.ProbationAccruedMilliseconds - state.CloudTimeAnchorAccruedMilliseconds)
             : null;
 
     public void RequireReadmissible(
@@ -217,11 +217,11 @@ public sealed partial class EngineUpdates(
             throw new UpdateRefused("busy");
         }
         RequireAdmissible(state, release, inventoryPin, floor);
-        var saleAtLegacyStart = cloudUtc is DateTimeOffset startUtc &&
-            CommandFreshness.Overlaps(startUtc, 1800, liveWindows ?? []);
+        var duringLiveWindow = cloudUtc is DateTimeOffset startUtc &&
+            CommandFreshness.Overlaps(startUtc, UpdateCoordinator.ApplyBudgetSeconds, liveWindows ?? []);
         // During a sale in the next 30 minutes, only security fixes with a usable rollback target
         // may apply.
-        if (saleAtLegacyStart &&
+        if (duringLiveWindow &&
             (!inventoryPin.SecurityFix ||
             !RollbackPossibleAfterApply(state, floor)))
         {
@@ -282,7 +282,7 @@ public sealed partial class EngineUpdates(
             ServiceUpdate = new(
                 release.Version.ToString(),
                 inventoryPin.SecurityFix,
-                saleAtLegacyStart,
+                duringLiveWindow,
                 cloudUtc),
         });
         // Stop, swap, then record probation. A crash in between leaves the phase "applying",
@@ -636,7 +636,7 @@ public sealed partial class EngineUpdates(
         {
             return null;
         }
-        return sample.Utc.AddMilliseconds((double)(now - sample.ReceivedAt));
+        return sample.Utc.AddMilliseconds(now - sample.ReceivedAt);
     }
 
     private async Task<string> CheckCloudRecoveryAsync(
