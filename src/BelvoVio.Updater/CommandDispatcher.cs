@@ -30,7 +30,7 @@ public sealed class CommandDispatcher(ICommandLedger ledger, IBootClock clock, I
         finally { gate.Release(); }
     }
 
-    /// Returns the validated issuance time only after the latest installation-scoped sequence commits.
+    /// Returns the trusted cloud time only after the latest installation-scoped sequence commits.
     public async Task<DateTimeOffset> ConsumeAsync(AuthorityReceipt receipt, CancellationToken ct)
     {
         await gate.WaitAsync(ct);

@@ -60,7 +60,7 @@ public sealed class ForkGuardDevice(IForkDeviceStore store) : IDisposable
             var state = store.Read(); if (state.ForkSuspected) throw new UpdateRefused("forkSuspected")
             ; if (state.Pending is ForkRequest pending) return Copy(pending);
             if (state.LastAckedSequence >= ForkGuardCloud.MaxSequence) throw new UpdateRefused("recoveryFailed");
-            // The body must embed this instance's nonce and a fresh counter, which line 55 checks,
+            // The body must embed this instance's nonce and a fresh counter, which is checked below,
             // so a body from another process or an earlier call is refused.
             var body = canonicalBody(instanceNonce, checked(++counter));
             if (body.Length is < 1 or > 65536) throw new UpdateRefused("trustRefused");
