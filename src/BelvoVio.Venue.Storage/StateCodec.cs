@@ -220,7 +220,7 @@ internal static class StateCodec {
 	internal static void Apply(System.IO.BinaryReader r, StateModel m, bool untilEnd) {
 		// Sales that already took a BaselineFromEntries in this call; a second copy for the same
 		// sale is refused.
-		var saves = new System.Collections.Generic.HashSet<int>();
+		var copiedSales = new System.Collections.Generic.HashSet<int>();
 		do {
 			StateOp op = (StateOp)r.ReadByte();
 			switch (op) {
@@ -278,7 +278,7 @@ internal static class StateCodec {
 				case StateOp.BaselineClear: Sale(r, m).Baseline.Clear(); break;
 				// Builder is rebuilt from a snapshot so later Entries edits do not reach the
 				// baseline.
-				case StateOp.BaselineFromEntries: { int sale = r.ReadInt32(); if (!m.Sales.TryGetValue(sale, out SaleModel? s) || !saves.Add(sale)) throw Bad("baseline copy"); s.Baseline = s.Entries.ToImmutable().ToBuilder(); break; }
+				case StateOp.BaselineFromEntries: { int sale = r.ReadInt32(); if (!m.Sales.TryGetValue(sale, out SaleModel? s) || !copiedSales.Add(sale)) throw Bad("baseline copy"); s.Baseline = s.Entries.ToImmutable().ToBuilder(); break; }
 				case StateOp.HeldAdd: case StateOp.HeldDel: {
 					SaleModel s = Sale(r, m);
 					int count = r.ReadInt32();

@@ -33,19 +33,19 @@ public static class StoreLayout
         var roots = dataRoots.Prepend(keyRoot).Select(Path.GetFullPath).ToArray();
         // the marker is believed only while every shred journal left in a
         // root is still readable
-        var unfinishable = roots
+        var layout = roots
             .Select(r => Path.Combine(r, "shred.journal"))
             .All(j => { disk.Check(j); return !File.Exists(j) || ShredJournal.IsReadable(j, disk); })
             && File.Exists(marker) && new FileInfo(marker).Length < 64
                 ? File.ReadAllText(marker, System.Text.Encoding.ASCII) : null;
         // An untrusted or unreadable marker becomes null and falls to the reset below. A marker of
         // 64 bytes or more is never read.
-        if (unfinishable == Current) return false;
-        if (unfinishable is Flat or Migrating)
+        if (layout == Current) return false;
+        if (layout is Flat or Migrating)
         {
             // Migrating is written before any move, so a stop mid-rewrite resumes here rather than
             // being read as flat.
-            if (unfinishable == Flat) WriteMarker(disk, keyRoot, marker, Migrating);
+            if (layout == Flat) WriteMarker(disk, keyRoot, marker, Migrating);
             try
             {
                 // Only the first data root is sharded; the other roots are only emptied on reset.
