@@ -8,12 +8,11 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using BelvoVio.Venue.Serving;
 using BelvoVio.Venue.Sync;
-using Synchronization = BelvoVio.Venue.Sync.ITransactionalSyncBatchState;
 
 namespace BelvoVio.Venue.Storage;
 
 /// <summary>The single durable transaction for one venue: authority and all Sales checkpoints/manifests publish together.</summary>
-public sealed class DurableVenueState : Synchronization, IAuthorityChangesCommitter, ITrustedServingSnapshotProvider, IDisposable
+public sealed class DurableVenueState : ITransactionalSyncBatchState, IAuthorityChangesCommitter, ITrustedServingSnapshotProvider, IDisposable
 {
 	private readonly object writer = new();
 	private readonly string directory;
