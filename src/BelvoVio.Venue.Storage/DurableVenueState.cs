@@ -60,8 +60,7 @@ public sealed class DurableVenueState : ITransactionalSyncBatchState, IAuthority
 	private static readonly JsonSerializerOptions Json = Options();
 	private static JsonSerializerOptions Options()
 	{
-		var options = new JsonSerializerOptions { Converters = { new IdentityConverter() } };
-		return options;
+		return new JsonSerializerOptions { Converters = { new IdentityConverter() } };
 	}
 	internal const long LegacyLimit = 64L * 1024 * 1024;
 	public sealed record State(long Revision, ServingAuthoritySnapshot Authority, string? Checkpoint, ImmutableDictionary<int, SyncState> Sales, ImmutableDictionary<ServingIdentity, StoredRepresentation> Objects, long AuthorityRevision = 0, ImmutableDictionary<string, ServingPublicKey>? KeyHistory = null, [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] ImmutableArray<string> RetiredKids = default);

@@ -316,7 +316,6 @@ public sealed partial class EncryptedSaleStore(string root, ISaleKeyVault? keys 
         do
         {
             byte[]? plain = null;
-            byte[]? sent;
             // Only the file work competes for the slots: a yield below may suspend however the consumer decides.
             await _reads.EnterAsync(ct);
             try { plain = await ReadPiece(value, cursor, count - (cursor - start), linked.Token); }
@@ -326,8 +325,7 @@ public sealed partial class EncryptedSaleStore(string root, ISaleKeyVault? keys 
             // An empty piece marks an empty range, which finishes without a yielded value.
             if (plain.Length == 0) break;
             cursor += plain.Length;
-            sent = plain;
-            yield return sent;
+            yield return plain;
         }
         while (cursor < start + count);
     }
