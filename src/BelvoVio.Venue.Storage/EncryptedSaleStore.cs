@@ -91,7 +91,7 @@ public sealed partial class EncryptedSaleStore(string root, ISaleKeyVault? keys 
         // ciphertext. The chunk count rounds up, so a zero-length value has no chunks and is only
         // the 32-byte header. A 1,048,577-byte value is two chunks: 32 + 1,048,577 + 56 =
         // 1,048,665.
-        return (long)HeaderBytes + value.Length + 28L * ((value.Length + ChunkBytes - 1) / ChunkBytes);
+        return HeaderBytes + value.Length + 28L * ((value.Length + ChunkBytes - 1) / ChunkBytes);
     }
 
     /// <summary>The service-owned address component of one immutable sale generation.</summary>

@@ -243,7 +243,7 @@ internal sealed partial class VenueStateStore(string directory, StoreFiles disk)
         crc = BitOperations.Crc32C(crc, (uint)size);
         for (var i = 0; i < hash.Length; i += 8)
             crc = BitOperations.Crc32C(crc,
-                BitConverter.ToUInt64(hash.Slice(i, (i + 8) - i)));
+                BitConverter.ToUInt64(hash.Slice(i, 8)));
         return ~crc;
     }
 
