@@ -305,9 +305,8 @@ internal sealed partial class VenueStateStore(string directory, StoreFiles disk)
             var writer = new StateWriter(Acls);
             delta(writer);
             var payload = writer.Finish();
-            // 44 equals RecordHeaderBytes; the test below uses the full on-disk record size, not
-            // the payload alone.
-            var record = 44 + payload.Length;
+            // The test below uses the full on-disk record size, not the payload alone.
+            var record = RecordHeaderBytes + payload.Length;
             var limit = CompactAtLogBytes ?? CompactAt(baseBytes);
             // Over 64 MiB of payload, or an append past the limit, writes a full base instead,
             // keeping each log record and the log bounded.
