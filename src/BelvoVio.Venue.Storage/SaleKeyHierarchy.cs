@@ -16,7 +16,7 @@ namespace BelvoVio.Venue.Storage;
 // permanently unwrappable (short of the master key).
 public class SaleKeyHierarchy : ISaleKeyVault, IStoreKeyInventory, ISaleKeyShredder, IDisposable
 {
-    // 60 = 16 (KEK generation id) + 12 (nonce) + 16 (tag) + 32 (wrapped KEK)
+    // 60 = 12 (nonce) + 16 (tag) + 32 (wrapped KEK)
     private const int KekRecord = 60;
 
     // 76 = 16 (generation id) + 12 (nonce) + 16 (tag) + 32 (wrapped key)
