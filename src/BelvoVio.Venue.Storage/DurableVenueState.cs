@@ -8,12 +8,11 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using BelvoVio.Venue.Serving;
 using BelvoVio.Venue.Sync;
-using Synchronization = BelvoVio.Venue.Sync.ITransactionalSyncBatchState;
 
 namespace BelvoVio.Venue.Storage;
 
 /// <summary>The single durable transaction for one venue: authority and all Sales checkpoints/manifests publish together.</summary>
-public sealed class DurableVenueState : Synchronization, IAuthorityChangesCommitter, ITrustedServingSnapshotProvider, IDisposable
+public sealed class DurableVenueState : ITransactionalSyncBatchState, IAuthorityChangesCommitter, ITrustedServingSnapshotProvider, IDisposable
 {
 	private readonly object writer = new();
 	private readonly string directory;
@@ -61,8 +60,7 @@ public sealed class DurableVenueState : Synchronization, IAuthorityChangesCommit
 	private static readonly JsonSerializerOptions Json = Options();
 	private static JsonSerializerOptions Options()
 	{
-		var options = new JsonSerializerOptions { Converters = { new IdentityConverter() } };
-		return options;
+		return new JsonSerializerOptions { Converters = { new IdentityConverter() } };
 	}
 	internal const long LegacyLimit = 64L * 1024 * 1024;
 	public sealed record State(long Revision, ServingAuthoritySnapshot Authority, string? Checkpoint, ImmutableDictionary<int, SyncState> Sales, ImmutableDictionary<ServingIdentity, StoredRepresentation> Objects, long AuthorityRevision = 0, ImmutableDictionary<string, ServingPublicKey>? KeyHistory = null, [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] ImmutableArray<string> RetiredKids = default);

@@ -91,7 +91,7 @@ public sealed partial class EncryptedSaleStore(string root, ISaleKeyVault? keys 
         // ciphertext. The chunk count rounds up, so a zero-length value has no chunks and is only
         // the 32-byte header. A 1,048,577-byte value is two chunks: 32 + 1,048,577 + 56 =
         // 1,048,665.
-        return (long)HeaderBytes + value.Length + 28L * ((value.Length + ChunkBytes - 1) / ChunkBytes);
+        return HeaderBytes + value.Length + 28L * ((value.Length + ChunkBytes - 1) / ChunkBytes);
     }
 
     /// <summary>The service-owned address component of one immutable sale generation.</summary>
@@ -316,7 +316,6 @@ public sealed partial class EncryptedSaleStore(string root, ISaleKeyVault? keys 
         do
         {
             byte[]? plain = null;
-            byte[]? sent;
             // Only the file work competes for the slots: a yield below may suspend however the consumer decides.
             await _reads.EnterAsync(ct);
             try { plain = await ReadPiece(value, cursor, count - (cursor - start), linked.Token); }
@@ -326,8 +325,7 @@ public sealed partial class EncryptedSaleStore(string root, ISaleKeyVault? keys 
             // An empty piece marks an empty range, which finishes without a yielded value.
             if (plain.Length == 0) break;
             cursor += plain.Length;
-            sent = plain;
-            yield return sent;
+            yield return plain;
         }
         while (cursor < start + count);
     }

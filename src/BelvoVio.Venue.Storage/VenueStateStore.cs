@@ -243,7 +243,7 @@ internal sealed partial class VenueStateStore(string directory, StoreFiles disk)
         crc = BitOperations.Crc32C(crc, (uint)size);
         for (var i = 0; i < hash.Length; i += 8)
             crc = BitOperations.Crc32C(crc,
-                BitConverter.ToUInt64(hash.Slice(i, (i + 8) - i)));
+                BitConverter.ToUInt64(hash.Slice(i, 8)));
         return ~crc;
     }
 
@@ -305,9 +305,8 @@ internal sealed partial class VenueStateStore(string directory, StoreFiles disk)
             var writer = new StateWriter(Acls);
             delta(writer);
             var payload = writer.Finish();
-            // 44 equals RecordHeaderBytes; the test below uses the full on-disk record size, not
-            // the payload alone.
-            var record = 44 + payload.Length;
+            // The test below uses the full on-disk record size, not the payload alone.
+            var record = RecordHeaderBytes + payload.Length;
             var limit = CompactAtLogBytes ?? CompactAt(baseBytes);
             // Over 64 MiB of payload, or an append past the limit, writes a full base instead,
             // keeping each log record and the log bounded.
