@@ -132,9 +132,9 @@ internal static class VenueHeartbeatWire
       {
         if (row.ValueKind != JsonValueKind.Object)
           throw new VenueRuntimeRefusal();
-        string[] names2 = [.. row.EnumerateObject().Select(p => p.Name)];
-        if (names2.Any(f => f is not ("id" or "result" or "detailCode" or "value"))
-          || !names2.Contains("id") || !names2.Contains("result")
+        string[] fields = [.. row.EnumerateObject().Select(p => p.Name)];
+        if (fields.Any(f => f is not ("id" or "result" or "detailCode" or "value"))
+          || !fields.Contains("id") || !fields.Contains("result")
           || row.EnumerateObject().Any(p => p.Value.ValueKind == JsonValueKind.Null))
           throw new VenueRuntimeRefusal();
         string id = row.GetProperty("id").GetString() ?? "";

@@ -81,16 +81,16 @@ internal sealed class VenueLotTelemetrySender(VenueDeviceApi api, VenueHeartbeat
                 // a steady trickle cannot postpone the next report indefinitely.
                 if (now < sale.Due)
                     continue;
-                if (measure(scope) is not { } windows)
+                if (measure(scope) is not { } lots)
                 {
                     sale.Due = now + Recheck;
                     continue;
                 }
-                current = windows;
+                current = lots;
                 // Exclusions that have expired are lifted.
                 foreach (var id in sale.Excluded.Where(e => now >= e.Value).Select(e => e.Key).ToArray())
                     sale.Excluded.Remove(id);
-                var eligible = windows.Select(l => l.HorseId).Where(id => !sale.Excluded.ContainsKey(id)).ToArray();
+                var eligible = lots.Select(l => l.HorseId).Where(id => !sale.Excluded.ContainsKey(id)).ToArray();
                 sale.Due = now + Interval;
                 // Each batch holds at most 200 horses. For example, 450 eligible horses make
                 // batches of 200, 200 and 50.
@@ -117,7 +117,7 @@ internal sealed class VenueLotTelemetrySender(VenueDeviceApi api, VenueHeartbeat
         var ids = sale.Batches.First!.Value;
         sale.Batches.RemoveFirst();
         // Nothing measurable any more: drop the pending batches and look again after Recheck.
-        if (current is not { } windows)
+        if (current is not { } lots)
         {
             sale.Batches.Clear();
             sale.Due = Now + Recheck;
@@ -127,7 +127,7 @@ internal sealed class VenueLotTelemetrySender(VenueDeviceApi api, VenueHeartbeat
         // The optional field goes out only to sync version 3 or later, and only while no recent
         // refusal is withholding it.
         var other = scope.SyncVersion >= 3 && !OtherWithheld;
-        var reports = windows.Where(l => wanted.Contains(l.HorseId) && !sale.Excluded.ContainsKey(l.HorseId))
+        var reports = lots.Where(l => wanted.Contains(l.HorseId) && !sale.Excluded.ContainsKey(l.HorseId))
             .Select(l => other ? l : l with { Other = null }).ToArray();
         // Every horse in the batch was excluded after it was queued, so the batch is spent without
         // a request.
@@ -171,7 +171,7 @@ internal sealed class VenueLotTelemetrySender(VenueDeviceApi api, VenueHeartbeat
         {
             throw;
         }
-        catch (VenueApiStatus ignored) when (ignored.Status == 400 && other)
+        catch (VenueApiStatus problem) when (problem.Status == 400 && other)
         {
             // An older cloud refuses the optional field: withhold it for a while and retry.
             otherRefused = Now;
@@ -179,7 +179,7 @@ internal sealed class VenueLotTelemetrySender(VenueDeviceApi api, VenueHeartbeat
             sale.Batches.AddFirst(ids);
             return Spacing;
         }
-        catch (VenueApiStatus ignored) when (ignored.Status == 404 && ignored.Error == RefusalToken)
+        catch (VenueApiStatus problem) when (problem.Status == 404 && problem.Error == RefusalToken)
         {
             // A single refused report is excluded for a while; a larger batch is halved to
             // find the one the cloud refuses.
@@ -189,7 +189,7 @@ internal sealed class VenueLotTelemetrySender(VenueDeviceApi api, VenueHeartbeat
                 Split(sale, reports.Select(l => l.HorseId).ToArray());
             return Spacing;
         }
-        catch (VenueApiStatus ignored) when (ignored.Status == 409)
+        catch (VenueApiStatus problem) when (problem.Status == 409)
         {
             sale.Batches.AddFirst(ids);
             // A conflict holds only this sale for the backoff plus up to 30 s. Other sales keep
@@ -197,12 +197,12 @@ internal sealed class VenueLotTelemetrySender(VenueDeviceApi api, VenueHeartbeat
             sale.Held = Now + VenueSaleTelemetry.ConflictBackoff + Jitter(30);
             return Spacing;
         }
-        catch (VenueApiStatus ignored)
+        catch (VenueApiStatus problem)
         {
             sale.Batches.AddFirst(ids);
-            var seconds = ignored.Status switch
+            var seconds = problem.Status switch
             {
-                429 => Math.Min(86_400d, Math.Max(60, ignored.RetryAfter?.TotalSeconds ?? 60)),
+                429 => Math.Min(86_400d, Math.Max(60, problem.RetryAfter?.TotalSeconds ?? 60)),
                 503 => 60d,
                 _ => 300,
             };
