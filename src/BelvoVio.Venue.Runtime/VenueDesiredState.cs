@@ -14,7 +14,7 @@ internal sealed record VenueDesiredState(
     int SyncProfile,
     System.Collections.Immutable.ImmutableArray<string> DownloadOrigins,
     System.Collections.Immutable.ImmutableArray<VenueDesiredSale> Sales,
-    int DownloadLanes = 4,
+    int DownloadLanes = VenueDesiredStateWire.DefaultDownloadLanes,
     bool DownloadLanesRefused = false,
     BelvoVio.Venue.Serving.FastAuthorityPolicy? FastAuthority = null,
     bool FastAuthorityRefused = false,

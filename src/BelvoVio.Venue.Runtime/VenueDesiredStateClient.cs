@@ -264,7 +264,7 @@ internal sealed class VenueDesiredStateClient(VenueDeviceApi api) :
         VenueDeviceApi.Reply reply = await api.ExchangeAsync(HttpMethod.Get,
             VenueDesiredStateWire.Path, null, Ok, cancellation, etag,
             VenueDesiredStateWire.V2MediaType,
-            "authority-v1",
+            VenueDesiredStatePoller.Capabilities,
             VenueDesiredStateWire.MaximumBytes);
         DateTimeOffset? expires = null;
         if (reply.StateExpires is { } text)

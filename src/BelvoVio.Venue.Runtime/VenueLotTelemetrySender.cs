@@ -94,7 +94,7 @@ internal sealed class VenueLotTelemetrySender(VenueDeviceApi api, VenueHeartbeat
                 sale.Due = now + Interval;
                 // Each batch holds at most 200 horses. For example, 450 eligible horses make
                 // batches of 200, 200 and 50.
-                foreach (var chunk in eligible.Chunk(200))
+                foreach (var chunk in eligible.Chunk(VenueLotTelemetry.MaximumLots))
                     sale.Batches.AddLast(chunk);
                 if (sale.Batches.Count == 0)
                     continue;

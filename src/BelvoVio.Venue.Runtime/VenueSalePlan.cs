@@ -15,7 +15,7 @@ internal sealed record VenueSalePlan(
     ImmutableArray<string> DownloadOrigins,
     SyncScope Authority,
     bool Fresh = true,
-    int DownloadLanes = 4,
+    int DownloadLanes = VenueDesiredStateWire.DefaultDownloadLanes,
     BelvoVio.Venue.Serving.FastAuthorityPolicy? FastAuthority = null)
 {
     /// <summary>
