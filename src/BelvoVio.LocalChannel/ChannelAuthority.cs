@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace BelvoVio.LocalChannel;
 
-/// <summary>The Server-owned decision core (J2): install context revision, waiting sessions,
+/// <summary>The Server-owned decision core: install context revision, waiting sessions,
 /// one-shot approval consumption and the single mutating operation. Exactly one session may hold
 /// the approval and at most one mutating operation may run. Removing the approved session or
 /// changing the context clears the approval.</summary>

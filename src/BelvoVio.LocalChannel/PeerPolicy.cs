@@ -13,7 +13,7 @@ public static class PeerPolicy
 
     /// <summary>An App peer: a live process with a medium, unrestricted, interactive token and a
     /// trusted installed image. Administrators membership is not refused; what an administrator App
-    /// may do is held to J4 by <see cref="J4Administrator"/>. A subprocess (<c>--type=</c> on its
+    /// may do is judged by <see cref="AdministratorApp"/>. A subprocess (<c>--type=</c> on its
     /// command line) is NOT an App no matter how plausible its image path.</summary>
     public static bool App(ProcessFacts facts, IInstalledImageTrust trust) =>
         facts.Alive && facts.Id != 0 && facts.CreationTime > 0
@@ -31,9 +31,9 @@ public static class PeerPolicy
             && facts.Token.SessionId == bound.Token.SessionId
             && LogonSid(facts.Token) == LogonSid(bound.Token);
 
-    /// <summary>J4: an App (see <see cref="App"/>) whose token carries the Administrators group and
+    /// <summary>An App (see <see cref="App"/>) whose token carries the Administrators group and
     /// which does not run in session 0.</summary>
-    public static bool J4Administrator(ProcessFacts facts, IInstalledImageTrust trust) =>
+    public static bool AdministratorApp(ProcessFacts facts, IInstalledImageTrust trust) =>
         App(facts, trust) && facts.Token.HasAdminGroup && facts.Token.SessionId != 0;
 
     /// <summary>The token's logon session — the enabled group carrying SE_GROUP_LOGON_ID. Two

@@ -29,7 +29,7 @@ public sealed record TokenFacts(
         && (attributes & 0x0000_0004u) != 0
         && (attributes & 0x0000_0010u) == 0;
 
-    /// <summary>The token carries BUILTIN\Administrators, either enabled or deny-only (J4).</summary>
+    /// <summary>The token carries BUILTIN\Administrators, either enabled or deny-only.</summary>
     public bool HasAdminGroup =>
         Groups.TryGetValue("S-1-5-32-544", out var a) && (a & (0x0000_0004u | 0x0000_0010u)) != 0;
 
@@ -39,7 +39,7 @@ public sealed record TokenFacts(
 
     /// <summary>A MEDIUM App: unrestricted, medium integrity, not fully elevated and from an
     /// interactive logon. Administrators membership is not refused — a non-elevated administrator
-    /// (Administrators deny-only) is accepted; what it may then do is held to J4 by the caller.</summary>
+    /// (Administrators deny-only) is accepted; what it may then do is decided by the caller.</summary>
     public bool MediumApp =>
         Unrestricted
         && Integrity == 8192
