@@ -31,7 +31,7 @@ public sealed record TokenFacts(
 
     /// <summary>The token carries BUILTIN\Administrators, either enabled or deny-only.</summary>
     public bool HasAdminGroup =>
-        Groups.TryGetValue("S-1-5-32-544", out var a) && (a & (0x0000_0004u | 0x0000_0010u)) != 0;
+        Groups.TryGetValue(ChannelPolicy.Administrators, out var a) && (a & (0x0000_0004u | 0x0000_0010u)) != 0;
 
     /// <summary>No restriction of ANY kind: not a restricted token, no restricting SIDs and no
     /// AppContainer.</summary>
@@ -44,18 +44,18 @@ public sealed record TokenFacts(
         Unrestricted
         && Integrity == 8192
         && ElevationType != 2
-        && Enabled("S-1-5-4")   // INTERACTIVE: a network/batch/service logon is not an App
-        && !Groups.ContainsKey("S-1-5-2"); // An App does not arrive through a NETWORK logon
+        && Enabled(ChannelPolicy.Interactive)   // INTERACTIVE: a network/batch/service logon is not an App
+        && !Groups.ContainsKey(ChannelPolicy.Network); // An App does not arrive through a NETWORK logon
 
     /// <summary>An elevated administrator: unrestricted, High integrity or above, Administrators
     /// enabled and an elevation type of default or full.</summary>
     public bool ElevatedAdmin =>
         Unrestricted
         && Integrity >= 12288
-        && Enabled("S-1-5-32-544")
+        && Enabled(ChannelPolicy.Administrators)
         && ElevationType is 1 or 2
         // Never a network (S-1-5-2) token that carries an Administrators group.
-        && !Groups.ContainsKey("S-1-5-2");
+        && !Groups.ContainsKey(ChannelPolicy.Network);
 
     /// <summary>The update peer: SYSTEM at High integrity or above with the updater SID enabled.</summary>
     public bool Updater =>
