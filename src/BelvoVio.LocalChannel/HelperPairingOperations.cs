@@ -86,7 +86,7 @@ public sealed class HelperPairingOperations : IChannelOperations
             stage = "serviceReply";
             try
             {
-                using JsonDocument document = JsonDocument.Parse((ReadOnlyMemory<byte>)reply);
+                using JsonDocument document = JsonDocument.Parse(reply);
                 string? outcome = document.RootElement.GetProperty("outcome").GetString();
                 // Only the known outcomes "refused" and "unconfirmed" appear in the trace as they
                 // are. Anything else is logged as "invalid".
@@ -188,7 +188,7 @@ public sealed class HelperPairingOperations : IChannelOperations
     {
         try
         {
-            log.Record(token, session.AttemptId == Guid.Empty ? (Guid?)null : session.AttemptId);
+            log.Record(token, session.AttemptId == Guid.Empty ? null : session.AttemptId);
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {

@@ -42,7 +42,7 @@ public sealed record OperationResult(string Outcome, ChannelStatus Status)
     {
         JsonObject detached = JsonObject.Create(status)
             ?? throw new ChannelRefusedException("refused");
-        detached["reason"] = reason is null ? null : reason;
+        detached["reason"] = reason;
         using var through = new MemoryStream();
         using (var writer = new Utf8JsonWriter(through))
         {
