@@ -143,7 +143,7 @@ public sealed class HelperPairingOperations : IChannelOperations
     }
 
     /// <summary>
-    /// The reason callback is only called when it is non-null, which line 69 checks. Its failures
+    /// The reason callback is only called when it is non-null, which ExecuteAsync checks. Its failures
     /// become "unknown" so that logging cannot turn a refusal into an exception.
     /// </summary>
     private string NoContext()
