@@ -9,7 +9,7 @@ using BelvoVio.Venue.Serving;
 
 namespace BelvoVio.Venue.Sync;
 
-public sealed class HttpSyncTransport : IA3Feed, IA5BatchDownloads, IA5Downloads,
+public sealed class HttpSyncTransport : ISyncFeed, ISyncBatchDownloads, ISyncDownloads,
     IAuthorityFeed, IDisposable
 {
     public static readonly TimeSpan ServerSignerDeadline = TimeSpan.FromSeconds(30);

@@ -9,18 +9,18 @@ using BelvoVio.Venue.Serving;
 
 namespace BelvoVio.Venue.Sync;
 
-public interface IA3Feed
+public interface ISyncFeed
 {
     ValueTask<SyncFeedResult> ManifestAsync(SyncScope scope, string cursor, CancellationToken cancellation);
     ValueTask<SyncFeedResult> ChangesAsync(SyncScope scope, string cursor, CancellationToken cancellation);
 }
-public interface IA5Downloads
+public interface ISyncDownloads
 {
     ValueTask<ReadOnlyMemory<byte>> AuthorizeAsync(
         SyncScope scope, Guid representationId, string version, CancellationToken cancellation);
     ValueTask<Stream> OpenAsync(DownloadAuthorization authorization, CancellationToken cancellation);
 }
-public interface IA5BatchDownloads : IA5Downloads
+public interface ISyncBatchDownloads : ISyncDownloads
 {
     /// <summary>
     /// The fixed absolute batch maximum plus this enrolment's committed ACL

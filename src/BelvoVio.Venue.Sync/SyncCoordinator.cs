@@ -26,9 +26,9 @@ public sealed class SyncCoordinator
    public static readonly TimeSpan RateLifetime = TimeSpan.FromMinutes(10);
    public static readonly TimeSpan RunningMargin = TimeSpan.FromSeconds(10);
 
-   private readonly IA3Feed? feed;
+   private readonly ISyncFeed? feed;
    private readonly ITransactionalSyncState? state;
-   private readonly IA5Downloads? downloads;
+   private readonly ISyncDownloads? downloads;
    private readonly IVerifiedSyncStorage? storage;
    private readonly TimeProvider? clock;
    private readonly SyncLimits? limits;
@@ -378,8 +378,8 @@ public sealed class SyncCoordinator
       public long Size => size;
       internal readonly FetchFlags Flags = new();
    }
-   public SyncCoordinator(SyncLimits? limits = null, IA3Feed? feed = null,
-      ITransactionalSyncState? state = null, IA5Downloads? downloads = null,
+   public SyncCoordinator(SyncLimits? limits = null, ISyncFeed? feed = null,
+      ITransactionalSyncState? state = null, ISyncDownloads? downloads = null,
       IVerifiedSyncStorage? storage = null, TimeProvider? clock = null,
       StillAdmissionPolicy? stillAdmission = null,
       Action? smallObjectWithheld = null,
@@ -1805,7 +1805,7 @@ public sealed class SyncCoordinator
                Fits(answer.ExpiresAt, entry.Representation.Length))
                return (answer.Raw, true);
          }
-         var batch = owner.downloads as IA5BatchDownloads;
+         var batch = owner.downloads as ISyncBatchDownloads;
          var limit = batch?.BatchLimit(scope) ?? 1;
          if (batch is not null && limit >= 2)
          {
