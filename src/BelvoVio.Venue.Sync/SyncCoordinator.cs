@@ -1110,14 +1110,14 @@ public sealed class SyncCoordinator
                   // With a batch store, the first admitted entry decides the run's size class. A
                   // small run (at most 1 MiB each) is capped at 16 MiB and 64 items; a large run
                   // is a single object.
-                  var entryIsSmall = entry.Representation.Length <= 1_048_576;
+                  var entryIsSmall = entry.Representation.Length <= SmallObjectBatch.ObjectBytes;
                   if (smallRun is null)
                   {
                      smallRun = entryIsSmall;
-                     if (entryIsSmall) remaining = Math.Min(remaining, 16_777_216);
+                     if (entryIsSmall) remaining = Math.Min(remaining, SmallObjectBatch.MaximumBytes);
                   }
                   if (entryIsSmall != smallRun || entry.Representation.Length > remaining) continue;
-                  if (attempted >= (entryIsSmall ? 64 : 1)) break;
+                  if (attempted >= (entryIsSmall ? SmallObjectBatch.MaximumObjects : 1)) break;
                }
                attempted++;
                remaining -= entry.Representation.Length;
@@ -1398,7 +1398,7 @@ public sealed class SyncCoordinator
          if (metadata is not null)
          {
             // X-ray metadata is buffered whole for validation and refused above 256 KiB.
-            if (count > 262_144)
+            if (count > DicomMetadataPolicy.MaximumBytes)
                throw new SyncRefusedException(DownloadFailure.Length);
             metadata.Write(buffer, 0, read);
          }
@@ -1461,15 +1461,15 @@ public sealed class SyncCoordinator
       {
          // A small plan is capped at 64 entries; the cap takes effect once the first entry sets
          // the size class.
-         if (plan.Count >= (small is true ? Math.Min(limits.DownloadsPerRun, 64) :
+         if (plan.Count >= (small is true ? Math.Min(limits.DownloadsPerRun, SmallObjectBatch.MaximumObjects) :
             limits.DownloadsPerRun)) break;
          if (failures.Withheld(entry) || !Admits(initial, entry) ||
             entry.Representation.Length > budget) continue;
-         var entryIsSmall = entry.Representation.Length <= 1_048_576;
+         var entryIsSmall = entry.Representation.Length <= SmallObjectBatch.ObjectBytes;
          if (small is null)
          {
             small = entryIsSmall;
-            if (entryIsSmall) budget = Math.Min(budget, 16_777_216);
+            if (entryIsSmall) budget = Math.Min(budget, SmallObjectBatch.MaximumBytes);
          }
          if (entryIsSmall != small ||
             entry.Representation.Length > budget) continue;
@@ -1485,13 +1485,13 @@ public sealed class SyncCoordinator
    {
       var index = Array.IndexOf(selected, current);
       if (index < 0) yield break;
-      var slots = (small ? 64 : 1) - attempted;
+      var slots = (small ? SmallObjectBatch.MaximumObjects : 1) - attempted;
       // Lookahead scans at most MaximumSnapshotPages entries ahead and stays within the run's
       // remaining slots, bytes and size class.
       for (var i = index + 1; i < selected.Length && i <= index + MaximumSnapshotPages && slots > 0; i++)
       {
          var entry = selected[i];
-         if ((entry.Representation.Length <= 1_048_576) == small && !failures.Withheld(entry) &&
+         if ((entry.Representation.Length <= SmallObjectBatch.ObjectBytes) == small && !failures.Withheld(entry) &&
             Admits(initial, entry) && entry.Representation.Length <= remaining)
          {
             remaining -= entry.Representation.Length;

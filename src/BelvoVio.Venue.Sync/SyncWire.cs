@@ -244,7 +244,7 @@ public static class SyncWire
             ("repository", "approved-pdf", "original") => mime == "application/pdf",
             ("repository", "xray-htj2k", "original") => mime == "application/octet-stream",
             ("repository", "xray-metadata", "original" or "preview") =>
-                syncVersion >= 4 && mime == "application/dicom+json" && asset.Length is > 0 and <= 262144,
+                syncVersion >= 4 && mime == "application/dicom+json" && asset.Length is > 0 and <= DicomMetadataPolicy.MaximumBytes,
             ("repository", "scope-poster", "original") => mime == "image/jpeg" && asset.Length <= 2097152,
             ("repository", "xray-still", "thumbnail") => mime == "image/jpeg" && asset.Length <= 1048576,
             ("repository", "xray-still", "preview") => mime == "image/jpeg" && asset.Length <= 33554432,
