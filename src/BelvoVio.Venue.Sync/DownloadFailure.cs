@@ -1,6 +1,6 @@
 namespace BelvoVio.Venue.Sync;
 
-/// <summary>Download closed family (Codex round 54): the classifier
+/// <summary>Download closed family: the classifier
 /// is a total switch over causes, so a new failure shape must update one
 /// family rather than a scattered `when` clause; the payload (transport type,
 /// URI, ETag) stays on the value, the cause here is the compatibility signal.</summary>

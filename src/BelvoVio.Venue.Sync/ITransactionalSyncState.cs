@@ -19,7 +19,7 @@ public interface ITransactionalSyncState
         ISyncSession session, long expectedRevision, SyncState next,
         RemovalFence fence, CancellationToken cancellation);
     /// <summary>A newly verified safe-to-show representation. Availability does
-    /// not wait for serving upgrade or relocation verification (Codex round 40).</summary>
+    /// not wait for serving upgrade or relocation verification.</summary>
     ValueTask<bool> CommitHeldAsync(
         ISyncSession session, long expectedRevision, ManifestEntry entry,
         IVerifiedStagedContent content, CancellationToken cancellation);

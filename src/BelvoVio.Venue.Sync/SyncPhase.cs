@@ -1,6 +1,6 @@
 namespace BelvoVio.Venue.Sync;
 
-/// <summary>Closed protocol family (Codex round 71): spelled states
+/// <summary>Closed protocol family: spelled states
 /// compare against this, not text; the wire values stay the serving contract's
 /// lower-case spellings.</summary>
 public enum SyncPhase { Snapshot, Ready, Changes, SnapshotRequired, Current = Ready, Active = Ready, Retired = SnapshotRequired, Suspended = Changes }

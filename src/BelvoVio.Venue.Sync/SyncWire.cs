@@ -73,13 +73,13 @@ public static class SyncWire
         var binding = ReadBinding(root);
         var shared = new Shared();
         // Decoding owns each item's representation; the decoded facts are the
-        // one source (Codex round 60).
+        // one source.
         var entries = Array(root.GetProperty("entries"), 256)
             .Select(e => Entry(e, binding.SaleId, binding.V, shared)).ToImmutableArray();
         // The reconciler identifies rows by representation id: a repeated id
         // would let one row overwrite another mid-page, a removal delete a row
         // an upsert already named, and the final manifest's digest count
-        // diverge from the ids it claims (Codex round-48 review). The feed
+        // diverge from the ids it claims. The feed
         // attests each row only alone, so the page boundary is this invariant's
         // one place.
         if (entries.Select(e => e.Representation.RepresentationId).Distinct().Count() != entries.Length)
@@ -146,7 +146,7 @@ public static class SyncWire
         // Upper bound 8640000000000 is the largest millisecond offset a DateTime-style epoch range
         // admits; anything outside refuses.
         var expires = Integer(root.GetProperty("expiresAt"), 0, 8640000000000);
-        // Proven here (Codex round 24): a malformed identifier or epoch is the
+        // Proven here: a malformed identifier or epoch is the
         // server misbehaving against a valid credential — refused, session and
         // engagement kept — not a bad credential (Forbidden).
         return new DownloadAuthorization(
@@ -219,7 +219,7 @@ public static class SyncWire
         // fixes that class, and the applier's gate is the same equality
         // (ReconciliationApplierState.cs:51). An older build read any other class
         // into a context/kind pair and refused it only at admission — the wire
-        // and the reconciler must agree (Codex round 57).
+        // and the reconciler must agree.
         var resource = new Resource(
             Name(Text(resourceRow.GetProperty("class"))),
             Id(resourceRow.GetProperty("saleId")), Id(resourceRow.GetProperty("sourceId")),
@@ -267,8 +267,8 @@ public static class SyncWire
         var audienceRow = row.GetProperty("audience");
         var kind = Name(Text(audienceRow.ValueKind == JsonValueKind.Object && audienceRow.TryGetProperty("kind", out var named) ? named : default));
         Audience audience;
-        // The audience grammar (§5.5) mirrors the coordinator's half (Codex
-        // round 60): a public audience admits no member ids at all; a member
+        // The audience grammar (§5.5) mirrors the coordinator's half:
+        // a public audience admits no member ids at all; a member
         // set is a non-empty, ascending, duplicate-free, bounded set of
         // strictly-positive ids, and a "required" audience outside the closed
         // three-value set refuses — a validly shaped but forged constraint
@@ -328,7 +328,7 @@ public static class SyncWire
         }
 
         var names = row.EnumerateObject().Select(p => p.Name).ToArray();
-        // `Distinct` as well (Codex round 62): a duplicate member such as
+        // `Distinct` as well: a duplicate member such as
         // `{"v":1,"v":4}` is refused rather than taken by whichever value a
         // keyed read returns; the duplicate never counts as its own key.
         if (names.Length != keys.Length
@@ -435,7 +435,7 @@ public static class SyncWire
 
     // One conservative syntax, not a new catalogue permission model. HTTP entity
     // tags are ASCII, quoted, and weak-marker capable; control characters and the
-    // obsolete string quoting are outside the accepted wire shape (Codex round 61).
+    // obsolete string quoting are outside the accepted wire shape.
     private static string ETag(JsonElement row)
     {
         var value = Text(row);
@@ -470,7 +470,7 @@ public static class SyncWire
 
     private static SyncRefusedException Refused() => new();
 
-    // One share per distinct audience within a page (Codex round 61): entries
+    // One share per distinct audience within a page: entries
     // naming the same audience carry the same immutable instance.
     private sealed class Shared
     {
