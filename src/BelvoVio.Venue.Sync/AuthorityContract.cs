@@ -226,7 +226,7 @@ public static class AuthorityFeedWire
             foreach (var row in Array(root.GetProperty(snapshot ? "items" : "changes"), 256))
             {
                 var name = Text(row.GetProperty("kind"));
-                var kind = name switch
+                var kindFields = name switch
                 {
                     "session-revoked" => new[] { "sid", "retainUntil" },
                     "member-epoch" => new[] { "memberId", "memberEpoch" },
@@ -235,7 +235,7 @@ public static class AuthorityFeedWire
                 };
                 // Field set depends on the kind: for example a session-revoked change must have
                 // exactly kind, sid, retainUntil and sequence.
-                Shape(row, new[] { "kind" }.Concat(kind).Concat(snapshot
+                Shape(row, new[] { "kind" }.Concat(kindFields).Concat(snapshot
                     ? System.Array.Empty<string>()
                     : new[] { "sequence" }).ToArray());
                 // Only incremental changes carry a sequence; snapshot items leave it null.

@@ -20,18 +20,18 @@ public sealed class AuthorityFeedReader
     {
         try
         {
-            FastAuthorityPolicy? novelty;
-            try { novelty = policy?.Invoke(); }
+            FastAuthorityPolicy? fastPolicy;
+            try { fastPolicy = policy?.Invoke(); }
             catch { return new AuthorityChangesResult.Unavailable(); }
             ServingClockSample? started = null;
-            if (novelty is not null)
+            if (fastPolicy is not null)
             {
                 // A policy needs a monotonic start sample so a stepped clock can be detected at
                 // the end; a missing or negative sample means Unavailable.
                 if ((started = clock.ReadCurrent()) is null || started.MonotonicMilliseconds < 0)
                     return new AuthorityChangesResult.Unavailable();
             }
-            string? coverage = novelty is { RequireCoverage: true } ? "access-v1" : null;
+            string? coverage = fastPolicy is { RequireCoverage: true } ? "access-v1" : null;
             var retained = readRetained();
             // Reject invalid bounds/binding as ordinary Unavailable, never escape.
             if (maximumPages is <1 or > 4096 || maximumItems is <1 or > 100_000
