@@ -191,7 +191,7 @@ public sealed class HttpSyncTransport : ISyncFeed, ISyncBatchDownloads, ISyncDow
                 if (error.RootElement.EnumerateObject().ToArray() is not [{ Name: "error" } only] ||
                     only.Value.ValueKind != JsonValueKind.String)
                     return new SyncFeedUnavailable { Failure = SyncFailure.HttpStatus, Status = 409 };
-                SyncFeedResult result = only.Value.GetString() switch
+                return only.Value.GetString() switch
                 {
                     "snapshot-required" => new SyncFeedSnapshotRequired(),
                     "upgrade-required" when checkpointHeader == "X-Venue-Sync-Checkpoint" &&
@@ -199,7 +199,6 @@ public sealed class HttpSyncTransport : ISyncFeed, ISyncBatchDownloads, ISyncDow
                         new SyncFeedUpgradeRequired(),
                     _ => new SyncFeedUnavailable { Failure = SyncFailure.HttpStatus, Status = 409 }
                 };
-                return result;
             }
             // The batch advertisement and upgrade header are read only from sale sync feeds, never
             // from authority pages.

@@ -934,8 +934,7 @@ public sealed class SyncCoordinator
          }
          MatchScope(current.Binding, scope, failure: SyncFailure.Binding);
          if (current.Revision == long.MaxValue) throw Refused();
-         var reset = ResetState(current, current.Binding, upgrade);
-         var (next, dropped) = reset;
+         var (next, dropped) = ResetState(current, current.Binding, upgrade);
          if (await state!.CommitAsync(session, current.Revision, next,
             new(false, dropped), cancellation))
          {
@@ -1020,9 +1019,8 @@ public sealed class SyncCoordinator
             return current;
          }
          if (current.Revision == long.MaxValue) throw Refused();
-         var reset = ResetState(current,
+         var (next, dropped) = ResetState(current,
             current.Binding with { AssignmentRevision = scope.AssignmentRevision }, false);
-         var (next, dropped) = reset;
          if (await state!.CommitAsync(session, current.Revision, next,
             new(false, dropped), ct))
          {
