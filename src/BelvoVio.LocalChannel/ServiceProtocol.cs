@@ -279,9 +279,9 @@ public static partial class SharedValues
                     written = 1;
                     return true;
                 }
-                var index2 = 0;
+                var position = 0;
                 if (negative)
-                    destination[index2++] = (byte)'-';
+                    destination[position++] = (byte)'-';
                 // exp is the power of ten of the first significant digit. For "1.5E+21":
                 // decimalPoint 1, exponent 21, exp 21.
                 var exp = exponent + decimalPoint - 1;
@@ -294,55 +294,55 @@ public static partial class SharedValues
                     if (exp + 1 >= sigCount)
                     {
                         for (var j = 0; j < sigCount; j++)
-                            destination[index2++] = (byte)digits[i + j];
+                            destination[position++] = (byte)digits[i + j];
                         for (var j = sigCount; j <= exp; j++)
-                            destination[index2++] = (byte)'0';
-                        written = index2;
+                            destination[position++] = (byte)'0';
+                        written = position;
                         return true;
                     }
                     // Otherwise the dot splits the digits, e.g. digits "12345" with exp 2 give
                     // "123.45".
                     for (var j = 0; j <= exp; j++)
-                        destination[index2++] = (byte)digits[i + j];
-                    destination[index2++] = (byte)'.';
+                        destination[position++] = (byte)digits[i + j];
+                    destination[position++] = (byte)'.';
                     for (var j = exp + 1; j < sigCount; j++)
-                        destination[index2++] = (byte)digits[i + j];
-                    written = index2;
+                        destination[position++] = (byte)digits[i + j];
+                    written = position;
                     return true;
                 }
 
                 // From -6 to -1 the value prints as a plain fraction, e.g. 1.5E-06 gives "0.0000015".
                 if (exp >= -6 && exp < 0)
                 {
-                    destination[index2++] = (byte)'0';
-                    destination[index2++] = (byte)'.';
+                    destination[position++] = (byte)'0';
+                    destination[position++] = (byte)'.';
                     for (var j = exp + 1; j < 0; j++)
-                        destination[index2++] = (byte)'0';
+                        destination[position++] = (byte)'0';
                     for (var j = 0; j < sigCount; j++)
-                        destination[index2++] = (byte)digits[i + j];
-                    written = index2;
+                        destination[position++] = (byte)digits[i + j];
+                    written = position;
                     return true;
                 }
 
                 // Otherwise the output is scientific with a lowercase "e" and an explicit sign, a
                 // dot after the first digit when more follow, and no padded exponent digits. For
                 // 1.5E-07 this gives "1.5e-7".
-                destination[index2++] = (byte)digits[i];
+                destination[position++] = (byte)digits[i];
                 if (sigCount > 1)
-                    destination[index2++] = (byte)'.';
+                    destination[position++] = (byte)'.';
                 for (var j = 1; j < sigCount; j++)
-                    destination[index2++] = (byte)digits[i + j];
-                destination[index2++] = (byte)'e';
+                    destination[position++] = (byte)digits[i + j];
+                destination[position++] = (byte)'e';
                 var magnitude = exp < 0 ? -exp : exp;
-                destination[index2++] = (byte)(exp < 0 ? '-' : '+');
+                destination[position++] = (byte)(exp < 0 ? '-' : '+');
                 // A double's exponent stays below 400, so three digits is the largest magnitude
                 // this needs to print.
                 if (magnitude >= 100)
-                    destination[index2++] = (byte)('0' + magnitude / 100 % 10);
+                    destination[position++] = (byte)('0' + magnitude / 100 % 10);
                 if (magnitude >= 10)
-                    destination[index2++] = (byte)('0' + magnitude / 10 % 10);
-                destination[index2++] = (byte)('0' + magnitude % 10);
-                written = index2;
+                    destination[position++] = (byte)('0' + magnitude / 10 % 10);
+                destination[position++] = (byte)('0' + magnitude % 10);
+                written = position;
                 return true;
             }
         }
