@@ -104,7 +104,7 @@ public static class SyncWire
             {
                 // Kind is read before Keys so each branch can require its own exact member set;
                 // any kind other than the two below refuses.
-                var kind = Text(e.ValueKind == JsonValueKind.Object && e.TryGetProperty("kind", out var named) ? named : default);
+                var kind = Text(Member(e, "kind"));
                 if (kind == "upsert")
                 {
                     Keys(e, ["sequence", "kind", "entry"]);
@@ -265,7 +265,7 @@ public static class SyncWire
         }
 
         var audienceRow = row.GetProperty("audience");
-        var kind = Name(Text(audienceRow.ValueKind == JsonValueKind.Object && audienceRow.TryGetProperty("kind", out var named) ? named : default));
+        var kind = Name(Text(Member(audienceRow, "kind")));
         Audience audience;
         // The audience grammar (§5.5) mirrors the coordinator's half:
         // a public audience admits no member ids at all; a member
@@ -350,6 +350,10 @@ public static class SyncWire
 
         return row.EnumerateArray();
     }
+
+    // A member read before the row's shape is checked: absent, or a row that is no object, reads as undefined.
+    private static JsonElement Member(JsonElement row, string name) =>
+        row.ValueKind == JsonValueKind.Object && row.TryGetProperty(name, out var value) ? value : default;
 
     private static string Text(JsonElement row)
     {
