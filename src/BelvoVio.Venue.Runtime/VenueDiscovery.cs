@@ -31,15 +31,17 @@ internal static class VenueDiscovery
         deadline.CancelAfter(TimeSpan.FromSeconds(10));
         // The deadline ends a health check or capabilities query that does not answer in time
         // with HealthFailed; only the caller's cancellation propagates.
-        try { status = await health.HealthAsync(deadline.Token); }
-        catch (OperationCanceledException) when (!cancellation.IsCancellationRequested) { return VenueRegistrationOutcome.HealthFailed; }
-        if (status.Failure is not null) return VenueRegistrationOutcome.HealthFailed;
-        // A sync time outside zero to 9,007,199,254,740 ends the attempt before capabilities are
-        // queried.
-        if (status.LastSyncedAt is not null
-            && status.LastSyncedAt.Value is < 0 or > 9_007_199_254_740)
-            return VenueRegistrationOutcome.InvalidSyncTime;
-        try { stills = await capabilities.StillsActiveAsync(deadline.Token); }
+        try
+        {
+            status = await health.HealthAsync(deadline.Token);
+            if (status.Failure is not null) return VenueRegistrationOutcome.HealthFailed;
+            // A sync time outside zero to 9,007,199,254,740 ends the attempt before capabilities are
+            // queried.
+            if (status.LastSyncedAt is not null
+                && status.LastSyncedAt.Value is < 0 or > 9_007_199_254_740)
+                return VenueRegistrationOutcome.InvalidSyncTime;
+            stills = await capabilities.StillsActiveAsync(deadline.Token);
+        }
         catch (OperationCanceledException) when (!cancellation.IsCancellationRequested) { return VenueRegistrationOutcome.HealthFailed; }
         try
         {
